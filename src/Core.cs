@@ -283,7 +283,7 @@ namespace SteamAD
         private static readonly Dictionary<string, string> BossLocations =
             new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
             {
-                {"Eikthyrnest", "Eikthyr"}, {"GDKingStone", "gd_king"}, {"Bonemass", "Bonemass"},
+                {"Eikthyrnir", "Eikthyr"}, {"GDKing", "gd_king"}, {"Bonemass", "Bonemass"},
                 {"Dragonqueen", "Dragon"}, {"GoblinKing", "GoblinKing"},
                 {"Mistlands_DvergrBossEntrance1", "SeekerQueen"}, {"FaderLocation", "Fader"},
             };
@@ -786,7 +786,7 @@ namespace SteamAD
             EntryState after = e.State;
             // Before priming, marks are recorded without journal entries or notifications.
             if (!Primed) return;
-            bool started = was == EntryState.Nothing && after != EntryState.Nothing;
+            bool started = was == EntryState.Unknown && after != EntryState.Unknown;
             bool completed = was != EntryState.Complete && after == EntryState.Complete;
             if (started) { Store.AddJournal(e.Key, St.None); Store.SetFirst(e.Key); }
             // (St)(-1) sets every bit; it marks the completion entry in the journal.

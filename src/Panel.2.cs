@@ -173,7 +173,7 @@ namespace SteamAD
         {
             // An entry is visible once discovered, when its spoiler level is 2 or more, or when it
             // was revealed by hand.
-            if (e.State != EntryState.Undiscovered) return true;
+            if (e.State != EntryState.Unknown) return true;
             if (Cfg.SpoilerOf(e) >= 2) return true;             // спойлеры: всё открыто
             return Store.Revealed.Contains(e.Key);
         }
@@ -321,8 +321,8 @@ namespace SteamAD
                 // discovered but not complete, 4 complete.
                 switch (ps.StateFilter)
                 {
-                    case 1: if (sx == EntryState.Undiscovered) return; break;
-                    case 2: if (sx != EntryState.Undiscovered) return; break;
+                    case 1: if (sx == EntryState.Unknown) return; break;
+                    case 2: if (sx != EntryState.Unknown) return; break;
                     case 3: if (sx != EntryState.Discovered) return; break;
                     case 4: if (sx != EntryState.Complete) return; break;
                 }

@@ -342,7 +342,7 @@ namespace SteamAD
         // ------------------------------------------------------------------ detail pane
 
         // Body text is measured, never clipped: the label gets the height it needs.
-        private static float DText(Rect pane, ref float y, string text, GUIStyle style, float indent)
+        private static float DText(Rect pane, ref float y, string text, GUIStyle style, float indent = 0f)
         {
             // Height comes from the style at the indented width, so wrapped text pushes y down by
             // its full height.
@@ -541,8 +541,8 @@ namespace SteamAD
                         // The name hint is formatted again only when the name changes. The empty
                         // check above keeps Substring in range; a six-letter name yields its first
                         // letter and 6.
-                        if (_mHint2.Needs("hint_name",who))
-                            _mHint2.Remember("hint_name",who,
+                        if (_mHint2.Needs("hint_name",who,0))
+                            _mHint2.Remember("hint_name",who,0,
                                              Translation.T("hint_name",(object)who.Substring(0,1),who.Length));
                         DText(body, ref y, _mHint2.Text, Ui.Row, 0f);
                     }

@@ -260,7 +260,7 @@ namespace SteamAD
                 if (e.Mod && !Cfg.ShowMods.Value) continue;
                 _ovTotal++;
                 EntryState st = e.State;
-                if (st != EntryState.Locked) _ovDisc++;
+                if (st != EntryState.Unknown) _ovDisc++;
                 if (st == EntryState.Complete) _ovComp++;
                 OriginRow origin = vanilla;
                 // For an entry that is not from a mod, the short-circuit skips TryGetValue, so
@@ -277,7 +277,7 @@ namespace SteamAD
                     OriginRows.Add(origin);
                 }
                 origin.Total++;
-                if (st != EntryState.Locked) origin.Disc++;
+                if (st != EntryState.Unknown) origin.Disc++;
                 if (st == EntryState.Complete) origin.Comp++;
                 // "What next" holds discovered-but-unfinished entries; finished ones are not next.
                 if (st == EntryState.Discovered && e.StepsTotal > 1)
@@ -314,13 +314,13 @@ namespace SteamAD
             {
                 string exLabel = Translation.T("ov_export");
                 float exW = Mathf.Max(170 * s, Ui.Measure(exLabel, Ui.BtnText).x + 30 * s);
-                if (Ui.Button(new Rect(view.xMax - exW - 4 * s, view.y, exW, 30 * s), exLabel, BtnKind.Neutral, true))
+                if (Ui.Button(new Rect(view.xMax - exW - 4 * s, view.y, exW, 30 * s), exLabel, Ui.Action.Normal, true))
                 {
                     // A failed clipboard write is only logged, and no toast is shown.
                     try
                     {
                         GUIUtility.systemCopyBuffer = ProgressText();
-                        Toast(Translation.T("ov_export_done"), Severity.Ok);
+                        Toast(Translation.T("ov_export_done"), 1);
                     }
                     catch (Exception ex) { Plugin.Warn("Copy progress: " + ex.Message); }
                 }

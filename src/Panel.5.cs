@@ -169,7 +169,7 @@ namespace SteamAD
             rowY = SettingRow(inner, ref y, reset, null, 0f);
             bool atDefault = Cfg.NotifySide.Value < 0 && Cfg.NotifyHeight.Value == 1;
             if (Ui.Button(new Rect(inner.xMax - 120f * sc - 12f * sc, rowY,
-                120f * sc, 28f * sc), Translation.T(""), enabled: !atDefault))
+                120f * sc, 28f * sc), reset, enabled: !atDefault))
             {
                 Cfg.NotifySide.Value = -1;
                 Cfg.NotifyHeight.Value = 1;
@@ -227,9 +227,6 @@ namespace SteamAD
             Ui.Scrollbar(new Rect(0, 0, pane.width, pane.height), _ntScroll, ntMax, _ntHeight);
             GUI.EndGroup();
         }
-
-        // One formatted diary line
-        internal struct DiaryRow { public Entry E; public string Date; public string Text; public bool Done; }
 
         private static void DrawDiary(Rect view, PageDef page)
         {
@@ -476,16 +473,6 @@ namespace SteamAD
         }
 
         // ----- info tab -------------------------------------------------------------------------
-
-        private sealed class InfoRow
-        {
-            public int Kind;            // 0 section · 1 label+value · 2 label+bar · 3 note
-            public string A, B;
-            public Entry E;             // when set, the row carries the entry's own miniature
-            public Sprite Icon;         // a row without an entry, e.g. a whole mod
-            public bool Dim, Hidden;
-            public float Frac;
-        }
 
         private static InfoRow RSec(string a) { return new InfoRow { Kind = 0, A = a }; }
         private static InfoRow RVal(string a, string b, bool dim) { return new InfoRow { Kind = 1, A = a, B = b, Dim = dim }; }

@@ -658,7 +658,7 @@ namespace SteamAD
             }
             Ui.Label(new Rect(panel.x + pad, panel.y + 40f * s, panel.width - pad * 2 - 140f * s, 22f * s), sub, Ui.Sub);
             float closeW = 110f * s;
-            if (Ui.Button(new Rect(panel.xMax - pad - closeW, panel.y + 14f * s, closeW, 30f * s), Translation.T("close"), ButtonKind.Secondary, true)) Close();
+            if (Ui.Button(new Rect(panel.xMax - pad - closeW, panel.y + 14f * s, closeW, 30f * s), Translation.T("close"), Ui.Action.Secondary, true)) Close();
             Ui.FillRect(new Rect(panel.x + 2f, panel.y + 64f * s, panel.width - 4f, Mathf.Max(1f, s)), Ui.Line);
         }
 
@@ -814,7 +814,7 @@ namespace SteamAD
                         EntryState st = e.State;
                         // Any state other than Locked counts as discovered. Complete entries are
                         // counted in both totals.
-                        if (st != EntryState.Locked) disc++;
+                        if (st != EntryState.Unknown) disc++;
                         if (st == EntryState.Complete) complete++;
                     }
                 }

@@ -13,6 +13,12 @@ namespace SteamAD
     /// </summary>
     internal static class Ui
     {
+        /// <summary>The kinds <see cref="Button"/> documents, by name.</summary>
+        internal static class Action
+        {
+            internal const int Normal = 0, Primary = 1, Accent = 2, Secondary = 3;
+        }
+
         internal static readonly Color ColBy = new Color(0.37f, 0.83f, 1f, 1f);
         internal static readonly Color ColGold = new Color(1f, 0.72f, 0.1f, 1f);
         internal static readonly Color ColText = new Color(0.9f, 0.87f, 0.8f, 1f);
@@ -245,7 +251,7 @@ namespace SteamAD
         /// other value looks like 0 without the frame. <paramref name="enabled"/> false
         /// keeps the button on screen, faded, and ignores clicks.
         /// </summary>
-        internal static bool Button(Rect r, string text, int kind, bool enabled)
+        internal static bool Button(Rect r, string text, int kind = 0, bool enabled = true)
         {
             bool was = GUI.enabled;
             // This is combined with the caller's GUI.enabled so a button inside a disabled area

@@ -45,7 +45,7 @@ namespace SteamAD
             _nextScan = Time.unscaledTime + 2f;
 
             PluginInfo info = null;
-            try { if (!Chainloader.PluginInfos.TryGetValue("Igao.UltimateQOL", out info) || info == null || info.Instance == null) info = null; }
+            try { if (!Chainloader.PluginInfos.TryGetValue(Integration.UqolGuid, out info) || info == null || info.Instance == null) info = null; }
             catch { info = null; }
             if (info == null)
             {

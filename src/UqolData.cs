@@ -43,7 +43,7 @@ namespace SteamAD
                     try
                     {
                         if (BepInEx.Bootstrap.Chainloader.PluginInfos
-                                .TryGetValue("Igao.UltimateQOL", out BepInEx.PluginInfo found))
+                                .TryGetValue(Integration.UqolGuid, out BepInEx.PluginInfo found))
                             _info = found;
                     }
                     catch { }

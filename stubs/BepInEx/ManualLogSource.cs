@@ -1,0 +1,34 @@
+// Stand-in for the plugin loader's (BepInEx's) ManualLogSource, written from the plugin's callers.
+// Each message becomes one line "[Info   : <source>] message" (Warning, Error likewise) printed through the engine host.
+namespace BepInEx.Logging
+{
+    public class ManualLogSource
+    {
+        public ManualLogSource(string sourceName)
+        {
+            SourceName = sourceName;
+        }
+
+        public string SourceName { get; private set; }
+
+        public void LogInfo(object data)
+        {
+            Write("Info", data);
+        }
+
+        public void LogWarning(object data)
+        {
+            Write("Warning", data);
+        }
+
+        public void LogError(object data)
+        {
+            Write("Error", data);
+        }
+
+        private void Write(string level, object data)
+        {
+            UnityEngine.EngineHost.Print("[" + level.PadRight(7) + ": " + SourceName + "] " + data);
+        }
+    }
+}
