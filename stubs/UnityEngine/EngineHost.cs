@@ -112,7 +112,8 @@ namespace UnityEngine
             GUIUtility.ResetState();
             Event.current = null;
             PlayerPrefs.DeleteAll();
-            Time.ResetState();
+            // Time keeps running: the plugin's timers are static and outlive a reset, as they
+            // outlive a world that the player leaves and joins again.
             Printed.Clear();
             Screen = new List<Drawn>();
         }

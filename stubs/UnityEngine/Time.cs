@@ -27,12 +27,5 @@ namespace UnityEngine
             deltaTime = dt;
             s_time += dt;
         }
-
-        internal static void ResetState()
-        {
-            s_time = 0.0;
-            deltaTime = 0f;
-            frameCount = 0;
-        }
     }
 }
