@@ -16,7 +16,7 @@ using UnityEngine;
 
 internal static class Program
 {
-    private const string Usage = "commands: wait SECONDS | frames N | key NAME | click TEXT | click X Y | scroll LINES | type TEXT | screen | console LINE";
+    private const string Usage = "commands: wait SECONDS | frames N | key NAME | click TEXT | click X Y | scroll LINES | type TEXT | screen | console LINE | language NAME";
 
     private static int Main(string[] args)
     {
@@ -128,6 +128,10 @@ internal static class Program
                 break;
             case "console":
                 RunConsole(rest);
+                break;
+            case "language":
+                // The game's language setting, as the player changes it in the game's settings.
+                Localization.s_language = rest;
                 break;
             default:
                 Print(Usage);

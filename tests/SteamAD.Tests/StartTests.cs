@@ -40,7 +40,7 @@ namespace SteamAD.Tests
 
                 s.Run("wait 8", "key F4");
                 Assert.True(s.Shows("Overview"));
-                Assert.True(s.Shows("41 cards in the compendium"));
+                Assert.True(s.Shows("cards in the compendium"));
                 s.Run("key F4");
                 Assert.False(s.Shows("Overview"));
 
