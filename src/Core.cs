@@ -146,8 +146,9 @@ namespace SteamAD
             Player player = Player.m_localPlayer;
             if (player == null)
             {
-                // _lastPlayer is only non-null while in a world, so this runs once per exit.
-                if (_lastPlayer != null) LeaveWorld();
+                // _lastPlayer is only non-null while in a world, so this runs once per exit. Compared
+                // as an object: the player that left is destroyed, and Unity's == calls it null.
+                if ((object)_lastPlayer != null) LeaveWorld();
                 return;
             }
             float now = Time.unscaledTime;
@@ -245,14 +246,14 @@ namespace SteamAD
 
         /// <summary>
         /// Instance ids and per-world sets don't carry over to another world, so all of them are
-        /// dropped.
+        /// dropped. Traders stay: after a respawn in the same world theirs do not start again, and
+        /// Observe drops destroyed ones.
         /// </summary>
         private static void LeaveWorld()
         {
             _lastPlayer = null;
             Primed = false;
             _evalPos = -1;
-            Traders.Clear();
             _altarChecked.Clear();
             _locPrefab.Clear();
             _charEntry.Clear();

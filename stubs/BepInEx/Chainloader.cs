@@ -16,7 +16,8 @@ namespace BepInEx.Bootstrap
         public static Dictionary<string, PluginInfo> PluginInfos { get; } = new Dictionary<string, PluginInfo>();
 
         // Host API: loads one plugin type and returns its PluginInfo (the existing one if that GUID is loaded).
-        public static PluginInfo LoadPlugin(Type pluginType)
+        // location: where its DLL lies (default: where its assembly was loaded from).
+        public static PluginInfo LoadPlugin(Type pluginType, string location = null)
         {
             if (pluginType == null)
             {
@@ -37,7 +38,7 @@ namespace BepInEx.Bootstrap
                 return existing;
             }
 
-            var info = new PluginInfo { Metadata = metadata, Location = pluginType.Assembly.Location };
+            var info = new PluginInfo { Metadata = metadata, Location = location ?? pluginType.Assembly.Location };
             // Listed before Awake runs, as the loader lists every plugin before starting it.
             PluginInfos[metadata.GUID] = info;
             _pending = info;

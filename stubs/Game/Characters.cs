@@ -34,6 +34,8 @@ public class Character : MonoBehaviour
     public int m_level = 1;                    // star level + 1
     public bool m_tamed;
     public bool m_dead;
+    public float m_health = 100f;
+    public string m_defeatSetGlobalKey = "";   // a boss's world key, set when it dies
 
     public static List<Character> GetAllCharacters()
     {
@@ -43,6 +45,11 @@ public class Character : MonoBehaviour
     public int GetLevel()
     {
         return m_level;
+    }
+
+    public void SetLevel(int level)
+    {
+        m_level = level;
     }
 
     public bool IsTamed()
@@ -64,6 +71,44 @@ public class Character : MonoBehaviour
     public virtual void Message(MessageHud.MessageType type, string msg)
     {
     }
+
+    // A hit lands: each kind of damage it carries counts after this creature's modifier for that
+    // kind; with no health left the creature dies.
+    public void Damage(HitData hit)
+    {
+        if (m_dead)
+        {
+            return;
+        }
+        foreach (HitData.DamageType t in System.Enum.GetValues(typeof(HitData.DamageType)))
+        {
+            m_health -= hit.m_damage.Get(t) * HitData.Factor(m_damageModifiers.GetModifier(t));
+        }
+        if (m_health <= 0f)
+        {
+            OnDeath();
+        }
+    }
+
+    // The creature dies: a boss sets its world key, the kill counts in the player's statistics (the
+    // player is the only killer here), its drops fall where it stood and it leaves the world.
+    protected void OnDeath()
+    {
+        m_dead = true;
+        if (m_defeatSetGlobalKey.Length > 0)
+        {
+            ZoneSystem.instance.SetGlobalKey(m_defeatSetGlobalKey);
+        }
+        PlayerProfile.PlayerStats stats = Game.instance.GetPlayerProfile().Stats;
+        stats.Inc(PlayerStatType.EnemyKills, 1f);
+        stats.Inc(stats.m_enemyStats[0], Utils.GetPrefabName(gameObject));
+        CharacterDrop drop = GetComponent<CharacterDrop>();
+        if (drop != null)
+        {
+            drop.OnDeath();
+        }
+        SmallWorld.Despawn(gameObject);
+    }
 }
 
 public class Humanoid : Character
@@ -73,6 +118,24 @@ public class Humanoid : Character
     public Inventory GetInventory()
     {
         return m_inventory;
+    }
+
+    // Picks an item up from the ground: it goes into the inventory (a player learns it and counts
+    // the pickup) and leaves the world.
+    public bool Pickup(GameObject go)
+    {
+        ItemDrop.ItemData data = go.GetComponent<ItemDrop>().m_itemData;
+        ItemDrop.ItemData item = m_inventory.AddItem(data.m_dropPrefab, data.m_stack, data.m_quality);
+        Player player = this as Player;
+        if (player != null)
+        {
+            player.AddKnownItem(item);
+            PlayerProfile.PlayerStats stats = Game.instance.GetPlayerProfile().Stats;
+            stats.Inc(PlayerStatType.ItemsPickedUp, 1f);
+            stats.Inc(stats.m_itemPickupStats, data.m_dropPrefab.name);
+        }
+        SmallWorld.Despawn(go);
+        return true;
     }
 }
 
@@ -96,6 +159,7 @@ public class Player : Humanoid
 
     public Skills m_skills = new Skills();
     public Ship m_controlledShip;              // the ship this player steers, if any
+    public string m_guardianPower = "";        // the forsaken power chosen, e.g. "GP_Eikthyr"
 
     // Accessors for hosts and tests (the fields stay private like the game's).
     public HashSet<string> Trophies => m_trophies;
@@ -139,6 +203,132 @@ public class Player : Humanoid
         if (MessageHud.instance != null)
         {
             MessageHud.instance.ShowMessage(type, msg);
+        }
+    }
+
+    // Each frame the game notes the biome the local player stands in.
+    private void Update()
+    {
+        if (this == m_localPlayer)
+        {
+            AddKnownBiome(GetCurrentBiome());
+        }
+    }
+
+    public void AddKnownBiome(Heightmap.Biome biome)
+    {
+        m_knownBiome.Add(biome);
+    }
+
+    // An item comes into the inventory: the player knows it from then on, and a trophy joins the
+    // trophies.
+    public void AddKnownItem(ItemDrop.ItemData item)
+    {
+        m_knownMaterial.Add(item.m_shared.m_name);
+        if (item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Trophy)
+        {
+            m_trophies.Add(item.m_dropPrefab.name);
+        }
+    }
+
+    public void AddKnownRecipe(Recipe recipe)
+    {
+        m_knownRecipes.Add(recipe.m_item.m_itemData.m_shared.m_name);
+    }
+
+    // Eats one of a carried food: it leaves the inventory and counts in the statistics.
+    public bool EatFood(ItemDrop.ItemData item)
+    {
+        if (--item.m_stack <= 0)
+        {
+            m_inventory.m_inventory.Remove(item);
+        }
+        PlayerProfile.PlayerStats stats = Game.instance.GetPlayerProfile().Stats;
+        stats.Inc(PlayerStatType.FoodEaten, 1f);
+        stats.Inc(stats.m_foodEatenStats, item.m_dropPrefab.name);
+        return true;
+    }
+
+    // Places a building piece 3 m ahead: it stands in the world as the player's and counts in the
+    // statistics.
+    public void PlacePiece(Piece piece)
+    {
+        SmallWorld.Spawn(piece.name, transform.position + new Vector3(0f, 0f, 3f)).GetComponent<Piece>().m_creator = m_playerID;
+        PlayerProfile.PlayerStats stats = Game.instance.GetPlayerProfile().Stats;
+        stats.Inc(PlayerStatType.Builds, 1f);
+        stats.Inc(stats.m_piecesPlacedStats, piece.name);
+    }
+
+    public void StartShipControl(Ship ship)
+    {
+        m_controlledShip = ship;
+    }
+
+    public void StopShipControl()
+    {
+        m_controlledShip = null;
+    }
+
+    public void SetGuardianPower(string name)
+    {
+        m_guardianPower = name;
+    }
+
+    // Uses the forsaken power: it counts in the statistics, overall and as its own ("GP_Eikthyr"
+    // as UsePowerEikthyr).
+    public bool ActivateGuardianPower()
+    {
+        PlayerStatType stat;
+        if (!System.Enum.TryParse("UsePower" + m_guardianPower.Replace("GP_", ""), out stat))
+        {
+            return false;
+        }
+        PlayerProfile.PlayerStats stats = Game.instance.GetPlayerProfile().Stats;
+        stats.Inc(PlayerStatType.UseGuardianPower, 1f);
+        stats.Inc(stat, 1f);
+        return true;
+    }
+
+    // Writes the character into its save: one "key<TAB>value" line per custom data entry, then a
+    // line starting with a tab for each thing the player knows and each carried item.
+    public void Save(System.Text.StringBuilder pkg)
+    {
+        foreach (KeyValuePair<string, string> kv in m_customData)
+        {
+            pkg.Append(SmallWorld.Escape(kv.Key)).Append('\t').Append(SmallWorld.Escape(kv.Value)).Append('\n');
+        }
+        foreach (Heightmap.Biome b in m_knownBiome)
+        {
+            SmallWorld.Record(pkg, "m_knownBiome", b);
+        }
+        foreach (string s in m_knownMaterial)
+        {
+            SmallWorld.Record(pkg, "m_knownMaterial", s);
+        }
+        foreach (string s in m_knownRecipes)
+        {
+            SmallWorld.Record(pkg, "m_knownRecipes", s);
+        }
+        foreach (string s in m_trophies)
+        {
+            SmallWorld.Record(pkg, "m_trophies", s);
+        }
+        foreach (ItemDrop.ItemData d in m_inventory.m_inventory)
+        {
+            SmallWorld.Record(pkg, "m_inventory", d.m_dropPrefab.name, d.m_stack, d.m_quality);
+        }
+    }
+
+    // Reads one such line back ("", field, values); lines of the profile's part are left alone.
+    public void Load(string[] line)
+    {
+        switch (line[1])
+        {
+            case "m_knownBiome": m_knownBiome.Add((Heightmap.Biome)System.Enum.Parse(typeof(Heightmap.Biome), line[2])); break;
+            case "m_knownMaterial": m_knownMaterial.Add(line[2]); break;
+            case "m_knownRecipes": m_knownRecipes.Add(line[2]); break;
+            case "m_trophies": m_trophies.Add(line[2]); break;
+            case "m_inventory": m_inventory.AddItem(ObjectDB.instance.GetItemPrefab(line[2]), int.Parse(line[3]), int.Parse(line[4])); break;
         }
     }
 }
@@ -186,6 +376,12 @@ public class HitData
         public float m_lightning;
         public float m_poison;
         public float m_spirit;
+
+        // The amount of one kind of damage (m_blunt ... m_spirit, named like the kind).
+        public float Get(DamageType type)
+        {
+            return (float)typeof(DamageTypes).GetField("m_" + type.ToString().ToLowerInvariant()).GetValue(this);
+        }
     }
 
     public struct DamageModifiers
@@ -222,6 +418,23 @@ public class HitData
 
     public DamageTypes m_damage;
     public Character m_attacker;
+
+    // How much of a kind of damage a modifier lets through.
+    public static float Factor(DamageModifier m)
+    {
+        switch (m)
+        {
+            case DamageModifier.Resistant: return 0.5f;
+            case DamageModifier.VeryResistant: return 0.25f;
+            case DamageModifier.SlightlyResistant: return 0.75f;
+            case DamageModifier.Weak: return 1.5f;
+            case DamageModifier.VeryWeak: return 2f;
+            case DamageModifier.SlightlyWeak: return 1.25f;
+            case DamageModifier.Immune:
+            case DamageModifier.Ignore: return 0f;
+            default: return 1f;
+        }
+    }
 
     public Character GetAttacker()
     {
@@ -310,23 +523,73 @@ public class CharacterDrop : MonoBehaviour
     }
 
     public List<Drop> m_drops = new List<Drop>();
+
+    // The creature died: every drop falls where it stood (the stand-in rolls no chances).
+    public void OnDeath()
+    {
+        foreach (Drop d in m_drops)
+        {
+            SmallWorld.Spawn(d.m_prefab.name, transform.position).GetComponent<ItemDrop>().m_itemData.m_stack = d.m_amountMin;
+        }
+    }
 }
 
 // A tameable creature; a non-null m_saddleItem means it can be ridden.
 public class Tameable : MonoBehaviour
 {
     public ItemDrop m_saddleItem;
+
+    // The creature becomes the player's.
+    public void Tame()
+    {
+        GetComponent<Character>().m_tamed = true;
+    }
 }
 
 // A creature that breeds once tamed.
 public class Procreation : MonoBehaviour
 {
     public GameObject m_offspring;
+
+    // The tamed creature gives birth: its offspring, tamed too, appears beside it.
+    public void Procreate()
+    {
+        SmallWorld.Spawn(Utils.GetPrefabName(m_offspring), transform.position + new Vector3(1f, 0f, 0f)).GetComponent<Character>().m_tamed = true;
+    }
+}
+
+// The saddle of a tamed mount: using it puts the user on the creature's back.
+public class Sadle : MonoBehaviour
+{
+    public Character m_character;
+    public Humanoid m_rider;
+
+    public bool Interact(Humanoid character, bool repeat, bool alt)
+    {
+        if (repeat || m_rider != null || !m_character.IsTamed())
+        {
+            return false;
+        }
+        m_rider = character;
+        return true;
+    }
 }
 
 public class Trader : MonoBehaviour
 {
     public string m_name = "";                 // $ token, e.g. "$npc_haldor"
+
+    // The game readies the trader's animation and talk here; the stand-in has none of them.
+    private void Start()
+    {
+    }
+
+    // Talking to the trader opens the store.
+    public bool Interact(Humanoid character, bool hold, bool alt)
+    {
+        StoreGui.s_visible = !hold;
+        return !hold;
+    }
 }
 
 public class Inventory
@@ -399,5 +662,22 @@ public class Ship : MonoBehaviour
     public static Ship GetLocalShip()
     {
         return s_localShip;
+    }
+
+    // The local player steps aboard or off (the game's trigger around the deck).
+    public void OnTriggerEnter(Player player)
+    {
+        if (player == Player.m_localPlayer)
+        {
+            s_localShip = this;
+        }
+    }
+
+    public void OnTriggerExit(Player player)
+    {
+        if (player == Player.m_localPlayer && s_localShip == this)
+        {
+            s_localShip = null;
+        }
     }
 }

@@ -59,8 +59,42 @@ public class Terminal : MonoBehaviour
 
     public static bool s_cheatsEnabled;
 
+    private static bool s_initialized;
+
     // Lines the terminal printed (unknown commands, command output).
     public readonly List<string> m_output = new List<string>();
+
+    private void Awake()
+    {
+        InitTerminal();
+    }
+
+    // The game's own commands, registered once, when the first terminal wakes.
+    private static void InitTerminal()
+    {
+        if (s_initialized)
+        {
+            return;
+        }
+        s_initialized = true;
+        new ConsoleCommand("help", "Lists the commands", args =>
+        {
+            foreach (ConsoleCommand c in commands.Values)
+            {
+                args.Context.AddString(c.Command + " - " + c.Description);
+            }
+        });
+        // Turning the cheats on is counted in the profile, which then no longer earns achievements.
+        new ConsoleCommand("devcommands", "Toggles the cheat commands", args =>
+        {
+            s_cheatsEnabled = !s_cheatsEnabled;
+            if (s_cheatsEnabled && Game.instance != null)
+            {
+                Game.instance.GetPlayerProfile().Stats.Inc(PlayerStatType.Cheats, 1f);
+            }
+            args.Context.AddString("Dev commands: " + s_cheatsEnabled);
+        });
+    }
 
     // Runs "name arg arg": looks the first word up and calls its action.
     public void TryRunCommand(string text, bool silentFail, bool skipAllowedCheck)
@@ -186,6 +220,28 @@ public class InventoryGui : MonoBehaviour
     {
         m_visible = false;
     }
+
+    public Recipe m_craftRecipe;                   // the recipe chosen in the crafting tab
+    public ItemDrop.ItemData m_craftUpgradeItem;   // the carried item it upgrades; null crafts a new one
+
+    // Crafts the chosen recipe: a new item at quality 1, or the carried one a quality higher. The
+    // player knows the recipe and the item, and the statistics count it.
+    public void DoCrafting(Player player)
+    {
+        PlayerProfile.PlayerStats stats = Game.instance.GetPlayerProfile().Stats;
+        if (m_craftUpgradeItem != null)
+        {
+            m_craftUpgradeItem.m_quality++;
+            stats.Inc(PlayerStatType.Upgrades, 1f);
+        }
+        else
+        {
+            player.AddKnownItem(player.GetInventory().AddItem(m_craftRecipe.m_item.gameObject, m_craftRecipe.m_amount, 1));
+            stats.Inc(PlayerStatType.Crafts, 1f);
+            stats.Inc(stats.m_itemCraftStats, m_craftRecipe.m_item.name);
+        }
+        player.AddKnownRecipe(m_craftRecipe);
+    }
 }
 
 public class Minimap : MonoBehaviour
@@ -235,6 +291,35 @@ public class Minimap : MonoBehaviour
     public static bool InTextInput()
     {
         return s_inTextInput;
+    }
+
+    // Metres around the player that each frame uncovers on the map.
+    public float m_exploreRadius = 100f;
+
+    private void Update()
+    {
+        if (Player.m_localPlayer != null)
+        {
+            Explore(Player.m_localPlayer.transform.position, m_exploreRadius);
+        }
+    }
+
+    // Marks the map pixels within radius metres of the point as explored (the map is centred on
+    // the world's origin).
+    public void Explore(Vector3 p, float radius)
+    {
+        int cx = (int)(p.x / m_pixelSize) + m_textureSize / 2, cy = (int)(p.z / m_pixelSize) + m_textureSize / 2;
+        int r = (int)System.Math.Ceiling(radius / m_pixelSize);
+        for (int y = System.Math.Max(0, cy - r); y <= System.Math.Min(m_textureSize - 1, cy + r); y++)
+        {
+            for (int x = System.Math.Max(0, cx - r); x <= System.Math.Min(m_textureSize - 1, cx + r); x++)
+            {
+                if ((x - cx) * (x - cx) + (y - cy) * (y - cy) <= r * r)
+                {
+                    m_explored[y * m_textureSize + x] = true;
+                }
+            }
+        }
     }
 
     // Opens the large map centred on the point; the stand-in records it and tells the host.

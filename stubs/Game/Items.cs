@@ -207,4 +207,16 @@ public class Pickable : MonoBehaviour
     public GameObject m_itemPrefab;
     public int m_amount = 1;
     public string m_overrideName = "";         // $ token used instead of the item's name when set
+
+    // Picking it counts in the statistics and hands its item to the picker; picked, it is gone.
+    public bool Interact(Humanoid character, bool repeat, bool alt)
+    {
+        PlayerProfile.PlayerStats stats = Game.instance.GetPlayerProfile().Stats;
+        stats.Inc(stats.m_pickableStats, Utils.GetPrefabName(gameObject));
+        GameObject item = SmallWorld.Spawn(m_itemPrefab.name, transform.position);
+        item.GetComponent<ItemDrop>().m_itemData.m_stack = m_amount;
+        character.Pickup(item);
+        SmallWorld.Despawn(gameObject);
+        return true;
+    }
 }

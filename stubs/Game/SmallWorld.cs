@@ -7,11 +7,13 @@
 //   350..450 Plains | 450..550 Mistlands | 550..650 AshLands | 650..750 DeepNorth | x >= 750 Ocean
 // The player spawns at (0,0,0) in Meadows. Create places one instance of every location, the two
 // traders and the Vegvisir well away from the spawn point (z = +-300 and beyond), so nothing is
-// found before the player moves; tests place their own instances with Spawn / PlaceLocation.
+// found before the player moves, and rune stones at (-30,0,150) and (30,0,150); tests place their own
+// instances with Spawn / PlaceLocation.
 //
-// The character save: with a data folder, the local player's m_customData is written to
-// <DataFolder>/characters/<name>.txt when the player leaves (DespawnPlayer, Destroy) or on
-// SaveCharacter, and read back by SpawnPlayer. Without a data folder nothing is saved.
+// The character save: with a data folder, the local player (Player.Save: custom data, known
+// things, inventory) and the profile's statistics are written to <DataFolder>/characters/<name>.txt
+// when the player leaves (DespawnPlayer, Destroy) or on SaveCharacter (Game.SavePlayerProfile),
+// and read back by SpawnPlayer. Without a data folder nothing is saved.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -40,6 +42,8 @@ public static class SmallWorld
     public static readonly Vector3 VegvisirPos = new Vector3(0f, 0f, 600f);
     public static readonly Vector3 HaldorPos = new Vector3(100f, 0f, -300f);
     public static readonly Vector3 HildirPos = new Vector3(0f, 0f, -700f);
+    public static readonly Vector3 RuneStonePos = new Vector3(-30f, 0f, 150f);
+    public static readonly Vector3 TaleStonePos = new Vector3(30f, 0f, 150f);
 
     // The folder of the character save (null: no save); set by Create.
     public static string DataFolder;
@@ -271,8 +275,8 @@ public static class SmallWorld
         return string.IsNullOrEmpty(DataFolder) ? null : Path.Combine(DataFolder, "characters", playerName + ".txt");
     }
 
-    // Writes the local player's custom data: one "key<TAB>value" line per entry, with backslash,
-    // tab and line breaks escaped.
+    // Writes the local player's save (Player.Save): one "key<TAB>value" line per custom data
+    // entry, with backslash, tab and line breaks escaped.
     public static void SaveCharacter()
     {
         Player p = Player.m_localPlayer;
@@ -283,11 +287,19 @@ public static class SmallWorld
         }
         Directory.CreateDirectory(Path.GetDirectoryName(file));
         StringBuilder sb = new StringBuilder();
-        foreach (KeyValuePair<string, string> kv in p.m_customData)
-        {
-            sb.Append(Escape(kv.Key)).Append('\t').Append(Escape(kv.Value)).Append('\n');
-        }
+        p.Save(sb);
+        Game.instance.GetPlayerProfile().Save(sb);
         File.WriteAllText(file, sb.ToString(), Encoding.UTF8);
+    }
+
+    // A line of the save that is no custom data entry: a tab before each field.
+    internal static void Record(StringBuilder sb, params object[] fields)
+    {
+        foreach (object f in fields)
+        {
+            sb.Append('\t').Append(Escape(Convert.ToString(f, System.Globalization.CultureInfo.InvariantCulture)));
+        }
+        sb.Append('\n');
     }
 
     private static void LoadCharacter(Player p)
@@ -304,10 +316,16 @@ public static class SmallWorld
             {
                 p.m_customData[Unescape(line.Substring(0, tab))] = Unescape(line.Substring(tab + 1));
             }
+            else if (tab == 0)
+            {
+                string[] fields = Array.ConvertAll(line.Split('\t'), Unescape);
+                p.Load(fields);
+                Game.instance.GetPlayerProfile().Load(fields);
+            }
         }
     }
 
-    private static string Escape(string s)
+    internal static string Escape(string s)
     {
         return (s ?? "").Replace("\\", "\\\\").Replace("\t", "\\t").Replace("\r", "\\r").Replace("\n", "\\n");
     }
@@ -347,17 +365,19 @@ public static class SmallWorld
         return obj;
     }
 
-    // A prefab: a GameObject named like the game's prefab, filled by its maker.
-    private static GameObject Prefab(string name, Action<GameObject> make)
+    // A prefab: a GameObject named like the game's prefab, filled by its maker (mods make theirs
+    // here too). Prefabs are assets, not in the scene: inactive, so their scripts never run.
+    public static GameObject Prefab(string name, Action<GameObject> make)
     {
         s_makers[name] = make;
         GameObject go = Track(new GameObject(name));
+        go.SetActive(false);
         make(go);
         return go;
     }
 
     // A small one-colour icon (its colour from the name, so icons differ); one per name.
-    private static Sprite Icon(string name)
+    public static Sprite Icon(string name)
     {
         Sprite cached;
         if (s_icons.TryGetValue(name, out cached))
@@ -496,8 +516,9 @@ public static class SmallWorld
         }));
         s_sceneObjects.Add(Prefab("Lox", g =>
         {
-            MakeCharacter(g, "$enemy_lox", Character.Faction.AnimalsVeg, false, "RawMeat");
+            Character c = MakeCharacter(g, "$enemy_lox", Character.Faction.AnimalsVeg, false, "RawMeat");
             g.AddComponent<Tameable>().m_saddleItem = Drop("SaddleLox");
+            g.AddComponent<Sadle>().m_character = c;
         }));
         s_sceneObjects.Add(Prefab("Greydwarf", g =>
         {
@@ -508,11 +529,13 @@ public static class SmallWorld
         s_sceneObjects.Add(Prefab("Eikthyr", g =>
         {
             Character c = MakeCharacter(g, "$enemy_eikthyr", Character.Faction.Boss, true, "TrophyEikthyr");
+            c.m_defeatSetGlobalKey = "defeated_eikthyr";
             c.m_damageModifiers.m_lightning = HitData.DamageModifier.Immune;
         }));
         s_sceneObjects.Add(Prefab("gd_king", g =>
         {
             Character c = MakeCharacter(g, "$enemy_gdking", Character.Faction.Boss, true, "TrophyTheElder", "Wood");
+            c.m_defeatSetGlobalKey = "defeated_gdking";
             c.m_damageModifiers.m_chop = HitData.DamageModifier.Weak;
             c.m_damageModifiers.m_pierce = HitData.DamageModifier.VeryResistant;
         }));
@@ -535,6 +558,19 @@ public static class SmallWorld
                 m_pinName = "$enemy_eikthyr",
                 m_pinType = Minimap.PinType.Boss
             });
+        }));
+        s_sceneObjects.Add(Prefab("Karve", g => g.AddComponent<Ship>()));
+        // A rune stone without a label: its text is not kept among the player's known texts.
+        s_sceneObjects.Add(Prefab("RuneStone_Meadows", g =>
+        {
+            g.AddComponent<RuneStone>().m_text = "$lore_meadows_text";
+        }));
+        // One with a label: the player keeps its text among the known texts.
+        s_sceneObjects.Add(Prefab("RuneStone_Tale", g =>
+        {
+            RuneStone r = g.AddComponent<RuneStone>();
+            r.m_label = "$lore_a";
+            r.m_text = "$lore_a_text";
         }));
     }
 
@@ -593,18 +629,22 @@ public static class SmallWorld
     private static void BuildLocations()
     {
         AddLocation("Eikthyrnir", Heightmap.Biome.Meadows, 12f, "Eikthyr");
-        AddLocation("Ruin1", Heightmap.Biome.Meadows, 5f, null);
+        AddLocation("Ruin1", Heightmap.Biome.Meadows, 5f, null, "$loc_oldruin");
         AddLocation("Ruin2", Heightmap.Biome.Meadows, 5f, null);
         AddLocation("GDKing", Heightmap.Biome.BlackForest, 12f, "gd_king");
     }
 
-    // A location prefab; an altar gets a child "offeraltar" holding its OfferingBowl.
-    private static void AddLocation(string name, Heightmap.Biome biome, float radius, string boss)
+    // A location prefab with the label shown when it is found; an altar gets a child "offeraltar"
+    // holding its OfferingBowl.
+    private static void AddLocation(string name, Heightmap.Biome biome, float radius, string boss, string label = "")
     {
+        // Looked up now: the scene's prefab list is gone by the time instances are placed.
+        GameObject bossPrefab = boss != null ? ScenePrefab(boss) : null;
         GameObject prefab = Prefab(name, g =>
         {
             Location l = g.AddComponent<Location>();
             l.m_exteriorRadius = radius;
+            l.m_discoverLabel = label;
             if (boss != null)
             {
                 GameObject altar = Track(new GameObject("offeraltar"));
@@ -612,7 +652,7 @@ public static class SmallWorld
                 altar.transform.localPosition = new Vector3(0f, 0f, 0f);
                 OfferingBowl bowl = altar.AddComponent<OfferingBowl>();
                 bowl.m_name = "$piece_offerbowl";
-                bowl.m_bossPrefab = ScenePrefab(boss);
+                bowl.m_bossPrefab = bossPrefab;
             }
         });
         s_locations.Add(new ZoneSystem.ZoneLocation
@@ -683,15 +723,18 @@ public static class SmallWorld
         return new SpawnSystem.SpawnData { m_name = prefab, m_prefab = ScenePrefab(prefab), m_biome = biome, m_enabled = enabled };
     }
 
-    private static T Singleton<T>(string name) where T : Component
+    // A singleton of the game. The databases wake (and register themselves) only once the content
+    // they load with the scene is in place: their caller activates them.
+    private static T Singleton<T>(string name, bool awake = true) where T : Component
     {
         GameObject go = Track(new GameObject(name));
+        go.SetActive(awake);
         return go.AddComponent<T>();
     }
 
     private static void BuildSingletons()
     {
-        ObjectDB db = Singleton<ObjectDB>("_GameMain_ObjectDB");
+        ObjectDB db = Singleton<ObjectDB>("_GameMain_ObjectDB", false);
         foreach (KeyValuePair<string, GameObject> kv in s_items)
         {
             if (kv.Key != "SaddleLox")
@@ -700,22 +743,22 @@ public static class SmallWorld
             }
         }
         db.m_recipes.AddRange(s_recipes);
-        ObjectDB.instance = db;
+        db.gameObject.SetActive(true);
 
         // The scene knows the items too (they are networked objects), then the other prefabs.
-        ZNetScene scene = Singleton<ZNetScene>("_NetScene");
+        ZNetScene scene = Singleton<ZNetScene>("_NetScene", false);
         scene.m_prefabs.AddRange(db.m_items);
         scene.m_prefabs.AddRange(s_hammerPieces);
         scene.m_prefabs.AddRange(s_sceneObjects);
-        ZNetScene.instance = scene;
+        scene.gameObject.SetActive(true);
 
-        ZoneSystem zones = Singleton<ZoneSystem>("_ZoneSystem");
+        ZoneSystem zones = Singleton<ZoneSystem>("_ZoneSystem", false);
         zones.m_locations.AddRange(s_locations);
-        ZoneSystem.instance = zones;
+        zones.gameObject.SetActive(true);
 
-        RandEventSystem events = Singleton<RandEventSystem>("_RandEventSystem");
+        RandEventSystem events = Singleton<RandEventSystem>("_RandEventSystem", false);
         events.m_events.AddRange(s_events);
-        RandEventSystem.instance = events;
+        events.gameObject.SetActive(true);
 
         ZNet net = Singleton<ZNet>("_ZNet");
         net.m_worldUID = WorldUID;
@@ -762,13 +805,13 @@ public static class SmallWorld
         Achievements.All.Add(MakeAchievement("Forager", "$achievement_forager", false,
             Requirement(Achievement.CountType.Pickables, "Pickable_Raspberry", 10f),
             Requirement(Achievement.CountType.FoodEaten, "Raspberry", 5f)));
-        Achievements.All.Add(MakeAchievement("Wanderer", "$achievement_wanderer", false,
+        Achievements.All.Add(MakeAchievement("Builder", "$achievement_builder", false,
             new Achievement.Requirement
             {
                 m_type = Achievement.CountType.General,
-                m_stat = PlayerStatType.DistanceWalk,
+                m_stat = PlayerStatType.Builds,
                 m_operator = RequirementOperator.GreaterOrEqual,
-                m_value = 1000f
+                m_value = 3f
             }));
         Achievements.All.Add(MakeAchievement("AntlersDown", "$achievement_antlersdown", true,
             Requirement(Achievement.CountType.EnemyKills, "Eikthyr", 1f)));
@@ -810,6 +853,8 @@ public static class SmallWorld
         Spawn("Vegvisir_Eikthyr", VegvisirPos);
         Spawn("Haldor", HaldorPos);
         Spawn("Hildir", HildirPos);
+        Spawn("RuneStone_Meadows", RuneStonePos);
+        Spawn("RuneStone_Tale", TaleStonePos);
     }
 
     // ------------------------------------------------------------------ words
@@ -875,14 +920,15 @@ public static class SmallWorld
             "inventory_spirit", "Spirit",
             "lore_a", "The first runestone",
             "lore_a_text", "Here the tale of the tenth world begins.",
+            "lore_meadows_text", "Nine worlds hang on the branches of the great tree.",
             "achievement_boarhunter", "Boar hunter",
             "achievement_boarhunter_desc", "Kill a boar",
             "achievement_smith", "Smith",
             "achievement_smith_desc", "Craft a bronze sword",
             "achievement_forager", "Forager",
             "achievement_forager_desc", "Pick 10 raspberries and eat 5",
-            "achievement_wanderer", "Wanderer",
-            "achievement_wanderer_desc", "Walk a kilometre",
+            "achievement_builder", "Builder",
+            "achievement_builder_desc", "Build three pieces",
             "achievement_antlersdown", "Antlers down",
             "achievement_antlersdown_desc", "Defeat Eikthyr"
         };

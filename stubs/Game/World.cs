@@ -107,6 +107,12 @@ public class ZoneSystem : MonoBehaviour
     public List<ZoneLocation> m_locations = new List<ZoneLocation>();
     public HashSet<string> m_globalKeys = new HashSet<string>();
 
+    // Wakes with the game's locations in place (loaded with the scene) and registers itself.
+    private void Awake()
+    {
+        instance = this;
+    }
+
     public bool GetGlobalKey(string name)
     {
         return m_globalKeys.Contains(name);
@@ -152,6 +158,17 @@ public class OfferingBowl : MonoBehaviour
     public ItemDrop m_bossItem;
     public int m_bossItems = 1;
     public GameObject m_bossPrefab;
+
+    // The offering is made: the boss appears at the point.
+    public bool SpawnBoss(Vector3 spawnPoint)
+    {
+        if (m_bossPrefab == null)
+        {
+            return false;
+        }
+        SmallWorld.Spawn(m_bossPrefab.name, spawnPoint);
+        return true;
+    }
 }
 
 // A runestone that marks locations (a boss altar) on the map when read.
@@ -166,6 +183,32 @@ public class Vegvisir : MonoBehaviour
 
     public string m_name = "";
     public List<VegvisirLocation> m_locations = new List<VegvisirLocation>();
+
+    // Reading it shows on the map where the closest location of each name it tells of lies.
+    public bool Interact(Humanoid character, bool hold, bool alt)
+    {
+        if (hold)
+        {
+            return false;
+        }
+        foreach (VegvisirLocation vl in m_locations)
+        {
+            Location best = null;
+            foreach (Location l in Location.s_allLocations)
+            {
+                if (Utils.GetPrefabName(l.gameObject) == vl.m_locationName && (best == null
+                    || (l.transform.position - transform.position).sqrMagnitude < (best.transform.position - transform.position).sqrMagnitude))
+                {
+                    best = l;
+                }
+            }
+            if (best != null)
+            {
+                Minimap.instance.ShowPointOnMap(best.transform.position);
+            }
+        }
+        return true;
+    }
 }
 
 public class RandomEvent
@@ -188,6 +231,12 @@ public class RandEventSystem : MonoBehaviour
 
     public List<RandomEvent> m_events = new List<RandomEvent>();
     public RandomEvent m_randomEvent;          // the running event, null when none
+
+    // Wakes with the game's events in place and registers itself.
+    private void Awake()
+    {
+        instance = this;
+    }
 
     public RandomEvent GetCurrentRandomEvent()
     {
@@ -286,6 +335,12 @@ public class ZNetScene : MonoBehaviour
 
     public List<GameObject> m_prefabs = new List<GameObject>();
 
+    // Wakes with the game's prefabs in place and registers itself.
+    private void Awake()
+    {
+        instance = this;
+    }
+
     public GameObject GetPrefab(string name)
     {
         for (int i = 0; i < m_prefabs.Count; i++)
@@ -306,6 +361,12 @@ public class ObjectDB : MonoBehaviour
 
     public List<GameObject> m_items = new List<GameObject>();
     public List<Recipe> m_recipes = new List<Recipe>();
+
+    // Wakes with the game's items and recipes in place and registers itself.
+    private void Awake()
+    {
+        instance = this;
+    }
 
     public GameObject GetItemPrefab(string name)
     {
@@ -330,6 +391,13 @@ public class Game : MonoBehaviour
     {
         return m_playerProfile;
     }
+
+    // Saves the character to its file (SmallWorld.SaveCharacter: the player's own part, then the
+    // profile's).
+    public void SavePlayerProfile(bool setLogoutPoint)
+    {
+        SmallWorld.SaveCharacter();
+    }
 }
 
 // The character's save: name, id and statistics.
@@ -349,12 +417,22 @@ public class PlayerProfile
         public Dictionary<string, float> m_knownWorldKeys = new Dictionary<string, float>();
         public Dictionary<string, float> m_knownCommands = new Dictionary<string, float>();
 
-        // Adds to a general statistic (host helper).
+        // Adds to a general statistic (host helper); the game then checks its achievements.
         public void Inc(PlayerStatType type, float amount)
         {
             float v;
             m_stats.TryGetValue(type, out v);
             m_stats[type] = v + amount;
+            Achievements.Check(this);
+        }
+
+        // Counts one more in a table of the statistics (kills, crafts ... by prefab name).
+        public void Inc(Dictionary<string, float> table, string name)
+        {
+            float v;
+            table.TryGetValue(name, out v);
+            table[name] = v + 1f;
+            Achievements.Check(this);
         }
     }
 
@@ -364,6 +442,58 @@ public class PlayerProfile
 
     // The profile's main statistics block (host helper).
     public PlayerStats Stats => m_playerStats[0];
+
+    // Writes the statistics into the character's save: a line starting with a tab for each,
+    // named by its table (the general ones under m_stats, kills under m_enemyStats).
+    public void Save(System.Text.StringBuilder pkg)
+    {
+        foreach (KeyValuePair<PlayerStatType, float> kv in Stats.m_stats)
+        {
+            SmallWorld.Record(pkg, "m_stats", kv.Key, kv.Value);
+        }
+        foreach (KeyValuePair<string, float> kv in Stats.m_enemyStats[0])
+        {
+            SmallWorld.Record(pkg, "m_enemyStats", kv.Key, kv.Value);
+        }
+        foreach (System.Reflection.FieldInfo f in typeof(PlayerStats).GetFields())
+        {
+            if (f.GetValue(Stats) is Dictionary<string, float> table)
+            {
+                foreach (KeyValuePair<string, float> kv in table)
+                {
+                    SmallWorld.Record(pkg, f.Name, kv.Key, kv.Value);
+                }
+            }
+        }
+        // An unlocked achievement stays unlocked.
+        foreach (Achievement a in Achievements.All)
+        {
+            if (a.m_unlocked)
+            {
+                SmallWorld.Record(pkg, "m_achievements", a.m_id);
+            }
+        }
+    }
+
+    // Reads one such line back ("", table, name, value); the player's lines are left alone.
+    public void Load(string[] line)
+    {
+        System.Reflection.FieldInfo f = typeof(PlayerStats).GetField(line[1]);
+        Dictionary<string, float> table = line[1] == "m_enemyStats" ? Stats.m_enemyStats[0] : f != null ? f.GetValue(Stats) as Dictionary<string, float> : null;
+        float v = line.Length > 3 ? float.Parse(line[3], System.Globalization.CultureInfo.InvariantCulture) : 0f;
+        if (line[1] == "m_stats")
+        {
+            Stats.m_stats[(PlayerStatType)System.Enum.Parse(typeof(PlayerStatType), line[2])] = v;
+        }
+        else if (table != null)
+        {
+            table[line[2]] = v;
+        }
+        else if (line[1] == "m_achievements")
+        {
+            Achievements.All.ForEach(a => a.m_unlocked |= a.m_id == line[2]);
+        }
+    }
 }
 
 public static class Utils

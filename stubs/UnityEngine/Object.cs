@@ -68,6 +68,15 @@ namespace UnityEngine
             obj.DestroyNow();
         }
 
+        /// <summary>Every live object of type T; components only on active GameObjects (not prefabs).</summary>
+        public static T[] FindObjectsOfType<T>() where T : Object
+        {
+            var found = new List<T>();
+            foreach (var o in Engine.LiveObjects())
+                if (o is T t && (!(o is Component c) || c.gameObject.activeInHierarchy)) found.Add(t);
+            return found.ToArray();
+        }
+
         /// <summary>Keeps the object when Engine scenes change; recorded only, since there is one scene.</summary>
         public static void DontDestroyOnLoad(Object target)
         {
