@@ -229,6 +229,14 @@ public class Player : Humanoid
         {
             m_trophies.Add(item.m_dropPrefab.name);
         }
+        // A recipe is learned once all its materials are known.
+        foreach (Recipe recipe in ObjectDB.instance.m_recipes)
+        {
+            if (recipe.m_item != null && System.Array.TrueForAll(recipe.m_resources, r => m_knownMaterial.Contains(r.m_resItem.m_itemData.m_shared.m_name)))
+            {
+                AddKnownRecipe(recipe);
+            }
+        }
     }
 
     public void AddKnownRecipe(Recipe recipe)

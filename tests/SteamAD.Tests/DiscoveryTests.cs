@@ -162,7 +162,7 @@ namespace SteamAD.Tests
             {
                 s.Run("wait 8", "pickup Wood 10", "pickup Bronze", "craft Hammer", "build piece_workbench", "spawn Pickable_Branch", "pick Pickable_Branch", "wait 3");
                 Assert.Equal(St.Learned | St.Ingredients | St.Crafted, Done("recipe:Recipe_Hammer"));
-                Assert.Equal(St.Ingredients, Done("recipe:Recipe_SwordBronze"));
+                Assert.Equal(St.Learned | St.Ingredients, Done("recipe:Recipe_SwordBronze"));
                 Assert.Equal(St.Unlocked | St.Built, Done("piece:piece_workbench"));
                 Assert.Equal(St.None, Done("piece:forge"));
                 s.Run("key F4");

@@ -290,11 +290,11 @@ namespace SteamAD.Tests
                 s.Run("wait 8", "spawn Boar", "kill Boar", "pickup Wood", "wait 1", "key F4");
                 Open(s, "Overview");
                 s.Run("click By origin", "scroll -20");
-                See(s, "3 of 45 discovered, 2 complete", "0 of 5 unlocked", "Almost done", "2/5", "Discovered Boar", "Completed Wood");
+                See(s, "4 of 45 discovered, 2 complete", "0 of 5 unlocked", "Almost done", "2/5", "Discovered Boar", "Completed Wood");
                 s.Run("click Copy progress");
                 See(s, "Progress copied to the clipboard.");
                 string text = GUIUtility.systemCopyBuffer;
-                Assert.StartsWith("**Steam Achievements & Discoveries** - Ragnar\nCompendium: 3/45 discovered (6%), 2 complete\n", text);
+                Assert.StartsWith("**Steam Achievements & Discoveries** - Ragnar\nCompendium: 4/45 discovered (8%), 2 complete\n", text);
                 Assert.Contains("- Biomes: 1/9 (11%)\n- Creatures: 1/4 (25%)\n", text);
                 // A category row opens its page; a recent row opens its card.
                 Click(s, Find("Materials", 500f));
