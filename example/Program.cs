@@ -34,6 +34,10 @@ internal static class Program
             {
                 with.Add(args[++i]);
             }
+            else if (args[i] == "--as" && i + 1 < args.Length)
+            {
+                Role = args[++i];
+            }
         }
         if (data == null)
         {
@@ -70,12 +74,18 @@ internal static class Program
     // then the player.
     // Companions (with: "uqol", "scm", "scm-late") load before the plugin, Ultimate QOL as its soft dependency;
     // "scm-late" loads SCM after it.
+    // null: the player hosts the world; "client" or "admin": the player joined it (--as ROLE).
+    internal static string Role;
+
     internal static void Start(string data, params string[] with)
     {
         Paths.SetDataFolder(data);
         foreach (string c in with.Where(c => c != "scm-late")) Companions.Load(c);
         Chainloader.LoadPlugin(typeof(SteamAD.Plugin));
         SmallWorld.Create(data);
+        // A client of a server that is not here: it may not change what the server keeps, unless listed as admin.
+        ZNet.instance.m_isServer = Role == null;
+        ZNet.instance.m_isAdmin = Role == "admin";
         Chainloader.LoadPlugin(typeof(WildLandsPlugin));
         if (with.Contains("scm-late")) Companions.Load("scm-late");
         SmallWorld.SpawnPlayer();

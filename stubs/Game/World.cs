@@ -311,6 +311,7 @@ public class ZNet : MonoBehaviour
     public long m_worldUID;
     public string m_worldName = "";
     public bool m_isServer = true;
+    public bool m_isAdmin;           // a client the server lists as an admin
 
     public long GetWorldUID()
     {

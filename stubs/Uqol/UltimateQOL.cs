@@ -110,16 +110,21 @@ namespace UltimateQOL
 
     public static class ConfigSync
     {
-        // Only the server changes the shared options.
+        // The server changes the shared options; an admin's client asks the server to.
         public static bool LocalCanEdit
         {
-            get { return ZNet.instance != null && ZNet.instance.IsServer(); }
+            get { return ZNet.instance != null && (ZNet.instance.IsServer() || ZNet.instance.m_isAdmin); }
         }
 
-        // 0: changed and saved here, -1: refused.
+        // 0: changed and saved here, 1: sent to the server, -1: refused.
         public static int RequestChange(Setting setting, object value)
         {
             if (!LocalCanEdit || !(value is bool)) return -1;
+            if (!ZNet.instance.IsServer())
+            {
+                EngineHost.Print("uqol: " + setting.Entry.Definition.Key + " = " + value + " sent to the server");
+                return 1;
+            }
             setting.Entry.Value = (bool)value;
             return 0;
         }

@@ -40,8 +40,9 @@ namespace SteamAD.Tests
                 start.ArgumentList.Add(data);
                 foreach (string w in with)
                 {
-                    start.ArgumentList.Add("--with");
-                    start.ArgumentList.Add(w);
+                    // "as admin" joins as that role; anything else is a companion.
+                    start.ArgumentList.Add(w.StartsWith("as ") ? "--as" : "--with");
+                    start.ArgumentList.Add(w.StartsWith("as ") ? w.Substring(3) : w);
                 }
                 _p = Process.Start(start);
             }
@@ -142,6 +143,19 @@ namespace SteamAD.Tests
             Assert.Contains("AchievementsEvenWithCheats = true", File.ReadAllText(UqolConfig));
             // The plugin's own switches stay as they were.
             Assert.Contains("AllowAchievements = false", File.ReadAllText(Path.Combine(_data, "BepInEx", "config", Plugin.Guid + ".cfg")));
+            // On a client only an admin may change them, and the change goes to the server.
+            foreach ((string role, string shown) in new[] { ("as admin", "Change sent to the server."), ("as client", "Only the server or an admin can change") })
+            {
+                using (var e = new Example(_data, "uqol", role))
+                {
+                    List<string> page = e.Run("wait 8", "key F4", "click Overview", "scroll 50", "click Settings", "click Spoilers", "scroll 100", "screen");
+                    float y = At(page, "Allow achievements").y;
+                    Rect on = Drawn(page).First(d => d.T == "On" && d.R.y > y && d.R.y < y + 30f).R;
+                    List<string> after = e.Run(string.Format(CultureInfo.InvariantCulture, "click {0} {1}", on.x + on.width / 2f, on.y + on.height / 2f), "screen");
+                    Assert.Contains(after, l => l.Contains(shown));
+                }
+            }
+            Assert.Contains("AllowAchievements = true", File.ReadAllText(UqolConfig));
         }
 
         [Fact]
