@@ -278,6 +278,22 @@ public class Minimap : MonoBehaviour
     private BitArray m_explored;
 
     public Vector3 m_shownPoint;               // the last point shown on the map
+
+    // The map's sprites: one per pin type, and those of the locations that have their own.
+    public class SpriteData
+    {
+        public PinType m_name;
+        public Sprite m_icon;
+    }
+
+    public class LocationSpriteData
+    {
+        public string m_name;
+        public Sprite m_icon;
+    }
+
+    public List<SpriteData> m_icons = new List<SpriteData>();
+    public List<LocationSpriteData> m_locationIcons = new List<LocationSpriteData>();
     public bool m_largeMapOpen;
 
     public BitArray Explored => m_explored;

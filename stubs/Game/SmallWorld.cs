@@ -776,6 +776,11 @@ public static class SmallWorld
         map.m_pixelSize = MapPixelSize;
         map.m_textureSize = MapTextureSize;
         map.SetExplored(new BitArray(MapTextureSize * MapTextureSize));
+        foreach (Minimap.PinType pin in Enum.GetValues(typeof(Minimap.PinType)))
+        {
+            map.m_icons.Add(new Minimap.SpriteData { m_name = pin, m_icon = Icon("pin_" + pin) });
+        }
+        map.m_locationIcons.Add(new Minimap.LocationSpriteData { m_name = "Eikthyrnir", m_icon = Icon("location_Eikthyrnir") });
         Minimap.instance = map;
 
         // The console starts closed: its window object is inactive.
