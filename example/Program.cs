@@ -169,7 +169,7 @@ internal static class Program
                 // Puts COUNT of ITEM into the placed chest nearest to the player (chest Bronze 4).
                 Use<Container>("no chest is placed", c => true, c =>
                 {
-                    if (c.GetInventory().AddItem(SmallWorld.Item(words[0]), words.Length > 1 ? (int)Number(words[1]) : 1, 1) == null)
+                    if (c.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab(words[0]), words.Length > 1 ? (int)Number(words[1]) : 1, 1) == null)
                     {
                         Print("no item named " + words[0]);
                     }
@@ -217,7 +217,7 @@ internal static class Program
             // The player's own actions, each through the game's method for it.
             case "goto":
                 // The player goes to the point (goto X Z); the game notes the biome on the next frame.
-                SmallWorld.MovePlayer(new Vector3(Number(words[0]), 0f, Number(words[1])));
+                Me.transform.position = new Vector3(Number(words[0]), 0f, Number(words[1]));
                 EngineHost.Frames(1);
                 break;
             case "spawn":

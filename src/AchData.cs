@@ -30,13 +30,6 @@ namespace SteamAD
         private const int FromNone = -1, FromGeneral = 0, FromKills = 1, FromCrafted = 2, FromEaten = 3,
                           FromPicked = 4, FromPlaced = 5, FromPickup = 6;
 
-        /// <summary>
-        /// The game's list as it was when the cards were built (nulls included), and each
-        /// achievement's requirement count, to tell when the game has replaced or changed it.
-        /// </summary>
-        private static readonly List<Achievement> Source = new List<Achievement>();
-        private static readonly List<int> SourceReqs = new List<int>();
-
         /// <summary>Card key to the achievements with a step counted on that card.</summary>
         private static readonly Dictionary<string, List<AchInfo>> ByEntry = new Dictionary<string, List<AchInfo>>(StringComparer.Ordinal);
 
@@ -45,7 +38,6 @@ namespace SteamAD
         /// refresh resolves.
         /// </summary>
         private static int _keysCatalog = -1;
-        private static bool _keysReady;
 
         // ------------------------------------------------------------ refresh ----
 
@@ -62,16 +54,15 @@ namespace SteamAD
                 List<Achievement> game = Achievements.All;
                 // The panel calls this every frame while not ready, so the not-ready path is one
                 // count check.
-                if (game == null || game.Count == 0)
+                if (game.Count == 0)
                 {
-                    if (Ready || All.Count > 0) Clear();
+                    if (Ready) Clear();
                     return;
                 }
                 bool changed = false;
                 if (!SameSource(game)) { Build(game); changed = true; }
-                if (force || KeysStale()) changed |= ResolveKeys();
-                if (force)
-                    for (int i = 0; i < All.Count; i++) All[i].NameVersion = -1;
+                // A rebuilt catalog holds other cards.
+                if (force || _keysCatalog != Catalog.Version) changed |= ResolveKeys();
                 changed |= Poll();
                 if (changed) Version++;
             }
@@ -82,8 +73,6 @@ namespace SteamAD
         {
             All.Clear();
             ByEntry.Clear();
-            Source.Clear();
-            SourceReqs.Clear();
             Ready = false;
             UnlockedCount = 0;
             _keysCatalog = -1;
@@ -92,41 +81,28 @@ namespace SteamAD
 
         private static bool SameSource(List<Achievement> game)
         {
-            if (!Ready || game.Count != Source.Count) return false;
+            if (!Ready || game.Count != All.Count) return false;
             for (int i = 0; i < game.Count; i++)
-            {
-                Achievement a = game[i];
-                if (!ReferenceEquals(a, Source[i])) return false;
-                if (a != null && (a.m_requirements != null ? a.m_requirements.Count : 0) != SourceReqs[i]) return false;
-            }
+                if (!ReferenceEquals(game[i], All[i].A)) return false;
             return true;
         }
 
         private static void Build(List<Achievement> game)
         {
             All.Clear();
-            Source.Clear();
-            SourceReqs.Clear();
             for (int i = 0; i < game.Count; i++)
             {
                 Achievement ach = game[i];
-                Source.Add(ach);
-                SourceReqs.Add(ach != null && ach.m_requirements != null ? ach.m_requirements.Count : 0);
-                if (ach == null) continue;
                 AchInfo a = new AchInfo
                 {
                     A = ach,
                     Id = !string.IsNullOrEmpty(ach.m_id) ? ach.m_id : ach.m_name ?? "",
-                    ObjectName = ach.m_name ?? "",
                     Secret = ach.m_secret,
                     Icon = ach.m_icon,
                     // Without a locked picture the panel shows the unlocked one, faded.
                     IconLocked = ach.m_iconLocked != null ? ach.m_iconLocked : ach.m_icon
                 };
-                if (ach.m_requirements != null)
-                    for (int k = 0; k < ach.m_requirements.Count; k++)
-                        if (ach.m_requirements[k] != null) a.Steps.Add(NewStep(ach.m_requirements[k]));
-                for (int k = 0; k < a.Steps.Count; k++) a.Dynamic |= a.Steps[k].Compare;
+                for (int k = 0; k < ach.m_requirements.Count; k++) a.Steps.Add(NewStep(ach.m_requirements[k]));
                 All.Add(a);
             }
             Ready = true;
@@ -137,12 +113,8 @@ namespace SteamAD
         private static AchStep NewStep(Achievement.Requirement r)
         {
             AchStep s = new AchStep { Op = r.m_operator, Need = r.m_value, Source = SourceOf(r.m_type) };
-            if (s.Source == FromGeneral)
-            {
-                s.General = r.m_stat;
-                // PlayerView.General is keyed by the stat type's name.
-                s.Stat = r.m_stat.ToString();
-            }
+            // PlayerView.General is keyed by the stat type's name.
+            if (s.Source == FromGeneral) s.Stat = r.m_stat.ToString();
             else s.Stat = string.IsNullOrEmpty(r.m_prefab) ? null : r.m_prefab;
             // A step with nothing to read cannot be compared; it follows the card's unlock instead.
             s.Compare = s.Source != FromNone && s.Stat != null;
@@ -181,12 +153,6 @@ namespace SteamAD
 
         // ------------------------------------------------------------ card keys ----
 
-        // A catalog that was rebuilt, or became ready, may hold other cards.
-        private static bool KeysStale()
-        {
-            return _keysCatalog != Catalog.Version || _keysReady != Catalog.Ready;
-        }
-
         /// <summary>
         /// Points each per-thing step at the card of the thing it counts and indexes the cards for
         /// For(). Returns true when any key changed.
@@ -194,7 +160,6 @@ namespace SteamAD
         private static bool ResolveKeys()
         {
             bool changed = false;
-            bool ready = Catalog.Ready;
             ByEntry.Clear();
             for (int i = 0; i < All.Count; i++)
             {
@@ -202,7 +167,7 @@ namespace SteamAD
                 for (int k = 0; k < a.Steps.Count; k++)
                 {
                     AchStep s = a.Steps[k];
-                    string key = ready && s.Stat != null ? KeyOf(s.Source, s.Stat) : null;
+                    string key = Catalog.Ready && s.Stat != null ? KeyOf(s.Source, s.Stat) : null;
                     if (!string.Equals(key, s.EntryKey, StringComparison.Ordinal)) { s.EntryKey = key; changed = true; }
                     if (key == null) continue;
                     List<AchInfo> list;
@@ -210,12 +175,10 @@ namespace SteamAD
                     // Two steps on one card list the achievement once.
                     if (list.Count == 0 || !ReferenceEquals(list[list.Count - 1], a)) list.Add(a);
                 }
-                a.Resolved = ready;
                 // Step labels name the cards, so they are built again.
                 a.NameVersion = -1;
             }
             _keysCatalog = Catalog.Version;
-            _keysReady = ready;
             return changed;
         }
 
@@ -281,7 +244,7 @@ namespace SteamAD
                 }
                 // Unlocking is the game's word: requirements met in a blocked world do not unlock.
                 // Without any live step, the card is simply all or nothing.
-                float fraction = isUnlocked ? 1f : a.Dynamic && a.Steps.Count > 0 ? sum / a.Steps.Count : 0f;
+                float fraction = isUnlocked ? 1f : a.Steps.Count > 0 ? sum / a.Steps.Count : 0f;
                 if (isUnlocked != a.Unlocked || done != a.StepsDone || fraction != a.Fraction) changed = true;
                 a.Unlocked = isUnlocked;
                 a.StepsDone = done;
@@ -370,19 +333,11 @@ namespace SteamAD
 
         private static string StepLabel(AchStep s)
         {
-            if (s.Source == FromGeneral) return StatLabel(s.Stat);
+            if (s.Source == FromGeneral) return Panel.StatLabel(s.Stat);
             // The card's step word says what is counted: "Boar (Defeated)".
             string verb = Translation.T(VerbKey(s.Source));
             if (s.Stat == null) return verb;
             return ThingName(s) + " (" + verb + ")";
-        }
-
-        // The same wording as the statistics page: the plugin's text when it has one, else the
-        // stat's name split into words.
-        private static string StatLabel(string stat)
-        {
-            string k = "stat_" + stat.ToLowerInvariant();
-            return Translation.Has(k) ? Translation.T(k) : GameAccess.Humanize(stat);
         }
 
         private static string VerbKey(int source)
@@ -419,16 +374,12 @@ namespace SteamAD
 
         // -------------------------------------------------------------- lookups ----
 
-        /// <summary>The achievements with a step counted on this card, or null. Called every frame for the selected card.</summary>
+        /// <summary>
+        /// The achievements with a step counted on this card, or null. Called every frame for the
+        /// selected card, so it only reads the index the refreshes keep.
+        /// </summary>
         internal static List<AchInfo> For(Entry e)
         {
-            if (e == null || !Ready) return null;
-            // A rebuilt catalog may hold other cards; the check is two comparisons.
-            if (Catalog.Ready && KeysStale())
-            {
-                try { if (ResolveKeys()) Version++; }
-                catch (Exception ex) { Plugin.WarnOnce("achievements", "Could not read the Steam achievements: " + ex.Message); }
-            }
             List<AchInfo> list;
             return ByEntry.TryGetValue(e.Key, out list) ? list : null;
         }
@@ -436,9 +387,8 @@ namespace SteamAD
         /// <summary>One line for a card's detail: the name and the state or progress, as the achievement list shows them.</summary>
         internal static string ShortText(AchInfo a)
         {
-            if (a == null) return "";
             // A secret stays hidden until unlocked unless spoilers show everything, as on the list.
-            bool hidden = a.Secret && !a.Unlocked && (Cfg.Spoilers == null || Cfg.Spoilers.Value < 2);
+            bool hidden = Panel.AchHidden(a);
             int v = unchecked((Translation.Version * 31 + Version) * 2 + (hidden ? 1 : 0));
             if (a.ShortText != null && a.ShortTextV == v) return a.ShortText;
             string name = hidden ? Translation.T("ach_secret") : a.Name;
@@ -452,7 +402,6 @@ namespace SteamAD
         /// <summary>Steps met out of all, for cards with more than one requirement.</summary>
         internal static string StepsText(AchInfo a)
         {
-            if (a == null) return "";
             int v = unchecked(Translation.Version * 4099 + a.StepsDone);
             if (a.StepsText != null && a.StepsTextV == v) return a.StepsText;
             a.StepsText = Translation.T("steps", a.StepsDone, a.Steps.Count);

@@ -14,13 +14,10 @@ namespace SteamAD
         /// </summary>
         internal static bool Standalone { get { return !UqolBridge.HasAchievementOptions; } }
 
-        /// <summary>
-        /// The stored "allow achievements" value of whichever side decides. An entry not bound yet
-        /// reads as off, the option's default.
-        /// </summary>
+        /// <summary>The stored "allow achievements" value of whichever side decides.</summary>
         internal static bool AllowedNow
         {
-            get { return Standalone ? Cfg.AllowAchievements != null && Cfg.AllowAchievements.Value : UqolBridge.Allowed; }
+            get { return Standalone ? Cfg.AllowAchievements.Value : UqolBridge.Allowed; }
         }
 
         /// <summary>
@@ -29,7 +26,7 @@ namespace SteamAD
         /// </summary>
         internal static bool AnywayNow
         {
-            get { return Standalone ? Cfg.AllowWithCheats != null && Cfg.AllowWithCheats.Value : UqolBridge.Anyway; }
+            get { return Standalone ? Cfg.AllowWithCheats.Value : UqolBridge.Anyway; }
         }
     }
 }

@@ -121,9 +121,7 @@ namespace SteamAD
                 _specScene = scene;
             }
             Sprite s;
-            // A stored miss (a true null) is kept; a stored sprite that has since been destroyed
-            // is looked up again.
-            if (Specs.TryGetValue(spec, out s) && ((object)s == null || s != null)) return s;
+            if (Specs.TryGetValue(spec, out s)) return s;
             s = spec.StartsWith("p:", StringComparison.Ordinal) ? PieceIcon(spec.Substring(2)) : GameAccess.ItemIcon(spec);
             Specs[spec] = s;
             return s;
@@ -160,7 +158,6 @@ namespace SteamAD
         /// </summary>
         internal static Sprite TraderIcon(string traderPrefab)
         {
-            if (string.IsNullOrEmpty(traderPrefab)) return null;
             string camp;
             Sprite s = TraderCamps.TryGetValue(traderPrefab, out camp) ? LocationIcon(camp) : null;
             return s != null ? s : Spec("Coins");
@@ -172,7 +169,6 @@ namespace SteamAD
         /// </summary>
         internal static Sprite LocationIcon(string locationPrefab)
         {
-            if (string.IsNullOrEmpty(locationPrefab)) return null;
             // The minimap's icon tables are read by name (m_locationIcons: m_name, m_icon), so a game
             // version that moves them costs the icon, not the card.
             IList icons = MapList("m_locationIcons");

@@ -128,7 +128,7 @@ namespace SteamAD
             DropdownEnd();
         }
 
-        private static bool AchHidden(AchInfo a)
+        internal static bool AchHidden(AchInfo a)
         {
             // a secret stays hidden until unlocked, unless the spoiler level shows everything
             return a.Secret && !a.Unlocked && Cfg.Spoilers.Value < 2;
@@ -297,7 +297,7 @@ namespace SteamAD
             return PlayerView.General.TryGetValue(name, out vv) ? vv : 0f;
         }
 
-        private static string StatLabel(string stat)
+        internal static string StatLabel(string stat)
         {
             // "@sail.helm" gives key "stat_xsail_helm", and "Deaths" gives "stat_deaths". Without
             // a translation the humanized stat name is shown.

@@ -1,6 +1,6 @@
 // Stand-in for the plugin loader's (BepInEx's) plugin attributes, written from the plugin's callers.
 // [BepInPlugin] names a plugin (GUID, display name, version); [BepInDependency] declares another plugin it
-// needs or, with SoftDependency, merely loads after.
+// needs or, with SoftDependency, merely loads after (the host here loads plugins in the order it names them).
 using System;
 
 namespace BepInEx
@@ -21,17 +21,6 @@ namespace BepInEx
         public string Name { get; set; }
 
         public Version Version { get; set; }
-
-        // The [BepInPlugin] of a plugin type, or null when it has none.
-        public static BepInPlugin FromType(Type pluginType)
-        {
-            if (pluginType == null)
-            {
-                return null;
-            }
-            object[] found = pluginType.GetCustomAttributes(typeof(BepInPlugin), false);
-            return found.Length > 0 ? (BepInPlugin)found[0] : null;
-        }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
@@ -40,18 +29,11 @@ namespace BepInEx
         [Flags]
         public enum DependencyFlags
         {
-            HardDependency = 1,
             SoftDependency = 2
         }
 
-        public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency)
+        public BepInDependency(string DependencyGUID, DependencyFlags Flags)
         {
-            this.DependencyGUID = DependencyGUID;
-            this.Flags = Flags;
         }
-
-        public string DependencyGUID { get; private set; }
-
-        public DependencyFlags Flags { get; private set; }
     }
 }

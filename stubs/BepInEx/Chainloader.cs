@@ -10,7 +10,6 @@ namespace BepInEx.Bootstrap
     public static class Chainloader
     {
         private static PluginInfo _pending;
-        private static Type _pendingType;
 
         // Loaded plugins by GUID.
         public static Dictionary<string, PluginInfo> PluginInfos { get; } = new Dictionary<string, PluginInfo>();
@@ -27,7 +26,7 @@ namespace BepInEx.Bootstrap
             {
                 throw new ArgumentException(pluginType.FullName + " is not a plugin (a concrete BaseUnityPlugin).");
             }
-            BepInPlugin metadata = BepInPlugin.FromType(pluginType);
+            var metadata = (BepInPlugin)Attribute.GetCustomAttribute(pluginType, typeof(BepInPlugin), false);
             if (metadata == null || string.IsNullOrEmpty(metadata.GUID))
             {
                 throw new ArgumentException(pluginType.FullName + " has no [BepInPlugin] attribute with a GUID.");
@@ -42,7 +41,6 @@ namespace BepInEx.Bootstrap
             // Listed before Awake runs, as the loader lists every plugin before starting it.
             PluginInfos[metadata.GUID] = info;
             _pending = info;
-            _pendingType = pluginType;
             try
             {
                 var host = new GameObject(metadata.Name ?? metadata.GUID);
@@ -56,12 +54,6 @@ namespace BepInEx.Bootstrap
             finally
             {
                 _pending = null;
-                _pendingType = null;
-            }
-            if (info.Instance == null)
-            {
-                PluginInfos.Remove(metadata.GUID);
-                throw new InvalidOperationException("The component of " + pluginType.FullName + " was not created.");
             }
             return info;
         }
@@ -70,20 +62,13 @@ namespace BepInEx.Bootstrap
         public static void Reset()
         {
             PluginInfos.Clear();
-            _pending = null;
-            _pendingType = null;
         }
 
-        // The PluginInfo waiting for the plugin component of this type that is being created, if any.
-        internal static PluginInfo TakePending(Type pluginType)
+        // The PluginInfo of the plugin component that LoadPlugin is creating.
+        internal static PluginInfo TakePending()
         {
-            if (_pending == null || _pendingType != pluginType)
-            {
-                return null;
-            }
             PluginInfo info = _pending;
             _pending = null;
-            _pendingType = null;
             return info;
         }
     }

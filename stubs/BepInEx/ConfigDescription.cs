@@ -39,43 +39,26 @@ namespace BepInEx.Configuration
 
     public class ConfigDescription
     {
-        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags)
+        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null)
         {
             Description = description ?? "";
             AcceptableValues = acceptableValues;
-            Tags = tags ?? new object[0];
-        }
-
-        public static ConfigDescription Empty
-        {
-            get { return new ConfigDescription(""); }
         }
 
         public string Description { get; private set; }
 
         public AcceptableValueBase AcceptableValues { get; private set; }
-
-        public object[] Tags { get; private set; }
     }
 
     // Values an entry accepts; Clamp brings any value into them.
     public abstract class AcceptableValueBase
     {
-        protected AcceptableValueBase(Type valueType)
-        {
-            ValueType = valueType;
-        }
-
-        public Type ValueType { get; private set; }
-
         public abstract object Clamp(object value);
-
-        public abstract bool IsValid(object value);
     }
 
     public class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
     {
-        public AcceptableValueRange(T minValue, T maxValue) : base(typeof(T))
+        public AcceptableValueRange(T minValue, T maxValue)
         {
             if (maxValue.CompareTo(minValue) < 0)
             {
@@ -100,11 +83,6 @@ namespace BepInEx.Configuration
                 return MaxValue;
             }
             return value;
-        }
-
-        public override bool IsValid(object value)
-        {
-            return MinValue.CompareTo(value) <= 0 && MaxValue.CompareTo(value) >= 0;
         }
     }
 }

@@ -7,13 +7,12 @@ namespace BepInEx.Configuration
 {
     public abstract class ConfigEntryBase
     {
-        protected ConfigEntryBase(ConfigFile configFile, ConfigDefinition definition, Type settingType, object defaultValue, ConfigDescription description)
+        protected ConfigEntryBase(ConfigFile configFile, ConfigDefinition definition, Type settingType, ConfigDescription description)
         {
             ConfigFile = configFile;
             Definition = definition;
             SettingType = settingType;
-            DefaultValue = defaultValue;
-            Description = description ?? ConfigDescription.Empty;
+            Description = description ?? new ConfigDescription("");
         }
 
         public ConfigFile ConfigFile { get; private set; }
@@ -24,9 +23,7 @@ namespace BepInEx.Configuration
 
         public Type SettingType { get; private set; }
 
-        public object DefaultValue { get; private set; }
-
-        public abstract object BoxedValue { get; set; }
+        public abstract object BoxedValue { get; }
 
         // Takes a value read from the file, without raising SettingChanged or saving.
         internal abstract void Load(object value);
@@ -34,17 +31,7 @@ namespace BepInEx.Configuration
         // The value as written in the file.
         public string GetSerializedValue()
         {
-            return ConfigFile.ToText(BoxedValue, SettingType);
-        }
-
-        // Reads the value from its text in the file; text that does not parse leaves the value as it is.
-        public void SetSerializedValue(string text)
-        {
-            object value;
-            if (ConfigFile.TryParse(text, SettingType, out value))
-            {
-                BoxedValue = value;
-            }
+            return ConfigFile.ToText(BoxedValue);
         }
 
         protected object ClampValue(object value)
@@ -58,7 +45,7 @@ namespace BepInEx.Configuration
         private T _value;
 
         internal ConfigEntry(ConfigFile configFile, ConfigDefinition definition, T defaultValue, ConfigDescription description)
-            : base(configFile, definition, typeof(T), defaultValue, description)
+            : base(configFile, definition, typeof(T), description)
         {
             _value = (T)ClampValue(defaultValue);
         }
@@ -83,24 +70,18 @@ namespace BepInEx.Configuration
                 {
                     SettingChanged(this, EventArgs.Empty);
                 }
-                ConfigFile.OnSettingChanged(this);
+                ConfigFile.Save();
             }
         }
 
         public override object BoxedValue
         {
             get { return Value; }
-            set { Value = (T)value; }
         }
 
         internal override void Load(object value)
         {
             _value = (T)ClampValue(value);
-        }
-
-        public override string ToString()
-        {
-            return Definition + " = " + GetSerializedValue();
         }
     }
 }

@@ -1,5 +1,5 @@
 // Stand-in for the plugin loader's (BepInEx's) ManualLogSource, written from the plugin's callers.
-// Each message becomes one line "[Info   : <source>] message" (Warning, Error likewise) printed through the engine host.
+// Each message becomes one line "[Info   : <source>] message" (Warning likewise) printed through the engine host.
 namespace BepInEx.Logging
 {
     public class ManualLogSource
@@ -19,11 +19,6 @@ namespace BepInEx.Logging
         public void LogWarning(object data)
         {
             Write("Warning", data);
-        }
-
-        public void LogError(object data)
-        {
-            Write("Error", data);
         }
 
         private void Write(string level, object data)

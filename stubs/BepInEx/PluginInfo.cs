@@ -10,10 +10,5 @@ namespace BepInEx
 
         // The full path of the plugin's assembly.
         public string Location { get; set; }
-
-        public override string ToString()
-        {
-            return Metadata != null ? Metadata.Name + " " + Metadata.Version : "(no metadata)";
-        }
     }
 }

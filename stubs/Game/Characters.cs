@@ -161,11 +161,7 @@ public class Player : Humanoid
     public Ship m_controlledShip;              // the ship this player steers, if any
     public string m_guardianPower = "";        // the forsaken power chosen, e.g. "GP_Eikthyr"
 
-    // Accessors for hosts and tests (the fields stay private like the game's).
-    public HashSet<string> Trophies => m_trophies;
-    public HashSet<string> KnownMaterial => m_knownMaterial;
-    public HashSet<string> KnownRecipes => m_knownRecipes;
-    public HashSet<Heightmap.Biome> KnownBiomes => m_knownBiome;
+    // The texts read, kept by RuneStone.Interact (the field stays private like the game's).
     public Dictionary<string, string> KnownTexts => m_knownTexts;
 
     public long GetPlayerID()
@@ -373,7 +369,6 @@ public class HitData
 
     public struct DamageTypes
     {
-        public float m_damage;
         public float m_blunt;
         public float m_slash;
         public float m_pierce;
@@ -525,19 +520,16 @@ public class CharacterDrop : MonoBehaviour
     public class Drop
     {
         public GameObject m_prefab;
-        public int m_amountMin = 1;
-        public int m_amountMax = 1;
-        public float m_chance = 1f;
     }
 
     public List<Drop> m_drops = new List<Drop>();
 
-    // The creature died: every drop falls where it stood (the stand-in rolls no chances).
+    // The creature died: one of every drop falls where it stood (the stand-in rolls no amounts or chances).
     public void OnDeath()
     {
         foreach (Drop d in m_drops)
         {
-            SmallWorld.Spawn(d.m_prefab.name, transform.position).GetComponent<ItemDrop>().m_itemData.m_stack = d.m_amountMin;
+            SmallWorld.Spawn(d.m_prefab.name, transform.position);
         }
     }
 }

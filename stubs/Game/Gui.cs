@@ -10,29 +10,19 @@ public class Terminal : MonoBehaviour
 {
     public class ConsoleEventArgs
     {
-        public string[] Args;
-        public string FullLine;
         public Terminal Context;
-
-        public int Length => Args.Length;
-
-        public string this[int i] => Args[i];
     }
 
     public delegate void ConsoleEvent(ConsoleEventArgs args);
 
     public class ConsoleCommand
     {
-        public string Command;
-        public string Description;
         public bool IsCheat;
         public ConsoleEvent Action;
 
         // Registers itself under its lower-case name, replacing an older command of that name.
         public ConsoleCommand(string command, string description, ConsoleEvent action, bool isCheat = false)
         {
-            Command = command;
-            Description = description;
             Action = action;
             IsCheat = isCheat;
             commands[command.ToLowerInvariant()] = this;
@@ -77,13 +67,6 @@ public class Terminal : MonoBehaviour
             return;
         }
         s_initialized = true;
-        new ConsoleCommand("help", "Lists the commands", args =>
-        {
-            foreach (ConsoleCommand c in commands.Values)
-            {
-                args.Context.AddString(c.Command + " - " + c.Description);
-            }
-        });
         // Turning the cheats on is counted in the profile, which then no longer earns achievements.
         new ConsoleCommand("devcommands", "Toggles the cheat commands", args =>
         {
@@ -117,7 +100,7 @@ public class Terminal : MonoBehaviour
             }
             return;
         }
-        command.RunAction(new ConsoleEventArgs { Args = args, FullLine = text, Context = this });
+        command.RunAction(new ConsoleEventArgs { Context = this });
     }
 
     public void AddString(string text)
@@ -150,7 +133,6 @@ public class Chat : Terminal
     public static Chat instance { get; set; }
 
     public bool m_hasFocus;                    // the chat input has the keyboard (host-set)
-    public readonly List<Vector3> m_pings = new List<Vector3>();
 
     public bool HasFocus()
     {
@@ -164,10 +146,9 @@ public class Chat : Terminal
         return v.x.ToString(c) + " " + v.y.ToString(c) + " " + v.z.ToString(c);
     }
 
-    // Marks a point on everybody's map; the stand-in records it and tells the host.
+    // Marks a point on everybody's map; the stand-in tells the host.
     public void SendPing(Vector3 position)
     {
-        m_pings.Add(position);
         EngineHost.Print("ping " + Xyz(position));
     }
 }
@@ -277,8 +258,6 @@ public class Minimap : MonoBehaviour
     public int m_textureSize;
     private BitArray m_explored;
 
-    public Vector3 m_shownPoint;               // the last point shown on the map
-
     // The map's sprites: one per pin type, and those of the locations that have their own.
     public class SpriteData
     {
@@ -294,9 +273,6 @@ public class Minimap : MonoBehaviour
 
     public List<SpriteData> m_icons = new List<SpriteData>();
     public List<LocationSpriteData> m_locationIcons = new List<LocationSpriteData>();
-    public bool m_largeMapOpen;
-
-    public BitArray Explored => m_explored;
 
     // Replaces the explored bits (host helper), e.g. to give the map a size.
     public void SetExplored(BitArray bits)
@@ -338,11 +314,9 @@ public class Minimap : MonoBehaviour
         }
     }
 
-    // Opens the large map centred on the point; the stand-in records it and tells the host.
+    // Opens the large map centred on the point; the stand-in tells the host.
     public void ShowPointOnMap(Vector3 point)
     {
-        m_shownPoint = point;
-        m_largeMapOpen = true;
         EngineHost.Print("map " + Chat.Xyz(point));
     }
 }
@@ -357,12 +331,9 @@ public class MessageHud : MonoBehaviour
 
     public static MessageHud instance { get; set; }
 
-    public readonly List<string> m_messages = new List<string>();
-
-    // Centre messages go to the host's output; top-left ones are only recorded.
+    // Centre messages go to the host's output; top-left ones are not shown.
     public void ShowMessage(MessageType type, string text, int amount = 0, Sprite icon = null, bool notifyTutorial = false, bool wide = false)
     {
-        m_messages.Add(text);
         if (type == MessageType.Center)
         {
             EngineHost.Print("message " + text);

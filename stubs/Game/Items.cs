@@ -40,10 +40,8 @@ public class ItemDrop : MonoBehaviour
         public class SharedData
         {
             public string m_name = "";             // $ token, e.g. "$item_wood"
-            public string m_description = "";
             public ItemType m_itemType = ItemType.Misc;
             public Sprite[] m_icons = new Sprite[0];
-            public int m_maxStackSize = 1;
             public int m_maxQuality = 1;
             public float m_food;
             public float m_foodStamina;
@@ -64,7 +62,6 @@ public class ItemDrop : MonoBehaviour
 // A buff or effect; the plugin only checks whether an item has one.
 public class StatusEffect
 {
-    public string m_name = "";
 }
 
 public class Recipe : UnityEngine.Object
@@ -95,15 +92,12 @@ public class Piece : MonoBehaviour
     {
         public ItemDrop m_resItem;
         public int m_amount = 1;
-        public int m_amountPerLevel = 1;
-        public bool m_recover = true;
     }
 
     // Every placed piece in the world; prefabs are not in it (SmallWorld.Spawn adds).
     public static readonly List<Piece> s_allPieces = new List<Piece>();
 
     public string m_name = "";                 // $ token, e.g. "$piece_workbench"
-    public string m_description = "";
     public Sprite m_icon;
     public PieceCategory m_category;
     public bool m_enabled = true;

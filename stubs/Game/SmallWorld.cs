@@ -7,8 +7,8 @@
 //   350..450 Plains | 450..550 Mistlands | 550..650 AshLands | 650..750 DeepNorth | x >= 750 Ocean
 // The player spawns at (0,0,0) in Meadows. Create places one instance of every location, the two
 // traders and the Vegvisir well away from the spawn point (z = +-300 and beyond), so nothing is
-// found before the player moves, and rune stones at (-30,0,150) and (30,0,150); tests place their own
-// instances with Spawn / PlaceLocation.
+// found before the player moves, and rune stones at (-30,0,150) and (30,0,150); hosts and tests place
+// their own instances with Spawn.
 //
 // The character save: with a data folder, the local player (Player.Save: custom data, known
 // things, inventory) and the profile's statistics are written to <DataFolder>/characters/<name>.txt
@@ -56,9 +56,6 @@ public static class SmallWorld
     private static readonly Dictionary<string, GameObject> s_items = new Dictionary<string, GameObject>();
     private static readonly Dictionary<string, Sprite> s_icons = new Dictionary<string, Sprite>();
     private static Texture2D s_iconTexture;
-    private static int s_iconCount;
-
-    public static bool Exists => ObjectDB.instance != null;
 
     // ------------------------------------------------------------------ lifetime
 
@@ -101,15 +98,10 @@ public static class SmallWorld
         {
             DespawnPlayer();
         }
-        GameObject go = Track(new GameObject("Player(Clone)"));
-        go.transform.position = SpawnPoint;
-        MakePlayer(go);
-        Player p = go.GetComponent<Player>();
+        Player p = Spawn("Player", SpawnPoint).GetComponent<Player>();
         p.m_playerID = PlayerID;
         p.m_playerName = PlayerName;
-        go.AddComponent<ZNetView>().m_zdo = new ZDO();
         LoadCharacter(p);
-        Character.s_characters.Add(p);
         Player.m_localPlayer = p;
         return p;
     }
@@ -123,9 +115,8 @@ public static class SmallWorld
             return;
         }
         SaveCharacter();
-        Character.s_characters.Remove(p);
         Player.m_localPlayer = null;
-        UnityEngine.Object.Destroy(p.gameObject);
+        Despawn(p.gameObject);
     }
 
     // Tears the world down: the player leaves, every object made here is destroyed and every
@@ -142,7 +133,6 @@ public static class SmallWorld
         s_items.Clear();
         s_icons.Clear();
         s_iconTexture = null;
-        s_iconCount = 0;
 
         Character.s_characters.Clear();
         Piece.s_allPieces.Clear();
@@ -209,29 +199,12 @@ public static class SmallWorld
     }
 
     // A placed instance of one of the world's locations (Eikthyrnir, Ruin1, Ruin2, GDKing).
-    public static Location PlaceLocation(string prefab, Vector3 position)
+    private static void PlaceLocation(string prefab, Vector3 position)
     {
-        ZoneSystem.ZoneLocation def = null;
-        foreach (ZoneSystem.ZoneLocation zl in ZoneSystem.instance.m_locations)
-        {
-            if (zl.m_prefabName == prefab)
-            {
-                def = zl;
-            }
-        }
-        if (def == null)
-        {
-            throw new ArgumentException("SmallWorld.PlaceLocation: no location named " + prefab);
-        }
-        GameObject go = Track(new GameObject(prefab + "(Clone)"));
-        go.transform.position = position;
-        s_makers[prefab](go);
-        Location l = go.GetComponent<Location>();
-        Location.Register(l);
-        return l;
+        Location.Register(Spawn(prefab, position).GetComponent<Location>());
     }
 
-    // Removes a live instance made by Spawn or PlaceLocation from the game's lists and destroys it.
+    // Removes a live instance made by Spawn from the game's lists and destroys it.
     public static void Despawn(GameObject go)
     {
         if (go == null)
@@ -253,19 +226,8 @@ public static class SmallWorld
         {
             CraftingStation.s_allStations.Remove(station);
         }
-        Location l = go.GetComponent<Location>();
-        if (l != null)
-        {
-            Location.Unregister(l);
-        }
         s_objects.Remove(go);
         UnityEngine.Object.Destroy(go);
-    }
-
-    // Moves the local player (host helper).
-    public static void MovePlayer(Vector3 position)
-    {
-        Player.m_localPlayer.transform.position = position;
     }
 
     // ------------------------------------------------------------------ character save
@@ -349,14 +311,6 @@ public static class SmallWorld
         return sb.ToString();
     }
 
-    // ------------------------------------------------------------------ lookups for hosts
-
-    public static GameObject Item(string prefab)
-    {
-        GameObject go;
-        return s_items.TryGetValue(prefab, out go) ? go : null;
-    }
-
     // ------------------------------------------------------------------ building
 
     private static T Track<T>(T obj) where T : UnityEngine.Object
@@ -389,7 +343,7 @@ public static class SmallWorld
             s_iconTexture = Track(new Texture2D(256, 256));
             s_iconTexture.name = "SmallWorldIcons";
         }
-        int cell = s_iconCount++;
+        int cell = s_icons.Count;
         int x0 = cell % 8 * 32;
         int y0 = cell / 8 * 32;
         int h = name.GetStableHashCode();
@@ -417,7 +371,6 @@ public static class SmallWorld
             drop.m_itemData.m_shared.m_name = token;
             drop.m_itemData.m_shared.m_itemType = type;
             drop.m_itemData.m_shared.m_icons = new[] { icon };
-            drop.m_itemData.m_shared.m_maxStackSize = type == ItemDrop.ItemData.ItemType.Material ? 50 : 1;
             if (more != null)
             {
                 more(drop.m_itemData.m_shared);
@@ -552,12 +505,7 @@ public static class SmallWorld
         {
             Vegvisir v = g.AddComponent<Vegvisir>();
             v.m_name = "$piece_vegvisir";
-            v.m_locations.Add(new Vegvisir.VegvisirLocation
-            {
-                m_locationName = "Eikthyrnir",
-                m_pinName = "$enemy_eikthyr",
-                m_pinType = Minimap.PinType.Boss
-            });
+            v.m_locations.Add(new Vegvisir.VegvisirLocation { m_locationName = "Eikthyrnir" });
         }));
         s_sceneObjects.Add(Prefab("Karve", g => g.AddComponent<Ship>()));
         // A rune stone without a label: its text is not kept among the player's known texts.
@@ -688,7 +636,7 @@ public static class SmallWorld
             m_startMessage = "$event_eikthyr_start",
             m_endMessage = "$event_eikthyr_end",
             m_eventRange = 100f,
-            m_spawn = new List<SpawnSystem.SpawnData> { new SpawnSystem.SpawnData { m_name = "Boar", m_prefab = ScenePrefab("Boar"), m_biome = Heightmap.Biome.Meadows } }
+            m_spawn = new List<SpawnSystem.SpawnData> { Spawner("Boar", Heightmap.Biome.Meadows, true) }
         });
         s_events.Add(new RandomEvent
         {
@@ -697,7 +645,7 @@ public static class SmallWorld
             m_startMessage = "$event_theelder_start",
             m_endMessage = "$event_theelder_end",
             m_eventRange = 100f,
-            m_spawn = new List<SpawnSystem.SpawnData> { new SpawnSystem.SpawnData { m_name = "Greydwarf", m_prefab = ScenePrefab("Greydwarf"), m_biome = Heightmap.Biome.BlackForest } }
+            m_spawn = new List<SpawnSystem.SpawnData> { Spawner("Greydwarf", Heightmap.Biome.BlackForest, true) }
         });
     }
 
@@ -767,7 +715,7 @@ public static class SmallWorld
         ZNet.instance = net;
 
         Game game = Singleton<Game>("_Game");
-        game.m_playerProfile = new PlayerProfile { m_playerName = PlayerName, m_playerID = PlayerID };
+        game.m_playerProfile = new PlayerProfile();
         Game.instance = game;
 
         MessageHud.instance = Singleton<MessageHud>("_MessageHud");

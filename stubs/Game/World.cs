@@ -53,14 +53,6 @@ public class Heightmap : MonoBehaviour
         return band < Bands.Length ? Bands[band] : Biome.Ocean;
     }
 
-    // A point in the middle of a biome's band (for hosts and tests placing things).
-    public static Vector3 CentreOf(Biome biome)
-    {
-        int band = System.Array.IndexOf(Bands, biome);
-        float x = band >= 0 ? band * BandWidth : -BandWidth;
-        return new Vector3(x, 0f, 0f);
-    }
-
     // The map colour of each biome in the stand-in world.
     public static Color32 GetBiomeColor(Biome biome)
     {
@@ -139,24 +131,12 @@ public class Location : MonoBehaviour
             s_allLocations.Add(l);
         }
     }
-
-    public static void Unregister(Location l)
-    {
-        s_allLocations.Remove(l);
-    }
-
-    public static List<Location> GetAllLocations()
-    {
-        return s_allLocations;
-    }
 }
 
 // A boss altar's bowl: the offering summons m_bossPrefab.
 public class OfferingBowl : MonoBehaviour
 {
     public string m_name = "";
-    public ItemDrop m_bossItem;
-    public int m_bossItems = 1;
     public GameObject m_bossPrefab;
 
     // The offering is made: the boss appears at the point.
@@ -177,8 +157,6 @@ public class Vegvisir : MonoBehaviour
     public class VegvisirLocation
     {
         public string m_locationName = "";
-        public string m_pinName = "";
-        public Minimap.PinType m_pinType = Minimap.PinType.Boss;
     }
 
     public string m_name = "";
@@ -219,7 +197,6 @@ public class RandomEvent
     public Heightmap.Biome m_biome;
     public string m_startMessage = "";         // $ token
     public string m_endMessage = "";           // $ token
-    public float m_duration = 60f;
     public float m_eventRange;
     public Vector3 m_pos;                      // where it runs (while active)
     public List<SpawnSystem.SpawnData> m_spawn = new List<SpawnSystem.SpawnData>();
@@ -273,7 +250,6 @@ public class SpawnSystem : MonoBehaviour
         public bool m_enabled = true;
         public GameObject m_prefab;
         public Heightmap.Biome m_biome;
-        public int m_maxSpawned = 1;
     }
 
     internal static List<SpawnSystem> m_instances = new List<SpawnSystem>();
@@ -286,16 +262,6 @@ public class SpawnSystem : MonoBehaviour
         {
             m_instances.Add(s);
         }
-    }
-
-    public static void Unregister(SpawnSystem s)
-    {
-        m_instances.Remove(s);
-    }
-
-    public static List<SpawnSystem> GetInstances()
-    {
-        return m_instances;
     }
 }
 
@@ -401,7 +367,7 @@ public class Game : MonoBehaviour
     }
 }
 
-// The character's save: name, id and statistics.
+// The character's statistics, written into its save.
 public class PlayerProfile
 {
     public class PlayerStats
@@ -437,8 +403,6 @@ public class PlayerProfile
         }
     }
 
-    public string m_playerName = "";
-    public long m_playerID;
     public PlayerStats[] m_playerStats = { new PlayerStats() };
 
     // The profile's main statistics block (host helper).

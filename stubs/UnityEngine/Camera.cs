@@ -8,7 +8,7 @@ namespace UnityEngine
     public class Camera : Behaviour
     {
         /// <summary>Vertical field of view in degrees.</summary>
-        public float fieldOfView { get; set; } = 60f;
+        private const float FieldOfView = 60f;
 
         public static Camera main
         {
@@ -30,7 +30,7 @@ namespace UnityEngine
         {
             Vector3 d = position - transform.position;
             float aspect = (float)UnityEngine.Screen.width / UnityEngine.Screen.height;
-            float halfH = (float)System.Math.Tan(fieldOfView * 0.5f * System.Math.PI / 180.0);
+            float halfH = (float)System.Math.Tan(FieldOfView * 0.5f * System.Math.PI / 180.0);
             if (d.z == 0f) return new Vector3(0.5f, 0.5f, 0f);
             float vx = 0.5f + d.x / (d.z * halfH * aspect) * 0.5f;
             float vy = 0.5f + d.y / (d.z * halfH) * 0.5f;

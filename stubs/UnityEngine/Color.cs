@@ -24,12 +24,6 @@ namespace UnityEngine
         {
             get { return new Color(1f, 1f, 1f, 1f); }
         }
-
-        public override string ToString()
-        {
-            var c = System.Globalization.CultureInfo.InvariantCulture;
-            return "RGBA(" + r.ToString("F3", c) + ", " + g.ToString("F3", c) + ", " + b.ToString("F3", c) + ", " + a.ToString("F3", c) + ")";
-        }
     }
 
     /// <summary>A colour with byte channels 0..255; the plugin divides r, g, b by 255.</summary>
@@ -39,13 +33,5 @@ namespace UnityEngine
         public byte g;
         public byte b;
         public byte a;
-
-        public Color32(byte r, byte g, byte b, byte a)
-        {
-            this.r = r;
-            this.g = g;
-            this.b = b;
-            this.a = a;
-        }
     }
 }

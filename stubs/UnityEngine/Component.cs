@@ -53,40 +53,14 @@ namespace UnityEngine
             return (object)m_gameObject != null ? m_gameObject.name : base.GetName();
         }
 
-        internal override void SetName(string value)
-        {
-            if ((object)m_gameObject != null) m_gameObject.name = value;
-            else base.SetName(value);
-        }
-
         public T GetComponent<T>()
         {
             return gameObject.GetComponent<T>();
         }
 
-        public Component GetComponent(System.Type type)
-        {
-            return gameObject.GetComponent(type);
-        }
-
         public T GetComponentInChildren<T>()
         {
             return gameObject.GetComponentInChildren<T>();
-        }
-
-        public T GetComponentInChildren<T>(bool includeInactive)
-        {
-            return gameObject.GetComponentInChildren<T>(includeInactive);
-        }
-
-        public T[] GetComponentsInChildren<T>()
-        {
-            return gameObject.GetComponentsInChildren<T>();
-        }
-
-        public T[] GetComponentsInChildren<T>(bool includeInactive)
-        {
-            return gameObject.GetComponentsInChildren<T>(includeInactive);
         }
 
         internal override void DestroyNow()
@@ -143,7 +117,6 @@ namespace UnityEngine
         public Transform parent
         {
             get { return m_parent; }
-            set { SetParent(value); }
         }
 
         /// <summary>Re-parents, keeping the world position.</summary>
@@ -160,16 +133,6 @@ namespace UnityEngine
             m_parent = newParent;
             if ((object)newParent != null) newParent.m_children.Add(this);
             position = world;
-        }
-
-        public int childCount
-        {
-            get { return m_children.Count; }
-        }
-
-        public Transform GetChild(int index)
-        {
-            return m_children[index];
         }
     }
 }

@@ -1,6 +1,5 @@
 // Stand-in for the Unity engine's player loop (object registry, script messages, coroutines, GUI event dispatch), written from the plugin's callers.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Reflection;
 
@@ -8,7 +7,7 @@ namespace UnityEngine
 {
     /// <summary>
     /// The engine's inner workings: live objects, the MonoBehaviours it drives and their coroutines,
-    /// and one frame of the loop (Start, Update, coroutines, LateUpdate, then OnGUI per GUI event).
+    /// and one frame of the loop (Start, Update, coroutines, then OnGUI per GUI event).
     /// The host drives it through EngineHost.
     /// </summary>
     internal static class Engine
@@ -25,7 +24,7 @@ namespace UnityEngine
         // between the script's type and MonoBehaviour).
         private sealed class Messages
         {
-            public MethodInfo Awake, Start, Update, LateUpdate, OnGUI, OnDestroy;
+            public MethodInfo Awake, Start, Update, OnGUI;
         }
 
         private static readonly Dictionary<Type, Messages> s_messages = new Dictionary<Type, Messages>();
@@ -58,9 +57,7 @@ namespace UnityEngine
                 Awake = Find(type, "Awake"),
                 Start = Find(type, "Start"),
                 Update = Find(type, "Update"),
-                LateUpdate = Find(type, "LateUpdate"),
                 OnGUI = Find(type, "OnGUI"),
-                OnDestroy = Find(type, "OnDestroy"),
             };
             s_messages[type] = m;
             return m;
@@ -79,17 +76,16 @@ namespace UnityEngine
         }
 
         /// <summary>Calls a message; an exception is logged and the loop goes on, as in Unity.</summary>
-        private static object Call(MonoBehaviour mb, MethodInfo method)
+        private static void Call(MonoBehaviour mb, MethodInfo method)
         {
-            if (method == null) return null;
+            if (method == null) return;
             try
             {
-                return method.Invoke(mb, null);
+                method.Invoke(mb, null);
             }
             catch (TargetInvocationException e)
             {
                 LogException(e.InnerException ?? e, mb.GetType().FullName + "." + method.Name);
-                return null;
             }
         }
 
@@ -123,12 +119,8 @@ namespace UnityEngine
 
         internal static void ComponentDestroying(Component c)
         {
-            var mb = c as MonoBehaviour;
-            if ((object)mb == null) return;
-            if (mb.m_awoken) Call(mb, MessagesOf(mb.GetType()).OnDestroy);
-            foreach (var co in mb.m_coroutines) co.m_done = true;
-            mb.m_coroutines.Clear();
-            s_behaviours.Remove(mb);
+            // Its coroutines end with it: ResumeCoroutines drops those of a destroyed script.
+            if (c is MonoBehaviour mb) s_behaviours.Remove(mb);
         }
 
         /// <summary>Awake has run, and the script is enabled on an active GameObject.</summary>
@@ -141,86 +133,41 @@ namespace UnityEngine
 
         internal static void StartCoroutine(Coroutine co)
         {
-            s_coroutines.Add(co);
-            Step(co);
+            co.m_startFrame = Time.frameCount;
+            if (Step(co)) s_coroutines.Add(co);
         }
 
-        /// <summary>Runs the coroutine until it yields something to wait for, or ends.</summary>
-        private static void Step(Coroutine co)
+        /// <summary>
+        /// Runs the routine up to its next yield; false once it has ended (or thrown). Whatever it yields
+        /// waits for the next frame: the plugin yields only null.
+        /// </summary>
+        private static bool Step(Coroutine co)
         {
-            co.m_lastStepFrame = Time.frameCount;
-            co.m_waitFor = null;
-            while (co.m_stack.Count > 0)
+            try
             {
-                var top = co.m_stack.Peek();
-                bool more;
-                try
-                {
-                    more = top.MoveNext();
-                }
-                catch (Exception e)
-                {
-                    LogException(e, co.m_owner.GetType().FullName + " coroutine");
-                    co.m_stack.Clear();
-                    break;
-                }
-                if (!more)
-                {
-                    // A finished nested routine hands control back to its parent at once.
-                    co.m_stack.Pop();
-                    continue;
-                }
-                object y = top.Current;
-                if (y is IEnumerator nested)
-                {
-                    co.m_stack.Push(nested);
-                    continue;
-                }
-                if (y is WaitForSeconds wait)
-                {
-                    co.m_waitFor = wait;
-                    co.m_resumeAt = Time.time + wait.m_seconds;
-                }
-                else if (y is Coroutine other)
-                {
-                    co.m_waitFor = other;
-                }
-                // Anything else (null included) waits for the next frame.
-                return;
+                return co.m_routine.MoveNext();
             }
-            co.m_done = true;
-            co.m_owner.m_coroutines.Remove(co);
-        }
-
-        private static bool Ready(Coroutine co)
-        {
-            if (co.m_waitFor is WaitForSeconds) return Time.time >= co.m_resumeAt;
-            if (co.m_waitFor is Coroutine other) return other.m_done;
-            return true;
+            catch (Exception e)
+            {
+                LogException(e, co.m_owner.GetType().FullName + " coroutine");
+                return false;
+            }
         }
 
         private static void ResumeCoroutines()
         {
             foreach (var co in s_coroutines.ToArray())
             {
-                if (co.m_done) continue;
-                // Coroutines die with their script or when its GameObject is deactivated.
-                if (co.m_owner.m_destroyed || !co.m_owner.m_gameObject.activeInHierarchy)
-                {
-                    co.m_done = true;
-                    co.m_owner.m_coroutines.Remove(co);
-                    continue;
-                }
                 // One started during this frame's Update waits for the next frame.
-                if (co.m_lastStepFrame == Time.frameCount) continue;
-                if (Ready(co)) Step(co);
+                if (co.m_startFrame == Time.frameCount) continue;
+                // Coroutines die with their script or when its GameObject is deactivated.
+                if (co.m_owner.m_destroyed || !co.m_owner.m_gameObject.activeInHierarchy || !Step(co)) s_coroutines.Remove(co);
             }
-            s_coroutines.RemoveAll(c => c.m_done);
         }
 
         // ---------------------------------------------------------------- frame ----
 
-        /// <summary>One frame: time, input, Start, Update, coroutines, LateUpdate, then the GUI events.</summary>
+        /// <summary>One frame: time, input, Start, Update, coroutines, then the GUI events.</summary>
         internal static void Frame(float dt, List<Event> inputEvents, Vector2 mouse)
         {
             Time.Advance(dt);
@@ -230,29 +177,22 @@ namespace UnityEngine
             {
                 if (!Runnable(mb) || mb.m_started) continue;
                 mb.m_started = true;
-                // A Start that returns IEnumerator runs as a coroutine.
-                if (Call(mb, MessagesOf(mb.GetType()).Start) is IEnumerator routine) mb.StartCoroutine(routine);
+                Call(mb, MessagesOf(mb.GetType()).Start);
             }
             foreach (var mb in scripts)
             {
                 if (Runnable(mb) && mb.m_started) Call(mb, MessagesOf(mb.GetType()).Update);
             }
             ResumeCoroutines();
-            foreach (var mb in scripts)
-            {
-                if (Runnable(mb) && mb.m_started) Call(mb, MessagesOf(mb.GetType()).LateUpdate);
-            }
 
-            var events = new List<Event>();
-            events.Add(new Event { type = EventType.Layout, m_screenMouse = mouse });
-            events.AddRange(inputEvents);
-            events.Add(new Event { type = EventType.Repaint, m_screenMouse = mouse });
-            foreach (var e in events) DispatchGUI(e);
+            DispatchGUI(new Event { type = EventType.Layout, m_screenMouse = mouse });
+            foreach (var e in inputEvents) DispatchGUI(e);
+            DispatchGUI(new Event { type = EventType.Repaint, m_screenMouse = mouse });
         }
 
         /// <summary>
-        /// Runs OnGUI of every script for one event. Repaint and Layout go back to front (highest
-        /// GUI.depth first), input front to back; once an input event is used nobody else sees it.
+        /// Runs OnGUI of every script for one event. Repaint goes back to front (highest GUI.depth
+        /// first), input front to back; once an input event is used nobody else sees it.
         /// </summary>
         private static void DispatchGUI(Event e)
         {
@@ -261,18 +201,17 @@ namespace UnityEngine
             {
                 if (Runnable(mb) && MessagesOf(mb.GetType()).OnGUI != null) scripts.Add(mb);
             }
-            bool backToFront = e.type == EventType.Repaint || e.type == EventType.Layout;
+            bool repaint = e.type == EventType.Repaint;
             // List.Sort is not stable; the index keeps equal depths in registration order.
             var order = new List<KeyValuePair<int, MonoBehaviour>>();
             for (int i = 0; i < scripts.Count; i++) order.Add(new KeyValuePair<int, MonoBehaviour>(i, scripts[i]));
             order.Sort((a, b) =>
             {
-                int c = backToFront ? b.Value.m_guiDepth.CompareTo(a.Value.m_guiDepth) : a.Value.m_guiDepth.CompareTo(b.Value.m_guiDepth);
+                int c = repaint ? b.Value.m_guiDepth.CompareTo(a.Value.m_guiDepth) : a.Value.m_guiDepth.CompareTo(b.Value.m_guiDepth);
                 return c != 0 ? c : a.Key.CompareTo(b.Key);
             });
 
             GUI.BeginEvent();
-            bool repaint = e.type == EventType.Repaint;
             if (repaint) GUI.s_drawing = new List<Drawn>();
             try
             {
@@ -285,15 +224,8 @@ namespace UnityEngine
                     if (e.type == EventType.Layout && !mb.useGUILayout) continue;
                     Event.current = e;
                     GUI.BeginOnGUI(((mb.GetInstanceID() & 0x1FFFF) + 1) << 13);
-                    try
-                    {
-                        Call(mb, MessagesOf(mb.GetType()).OnGUI);
-                        mb.m_guiDepth = GUI.depth;
-                    }
-                    finally
-                    {
-                        GUI.EndOnGUI();
-                    }
+                    Call(mb, MessagesOf(mb.GetType()).OnGUI);
+                    mb.m_guiDepth = GUI.depth;
                 }
             }
             finally
@@ -309,23 +241,10 @@ namespace UnityEngine
 
         // ---------------------------------------------------------------- reset ----
 
-        /// <summary>Destroys every object (scripts get OnDestroy) and forgets all scripts and coroutines.</summary>
+        /// <summary>Destroys every object (so that what still holds one sees null) and forgets all scripts and coroutines.</summary>
         internal static void DestroyAll()
         {
-            // OnDestroy may create objects of its own, so a few passes are made.
-            for (int pass = 0; pass < 10 && s_objects.Count > 0; pass++)
-            {
-                var all = new List<Object>(s_objects.Values);
-                // Root GameObjects first: they take their children and components with them.
-                foreach (var o in all)
-                {
-                    if (o is GameObject go && !go.m_destroyed && (object)go.transform.parent == null) Object.Destroy(go);
-                }
-                foreach (var o in all)
-                {
-                    if (!o.m_destroyed) Object.Destroy(o);
-                }
-            }
+            foreach (var o in new List<Object>(s_objects.Values)) Object.Destroy(o);
             s_objects.Clear();
             s_behaviours.Clear();
             s_coroutines.Clear();

@@ -101,17 +101,14 @@ namespace UnityEngine
             foreach (char c in text ?? "") Queue(0, new PendingInput { Kind = InputKind.Character, Character = c });
         }
 
-        /// <summary>Destroys every object and clears input, GUI state, PlayerPrefs, Time, Printed and Screen.</summary>
+        /// <summary>Destroys every object and clears input, GUI focus, the clipboard, Printed and Screen (each OnGUI call starts the rest of the GUI state afresh).</summary>
         public static void Reset()
         {
             Engine.DestroyAll();
             s_queue.Clear();
             s_mouse = new Vector2(0f, 0f);
             Input.ResetState();
-            GUI.ResetState();
             GUIUtility.ResetState();
-            Event.current = null;
-            PlayerPrefs.DeleteAll();
             // Time keeps running: the plugin's timers are static and outlive a reset, as they
             // outlive a world that the player leaves and joins again.
             Printed.Clear();
@@ -151,14 +148,13 @@ namespace UnityEngine
         }
     }
 
-    /// <summary>One thing drawn by a Repaint: its kind, text, texture and rectangle on the screen (clipped).</summary>
+    /// <summary>One thing drawn by a Repaint: its kind, text and rectangle on the screen (clipped).</summary>
     public sealed class Drawn
     {
         /// <summary>"label", "button", "texture" or "field".</summary>
         public string What;
         public string Text;
         public Rect Rect;
-        public Texture Texture;
 
         public override string ToString()
         {

@@ -5,13 +5,11 @@ namespace UnityEngine
     {
         MouseDown = 0,
         MouseUp = 1,
-        MouseDrag = 3,
         KeyDown = 4,
         KeyUp = 5,
         ScrollWheel = 6,
         Repaint = 7,
         Layout = 8,
-        Ignore = 11,
         Used = 12,
     }
 
@@ -23,20 +21,6 @@ namespace UnityEngine
     {
         internal Vector2 m_screenMouse;
 
-        public Event()
-        {
-        }
-
-        internal Event(Event other)
-        {
-            type = other.type;
-            m_screenMouse = other.m_screenMouse;
-            button = other.button;
-            keyCode = other.keyCode;
-            character = other.character;
-            delta = other.delta;
-        }
-
         public static Event current { get; set; }
 
         public EventType type { get; set; }
@@ -45,7 +29,6 @@ namespace UnityEngine
         public Vector2 mousePosition
         {
             get { return GUI.ScreenToGroup(m_screenMouse); }
-            set { m_screenMouse = GUI.GroupToScreen(value); }
         }
 
         /// <summary>Mouse button of a MouseDown/MouseUp: 0 left, 1 right, 2 middle.</summary>
@@ -62,14 +45,9 @@ namespace UnityEngine
         /// <summary>Marks the event as handled: later controls and scripts see EventType.Used.</summary>
         public void Use()
         {
-            // Unity refuses to use Repaint and Layout events; they reach every control.
-            if (type == EventType.Repaint || type == EventType.Layout) return;
+            // Unity refuses to use a Repaint event; it reaches every control.
+            if (type == EventType.Repaint) return;
             type = EventType.Used;
-        }
-
-        public override string ToString()
-        {
-            return "Event:" + type;
         }
     }
 }

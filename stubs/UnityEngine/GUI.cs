@@ -6,7 +6,6 @@ namespace UnityEngine
     public enum ScaleMode
     {
         StretchToFill = 0,
-        ScaleAndCrop = 1,
         ScaleToFit = 2,
     }
 
@@ -33,7 +32,6 @@ namespace UnityEngine
         private static int s_controlCount;
         private static string s_nextName;
         private static readonly Dictionary<int, string> s_names = new Dictionary<int, string>();
-        private static string s_focusRequest;
 
         // Where Repaint records its drawing; null on other events.
         internal static List<Drawn> s_drawing;
@@ -66,41 +64,15 @@ namespace UnityEngine
             s_nextName = null;
         }
 
-        internal static void EndOnGUI()
-        {
-            // Groups left open by a script that threw are closed here.
-            s_clips.Clear();
-            s_clip = FullScreen();
-            s_nextName = null;
-        }
-
         /// <summary>Control names belong to one event pass.</summary>
         internal static void BeginEvent()
         {
             s_names.Clear();
         }
 
-        internal static void ResetState()
-        {
-            s_clips.Clear();
-            s_clip = FullScreen();
-            color = Color.white;
-            enabled = true;
-            depth = 0;
-            s_names.Clear();
-            s_nextName = null;
-            s_focusRequest = null;
-            s_drawing = null;
-        }
-
         internal static Vector2 ScreenToGroup(Vector2 screen)
         {
             return screen - s_clip.Origin;
-        }
-
-        internal static Vector2 GroupToScreen(Vector2 local)
-        {
-            return local + s_clip.Origin;
         }
 
         private static int NextControlID()
@@ -110,11 +82,6 @@ namespace UnityEngine
             if (s_nextName != null)
             {
                 s_names[id] = s_nextName;
-                if (s_focusRequest == s_nextName)
-                {
-                    GUIUtility.keyboardControl = id;
-                    s_focusRequest = null;
-                }
                 s_nextName = null;
             }
             return id;
@@ -138,14 +105,14 @@ namespace UnityEngine
             return position.Contains(e.mousePosition) && s_clip.Area.Contains(e.m_screenMouse);
         }
 
-        private static void Record(string what, Rect position, string text, Texture texture)
+        private static void Record(string what, Rect position, string text)
         {
             if (s_drawing == null) return;
             // Fully transparent drawing is not on the screen.
             if (color.a <= 0f) return;
             Rect onScreen = Intersect(ToScreen(position), s_clip.Area);
             if (onScreen.width <= 0f || onScreen.height <= 0f) return;
-            s_drawing.Add(new Drawn { What = what, Rect = onScreen, Text = text, Texture = texture });
+            s_drawing.Add(new Drawn { What = what, Rect = onScreen, Text = text });
         }
 
         private static bool IsRepaint
@@ -203,9 +170,7 @@ namespace UnityEngine
                     }
                     break;
                 case EventType.Repaint:
-                    var state = style == null ? null : (MouseOver(position, e) && enabled ? style.hover : style.normal);
-                    string text = content == null ? "" : (style == null ? content.text ?? "" : style.Visible(content.text));
-                    Record("button", position, text, state?.background ?? style?.normal.background);
+                    Record("button", position, content == null ? "" : (style == null ? content.text ?? "" : style.Visible(content.text)));
                     break;
             }
             return false;
@@ -221,7 +186,7 @@ namespace UnityEngine
             Texture2D background = style?.normal.background;
             // An empty label without a background leaves nothing on the screen.
             if (visible.Length == 0 && (object)background == null) return;
-            Record("label", position, visible, background);
+            Record("label", position, visible);
         }
 
         public static void DrawTexture(Rect position, Texture image)
@@ -249,14 +214,14 @@ namespace UnityEngine
                     r = new Rect(position.x + (position.width - w) * 0.5f, position.y, w, position.height);
                 }
             }
-            Record("texture", r, null, image);
+            Record("texture", r, null);
         }
 
         /// <summary>Draws the texCoords part (0..1) of the texture over position on Repaint.</summary>
         public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords, bool alphaBlend)
         {
             if (!IsRepaint || (object)image == null) return;
-            Record("texture", position, null, image);
+            Record("texture", position, null);
         }
 
         /// <summary>
@@ -307,11 +272,7 @@ namespace UnityEngine
                     }
                     break;
                 case EventType.Repaint:
-                    GUIStyleState state = style == null ? null
-                        : GUIUtility.keyboardControl == id ? style.focused
-                        : enabled && MouseOver(position, e) ? style.hover
-                        : style.normal;
-                    Record("field", position, text, state?.background ?? style?.normal.background);
+                    Record("field", position, text);
                     break;
             }
             if (maxLength > 0 && text.Length > maxLength) text = text.Substring(0, maxLength);
@@ -331,21 +292,6 @@ namespace UnityEngine
             string name;
             int focused = GUIUtility.keyboardControl;
             return focused != 0 && s_names.TryGetValue(focused, out name) ? name : "";
-        }
-
-        /// <summary>Gives keyboard focus to the named control (now if it was already made in this pass, else when it is).</summary>
-        public static void FocusControl(string name)
-        {
-            foreach (var pair in s_names)
-            {
-                if (pair.Value == name)
-                {
-                    GUIUtility.keyboardControl = pair.Key;
-                    s_focusRequest = null;
-                    return;
-                }
-            }
-            s_focusRequest = name;
         }
     }
 }

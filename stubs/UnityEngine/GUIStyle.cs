@@ -6,20 +6,13 @@ namespace UnityEngine
 {
     public enum TextAnchor
     {
-        UpperLeft = 0,
         UpperCenter = 1,
-        UpperRight = 2,
         MiddleLeft = 3,
-        MiddleCenter = 4,
         MiddleRight = 5,
-        LowerLeft = 6,
-        LowerCenter = 7,
-        LowerRight = 8,
     }
 
     public enum TextClipping
     {
-        Overflow = 0,
         Clip = 1,
     }
 
@@ -70,28 +63,6 @@ namespace UnityEngine
             padding = new RectOffset();
         }
 
-        public GUIStyle(GUIStyle other)
-            : this()
-        {
-            if (other == null) return;
-            CopyState(other.normal, normal);
-            CopyState(other.hover, hover);
-            CopyState(other.focused, focused);
-            CopyState(other.active, active);
-            fontSize = other.fontSize;
-            wordWrap = other.wordWrap;
-            richText = other.richText;
-            alignment = other.alignment;
-            clipping = other.clipping;
-            padding = new RectOffset(other.padding.left, other.padding.right, other.padding.top, other.padding.bottom);
-        }
-
-        private static void CopyState(GUIStyleState from, GUIStyleState to)
-        {
-            to.background = from.background;
-            to.textColor = from.textColor;
-        }
-
         public GUIStyleState normal { get; set; }
         public GUIStyleState hover { get; set; }
         public GUIStyleState focused { get; set; }
@@ -115,7 +86,7 @@ namespace UnityEngine
             int longest = 0;
             foreach (var line in lines) longest = System.Math.Max(longest, line.Length);
             float fs = EffectiveFontSize;
-            return new Vector2(longest * CharWidth * fs + Pad().horizontal, lines.Length * LineHeight * fs + Pad().vertical);
+            return new Vector2(longest * CharWidth * fs + padding.horizontal, lines.Length * LineHeight * fs + padding.vertical);
         }
 
         /// <summary>Height of the text in the given width: wrapped at word boundaries when wordWrap is on.</summary>
@@ -123,12 +94,7 @@ namespace UnityEngine
         {
             float fs = EffectiveFontSize;
             int count = WrappedLines(content, width).Count;
-            return count * LineHeight * fs + Pad().vertical;
-        }
-
-        private RectOffset Pad()
-        {
-            return padding ?? new RectOffset();
+            return count * LineHeight * fs + padding.vertical;
         }
 
         private string[] Lines(GUIContent content)
@@ -148,7 +114,7 @@ namespace UnityEngine
         {
             var result = new List<string>();
             float fs = EffectiveFontSize;
-            float inner = width - Pad().horizontal;
+            float inner = width - padding.horizontal;
             int perLine = System.Math.Max(1, (int)System.Math.Floor(inner / (CharWidth * fs) + 1e-4));
             foreach (var paragraph in Lines(content))
             {

@@ -14,24 +14,12 @@ namespace UnityEngine
         private readonly Transform m_transform;
         private bool m_activeSelf = true;
 
-        public GameObject()
-            : this("New Game Object")
-        {
-        }
-
         public GameObject(string name)
         {
             this.name = name;
             // Every GameObject has a Transform, as its first component.
             m_transform = new Transform();
             Attach(m_transform);
-        }
-
-        public GameObject(string name, params Type[] components)
-            : this(name)
-        {
-            if (components == null) return;
-            foreach (var type in components) AddComponent(type);
         }
 
         public Transform transform
@@ -130,11 +118,6 @@ namespace UnityEngine
             var list = new List<T>();
             Collect(typeof(T), includeInactive, list, true);
             return list.Count > 0 ? list[0] : default(T);
-        }
-
-        public T[] GetComponentsInChildren<T>()
-        {
-            return GetComponentsInChildren<T>(false);
         }
 
         /// <summary>Every component of the type on this object and its descendants, depth first.</summary>

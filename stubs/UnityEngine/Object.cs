@@ -4,17 +4,8 @@ using System.Collections.Generic;
 namespace UnityEngine
 {
     /// <summary>How an object is kept out of the scene and unloading; stored only.</summary>
-    [System.Flags]
     public enum HideFlags
     {
-        None = 0,
-        HideInHierarchy = 1,
-        HideInInspector = 2,
-        DontSaveInEditor = 4,
-        NotEditable = 8,
-        DontSaveInBuild = 16,
-        DontUnloadUnusedAsset = 32,
-        DontSave = 52,
         HideAndDontSave = 61,
     }
 
@@ -29,7 +20,6 @@ namespace UnityEngine
         private readonly int m_id;
         private string m_name = "";
         internal bool m_destroyed;
-        internal bool m_dontDestroyOnLoad;
 
         public Object()
         {
@@ -40,18 +30,13 @@ namespace UnityEngine
         public string name
         {
             get { return GetName(); }
-            set { SetName(value); }
+            set { m_name = value ?? ""; }
         }
 
-        // A component shares its GameObject's name, so name is routed through these.
+        // A component shares its GameObject's name, so reading name goes through this.
         internal virtual string GetName()
         {
             return m_name;
-        }
-
-        internal virtual void SetName(string value)
-        {
-            m_name = value ?? "";
         }
 
         public HideFlags hideFlags { get; set; }
@@ -75,12 +60,6 @@ namespace UnityEngine
             foreach (var o in Engine.LiveObjects())
                 if (o is T t && (!(o is Component c) || c.gameObject.activeInHierarchy)) found.Add(t);
             return found.ToArray();
-        }
-
-        /// <summary>Keeps the object when Engine scenes change; recorded only, since there is one scene.</summary>
-        public static void DontDestroyOnLoad(Object target)
-        {
-            if ((object)target != null) target.m_dontDestroyOnLoad = true;
         }
 
         // Subclasses extend this to tear down what they own (components, children).
@@ -116,11 +95,6 @@ namespace UnityEngine
         public override int GetHashCode()
         {
             return m_id;
-        }
-
-        public override string ToString()
-        {
-            return name + " (" + GetType().FullName + ")";
         }
     }
 }

@@ -6,20 +6,18 @@ namespace UnityEngine
     {
         private readonly Texture2D m_texture;
         private readonly Rect m_rect;
-        private readonly Vector2 m_pivot;
 
-        private Sprite(Texture2D texture, Rect rect, Vector2 pivot)
+        private Sprite(Texture2D texture, Rect rect)
         {
             m_texture = texture;
             m_rect = rect;
-            m_pivot = pivot;
         }
 
-        /// <summary>A sprite over rect (in texture pixels) of texture; pivot is relative (0..1).</summary>
+        /// <summary>A sprite over rect (in texture pixels) of texture; the pivot plays no part here.</summary>
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot)
         {
             if ((object)texture == null) throw new System.ArgumentNullException(nameof(texture));
-            return new Sprite(texture, rect, pivot);
+            return new Sprite(texture, rect);
         }
 
         public Texture2D texture
@@ -27,20 +25,10 @@ namespace UnityEngine
             get { return m_texture; }
         }
 
-        public Rect rect
-        {
-            get { return m_rect; }
-        }
-
-        /// <summary>Where the sprite lies in its texture; not packed, so the same as rect.</summary>
+        /// <summary>Where the sprite lies in its texture (not packed: the rect it was made from).</summary>
         public Rect textureRect
         {
             get { return m_rect; }
-        }
-
-        public Vector2 pivot
-        {
-            get { return new Vector2(m_pivot.x * m_rect.width, m_pivot.y * m_rect.height); }
         }
     }
 }

@@ -17,14 +17,11 @@ namespace UnityEngine
             get { return (float)s_time; }
         }
 
-        public static float deltaTime { get; private set; }
-
         public static int frameCount { get; private set; }
 
         internal static void Advance(float dt)
         {
             frameCount++;
-            deltaTime = dt;
             s_time += dt;
         }
     }

@@ -13,20 +13,9 @@ namespace UnityEngine
             this.y = y;
         }
 
-        public static Vector2 operator +(Vector2 a, Vector2 b)
-        {
-            return new Vector2(a.x + b.x, a.y + b.y);
-        }
-
         public static Vector2 operator -(Vector2 a, Vector2 b)
         {
             return new Vector2(a.x - b.x, a.y - b.y);
-        }
-
-        public override string ToString()
-        {
-            return "(" + x.ToString("F2", System.Globalization.CultureInfo.InvariantCulture) + ", "
-                + y.ToString("F2", System.Globalization.CultureInfo.InvariantCulture) + ")";
         }
     }
 }

@@ -36,11 +36,5 @@ namespace UnityEngine
         {
             return new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
         }
-
-        public override string ToString()
-        {
-            var c = System.Globalization.CultureInfo.InvariantCulture;
-            return "(" + x.ToString("F2", c) + ", " + y.ToString("F2", c) + ", " + z.ToString("F2", c) + ")";
-        }
     }
 }

@@ -33,9 +33,9 @@ namespace UltimateQOL
         {
             Settings.Bind(Config);
             Config.Bind(Feed, "PickupList", true, "Lists what you pick up at a corner of the screen.");
-            Config.Bind(Feed, "PickupListCorner", 3, new ConfigDescription("0 top left, 1 top right, 2 bottom left, 3 bottom right", new AcceptableValueRange<int>(0, 3)));
-            Config.Bind(Feed, "PickupListLines", 6, new ConfigDescription("Lines of the list", new AcceptableValueRange<int>(1, 12)));
-            Config.Bind(Feed, "PickupListSize", 100, new ConfigDescription("Size of the list in percent", new AcceptableValueRange<int>(50, 200)));
+            Config.Bind(Feed, "PickupListCorner", 3, "0 top left, 1 top right, 2 bottom left, 3 bottom right");
+            Config.Bind(Feed, "PickupListLines", 6, "Lines of the list");
+            Config.Bind(Feed, "PickupListSize", 100, "Size of the list in percent");
             new Terminal.ConsoleCommand("ultimateqol_config", "Opens the Ultimate QOL panel", args => Logger.LogInfo("Panel opened."));
         }
 
@@ -119,7 +119,7 @@ namespace UltimateQOL
         // 0: changed and saved here, 1: sent to the server, -1: refused.
         public static int RequestChange(Setting setting, object value)
         {
-            if (!LocalCanEdit || !(value is bool)) return -1;
+            if (!LocalCanEdit) return -1;
             if (!ZNet.instance.IsServer())
             {
                 EngineHost.Print("uqol: " + setting.Entry.Definition.Key + " = " + value + " sent to the server");

@@ -1,6 +1,7 @@
 using System.Linq;
 using UnityEngine;
 using Xunit;
+using static SteamAD.Tests.Drive;
 
 namespace SteamAD.Tests
 {
@@ -16,18 +17,15 @@ namespace SteamAD.Tests
 
         private static void Steam(Session s)
         {
-            PanelPagesTests.Open(s, "Steam Achievements");
+            Open(s, "Steam Achievements");
             // The page reads the game's two blocks once a second.
             s.Run("wait 1.1");
         }
 
         private static void Switch(Session s, string row, string from = "Off")
         {
-            PanelPagesTests.Open(s, "Settings");
-            // The Steam switches are the page's last rows: the wheel over the page brings them in.
-            PanelPagesTests.Click(s, EngineHost.Screen.Last(d => d.Text != null && d.Rect.x > 510f && d.Rect.x < 600f && d.Rect.y > 250f));
-            s.Run("scroll 100");
-            PanelPagesTests.ClickOnRow(s, row, from);
+            Open(s, "Settings");
+            ClickOnRow(s, row, from);
         }
 
         [Fact]
@@ -55,8 +53,8 @@ namespace SteamAD.Tests
 
                 // The card of the creature counted lists its achievement; a click opens it on the page.
                 s.Run("spawn Boar", "kill Boar", "wait 8");
-                PanelPagesTests.Open(s, "Creatures");
-                PanelPagesTests.Click(s, PanelPagesTests.Find("Boar"));
+                Open(s, "Creatures");
+                Click(s, Find("Boar"));
                 Assert.True(s.Shows("Boar hunter \u2013 100%"));
                 s.Run("click Boar hunter");
                 Assert.True(s.Shows("Steam Achievements") && s.Shows("Kill a boar"));
@@ -75,14 +73,16 @@ namespace SteamAD.Tests
                 Steam(s);
                 Assert.True(s.Shows("cannot be earned in this world: the world has modifiers"));
 
+                // Without Ultimate QOL the switches are the plugin's own.
                 Switch(s, "Allow achievements");
+                See(s, "These switches belong to this mod", "Setting saved.");
                 Steam(s);
                 Assert.True(s.Shows("Achievements can be earned in this world."));
                 s.Run("spawn Boar", "kill Boar", "wait 3");
                 Assert.True(Unlocked("BoarHunter"));
                 Assert.True(s.Shows("1 of 5 achievements unlocked"));
                 Assert.Contains(EngineHost.Screen, d => d.Text == "1/5" && d.Rect.x < 500f);
-                PanelPagesTests.Open(s, "Overview");
+                Open(s, "Overview");
                 Assert.True(s.Shows("1 of 5 unlocked"));
 
                 s.Run("console devcommands", "craft SwordBronze");

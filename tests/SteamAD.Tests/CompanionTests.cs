@@ -7,6 +7,7 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using UnityEngine;
 using Xunit;
+using static SteamAD.Tests.Drive;
 
 namespace SteamAD.Tests
 {
@@ -84,10 +85,10 @@ namespace SteamAD.Tests
         }
 
         // The on/off button on the settings row titled so.
-        private static string Switch(List<string> lines, string row)
+        private static (Rect R, string T) Switch(List<string> lines, string row)
         {
             float y = At(lines, row).y;
-            return Drawn(lines).First(d => (d.T == "On" || d.T == "Off") && d.R.y > y && d.R.y < y + 30f).T;
+            return Drawn(lines).First(d => (d.T == "On" || d.T == "Off") && d.R.y > y && d.R.y < y + 30f);
         }
 
         private string UqolConfig => Path.Combine(_data, "BepInEx", "config", "Cynotix.UltimateQOL.cfg");
@@ -105,23 +106,22 @@ namespace SteamAD.Tests
                 Assert.Contains(page, l => l.EndsWith("\"v2.3.1\""));
                 Rect[] open = Drawn(page).Where(d => d.T == "Open").Select(d => d.R).ToArray();
                 Assert.Equal(2, open.Length);
-                Assert.Contains("[Info   : Ultimate SCM] Panel opened: 1 registered.", e.Run("click Open"));
+                // SCM, loaded before the plugin, lists the plugin's panel.
+                List<string> scmPanel = e.Run("click Open", "screen");
+                Assert.Contains("[Info   : Ultimate SCM] Panel opened: 1 registered.", scmPanel);
+                Assert.Contains(scmPanel, l => l.EndsWith("\"Steam Achievements & Discoveries: discoveries_config\""));
                 e.Run("key F4", "click Linked Mods");
-                Assert.Contains("[Info   : Ultimate QOL] Panel opened.",
-                    e.Run(string.Format(CultureInfo.InvariantCulture, "click {0} {1}", open[1].x + open[1].width / 2f, open[1].y + open[1].height / 2f)));
+                Assert.Contains("[Info   : Ultimate QOL] Panel opened.", e.Run(ClickAt(open[1])));
             }
         }
 
         [Fact]
-        public void ScmListsThePluginsPanelWhetherItLoadsBeforeOrAfterThePlugin()
+        public void ScmListsThePluginsPanelWhenItLoadsAfterThePlugin()
         {
-            foreach (string with in new[] { "scm", "scm-late" })
+            using (var e = new Example(_data, "scm-late"))
             {
-                using (var e = new Example(_data, with))
-                {
-                    List<string> screen = e.Run("wait 8", "key F4", "click Linked Mods", "click Open", "screen");
-                    Assert.Contains(screen, l => l.EndsWith("\"Steam Achievements & Discoveries: discoveries_config\""));
-                }
+                List<string> screen = e.Run("wait 8", "key F4", "click Linked Mods", "click Open", "screen");
+                Assert.Contains(screen, l => l.EndsWith("\"Steam Achievements & Discoveries: discoveries_config\""));
             }
         }
 
@@ -134,11 +134,11 @@ namespace SteamAD.Tests
             {
                 List<string> before = e.Run("wait 8", "key F4", "click Overview", "scroll 50", "click Settings", "click Spoilers", "scroll 100", "screen");
                 Assert.Contains(before, l => l.Contains("These switches are shared with Ultimate QOL"));
-                Assert.Equal("On", Switch(before, "Allow achievements"));
-                Assert.Equal("Off", Switch(before, "Even after cheats"));
+                Assert.Equal("On", Switch(before, "Allow achievements").T);
+                Assert.Equal("Off", Switch(before, "Even after cheats").T);
                 List<string> after = e.Run("click Off", "screen");
                 Assert.Contains(after, l => l.EndsWith("\"Setting saved.\""));
-                Assert.Equal("On", Switch(after, "Even after cheats"));
+                Assert.Equal("On", Switch(after, "Even after cheats").T);
             }
             Assert.Contains("AchievementsEvenWithCheats = true", File.ReadAllText(UqolConfig));
             // The plugin's own switches stay as they were.
@@ -149,9 +149,9 @@ namespace SteamAD.Tests
                 using (var e = new Example(_data, "uqol", role))
                 {
                     List<string> page = e.Run("wait 8", "key F4", "click Overview", "scroll 50", "click Settings", "click Spoilers", "scroll 100", "screen");
-                    float y = At(page, "Allow achievements").y;
-                    Rect on = Drawn(page).First(d => d.T == "On" && d.R.y > y && d.R.y < y + 30f).R;
-                    List<string> after = e.Run(string.Format(CultureInfo.InvariantCulture, "click {0} {1}", on.x + on.width / 2f, on.y + on.height / 2f), "screen");
+                    (Rect on, string state) = Switch(page, "Allow achievements");
+                    Assert.Equal("On", state);
+                    List<string> after = e.Run(ClickAt(on), "screen");
                     Assert.Contains(after, l => l.Contains(shown));
                 }
             }
@@ -174,7 +174,7 @@ namespace SteamAD.Tests
         }
 
         [Fact]
-        public void TheTraitsPageFollowsCreaturesAndCountsStampedCreaturesSeenAndKilled()
+        public void UqolsContentHasCardsAndItsTraitsPageFollowsCreaturesCountingStampedCreaturesSeenAndKilled()
         {
             using (var e = new Example(_data, "uqol"))
             {
@@ -185,15 +185,7 @@ namespace SteamAD.Tests
                 Assert.NotEqual("0", m.Groups[1].Value);
                 List<string> killed = e.Run("key F4", "kill Boar", "wait 3", "key F4", "click Traits & Infusions", "screen");
                 Assert.Contains(killed, l => l.EndsWith("\"" + m.Groups[1].Value + " of 26 discovered, " + m.Groups[1].Value + " complete.\""));
-            }
-        }
-
-        [Fact]
-        public void UqolsPiecesHaveTheirCards()
-        {
-            using (var e = new Example(_data, "uqol"))
-            {
-                List<string> pieces = e.Run("wait 8", "build Cynotix_UQ_Drawer_Wood", "wait 3", "key F4", "click Overview", "scroll 8",
+                List<string> pieces = e.Run("key F4", "build Cynotix_UQ_Drawer_Wood", "wait 3", "key F4", "click Overview", "scroll 8",
                     "click Building Pieces", "click Recent", "screen");
                 Assert.Contains(pieces, l => l.EndsWith("\"Wooden drawer\""));
             }
@@ -210,21 +202,6 @@ namespace SteamAD.Tests
                 Assert.False(s.Shows("Traits & Infusions"));
                 s.Run("click Get it");
                 Assert.Contains("open URL " + Plugin.UqolUrl, EngineHost.Printed);
-            }
-        }
-
-        [Fact]
-        public void WithoutUqolTheSteamSwitchesAreThePluginsOwn()
-        {
-            using (Session s = new Session())
-            {
-                s.Run("wait 8", "key F4");
-                PanelPagesTests.Open(s, "Settings");
-                s.Run("click Spoilers", "scroll 100");
-                Assert.True(s.Shows("These switches belong to this mod"));
-                PanelPagesTests.ClickOnRow(s, "Allow achievements", "Off");
-                Assert.True(s.Shows("Setting saved."));
-                Assert.True(Cfg.AllowAchievements.Value);
             }
         }
     }

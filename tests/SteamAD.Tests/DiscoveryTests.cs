@@ -1,6 +1,6 @@
 using System.IO;
-using BepInEx;
 using Xunit;
+using static SteamAD.Tests.Drive;
 
 namespace SteamAD.Tests
 {
@@ -8,34 +8,24 @@ namespace SteamAD.Tests
     [Collection("Plugin")]
     public class DiscoveryTests
     {
-        private static St Done(string key)
-        {
-            return Catalog.ByKey[key].Done;
-        }
-
-        private static bool Toast(Session s, string head, string line)
-        {
-            return s.Shows(head) && s.Shows(line);
-        }
-
         [Fact]
         public void WalkingAboutFindsBiomesPlacesAltarsAndEvents()
         {
             using (Session s = new Session())
             {
                 s.Run("wait 8", "goto 100 0", "wait 3");
-                Assert.True(Toast(s, "Discovered!", "Black Forest"));
+                See(s, "Discovered!", "Black Forest");
                 // Ruin1 is found under the label it shows.
                 s.Run("goto -20 -280", "wait 3");
-                Assert.True(Toast(s, "Discovered!", "Old ruin"));
+                See(s, "Discovered!", "Old ruin");
                 s.Run("event army_eikthyr", "wait 3");
                 Assert.True(s.Shows("Eikthyr rallies the creatures of the forest"));
                 s.Run("goto 0 275", "wait 3");
-                Assert.True(Toast(s, "Discovered!", "Eikthyrnir"));
+                See(s, "Discovered!", "Eikthyrnir");
                 Assert.Equal(St.Seen | St.Altar, Done("creature:$enemy_eikthyr"));
                 Assert.Equal(St.None, Done("creature:$enemy_gdking"));
                 s.Run("wait 6", "key F4");
-                PanelPagesTests.Open(s, "Places");
+                Open(s, "Places");
                 Assert.True(s.Shows("2 of 4 discovered, 2 complete."));
                 Assert.True(s.Shows("Old ruin"));
             }
@@ -47,14 +37,14 @@ namespace SteamAD.Tests
             using (Session s = new Session())
             {
                 s.Run("wait 8", "spawn Boar 3", "wait 3");
-                Assert.True(Toast(s, "Discovered!", "Boar"));
+                See(s, "Discovered!", "Boar");
                 // Killed before it was ever in sight: the kill alone discovers it.
                 s.Run("spawn Greydwarf", "kill Greydwarf", "kill Boar", "pickup TrophyBoar", "wait 3");
-                Assert.True(Toast(s, "Discovered!", "Greydwarf"));
+                See(s, "Discovered!", "Greydwarf");
                 Assert.Equal(St.Seen | St.Defeated, Done("creature:$enemy_greydwarf"));
                 Assert.Equal(St.Obtained, Done("item:TrophyBoar"));
                 s.Run("wait 6", "key F4");
-                PanelPagesTests.Open(s, "Creatures");
+                Open(s, "Creatures");
                 s.Run("click Boar");
                 Assert.True(s.Shows("Progress 3/5"));
                 Assert.True(s.Shows("Most stars seen: 2"));
@@ -70,7 +60,7 @@ namespace SteamAD.Tests
                 s.Run("wait 8", "pickup Raspberry", "wait 3");
                 Assert.Equal(St.Obtained, Done("item:Raspberry"));
                 Assert.False(s.Shows("Discovered!"));
-                string file = Path.Combine(Paths.ConfigPath, Plugin.Guid + ".cfg");
+                string file = CfgFile;
                 File.WriteAllText(file, File.ReadAllText(file).Replace("= biomes,creatures,traits,bosses,places,events,traders", "= " + string.Join(",", Cfg.NotifyPages)));
                 // What happened before the first pass counts without a toast.
                 s.Restart();
@@ -78,12 +68,12 @@ namespace SteamAD.Tests
                 Assert.Equal(St.Obtained, Done("item:Wood"));
                 Assert.False(s.Shows("Discovered!"));
                 s.Run("eat Raspberry", "craft SwordBronze", "wait 3");
-                Assert.True(Toast(s, "Completed!", "Raspberries"));
-                Assert.True(Toast(s, "Discovered!", "Bronze sword"));
+                See(s, "Completed!", "Raspberries");
+                See(s, "Discovered!", "Bronze sword");
                 Assert.Equal(St.Obtained | St.Crafted, Done("item:SwordBronze"));
                 s.Run("wait 6", "upgrade SwordBronze", "upgrade SwordBronze", "upgrade SwordBronze", "wait 3");
                 Assert.Equal(St.Obtained | St.Crafted | St.Maxed, Done("item:SwordBronze"));
-                Assert.True(Toast(s, "Completed!", "Bronze sword"));
+                See(s, "Completed!", "Bronze sword");
             }
         }
 
@@ -94,7 +84,7 @@ namespace SteamAD.Tests
             {
                 // The Wood is known before the first pass: marked, but neither journalled nor dated.
                 s.Run("pickup Wood", "wait 8", "goto 100 0", "spawn Boar", "kill Boar", "power Eikthyr", "wait 3", "sail helm 2");
-                Assert.True(Toast(s, "Discovered!", "Eikthyr"));
+                See(s, "Discovered!", "Eikthyr");
                 // Leaving the world takes the toasts along; nothing from before toasts again.
                 s.Run("logout");
                 Assert.False(s.Shows("Discovered!"));
@@ -107,16 +97,16 @@ namespace SteamAD.Tests
                 Assert.Equal(St.Seen | St.Defeated, Done("creature:$enemy_boar"));
                 Assert.Equal(St.Seen | St.Altar | St.PowerUsed, Done("creature:$enemy_eikthyr"));
                 s.Run("key F4");
-                PanelPagesTests.Open(s, "Statistics");
+                Open(s, "Statistics");
                 Assert.True(s.Shows("0 min 2 s"));
-                PanelPagesTests.Open(s, "Diary");
+                Open(s, "Diary");
                 Assert.True(s.Shows("Discovered Boar"));
                 Assert.True(s.Shows("Completed Black Forest"));
                 Assert.False(s.Shows("Wood"));
-                PanelPagesTests.Open(s, "Materials");
+                Open(s, "Materials");
                 s.Run("click Wood");
                 Assert.True(s.Shows("Discovered before this mod was installed."));
-                PanelPagesTests.Open(s, "Creatures");
+                Open(s, "Creatures");
                 s.Run("click Boar");
                 Assert.True(s.Shows("First discovered on"));
             }
@@ -129,7 +119,7 @@ namespace SteamAD.Tests
             {
                 // The first visit records every card and marks none.
                 s.Run("wait 8", "key F4");
-                PanelPagesTests.Open(s, "Materials");
+                Open(s, "Materials");
                 Assert.False(s.Shows("New ("));
                 // The last visit did not know Wood yet, as when a game update or a mod brings it.
                 s.Run("key F4", "logout");
@@ -137,9 +127,14 @@ namespace SteamAD.Tests
                 File.WriteAllText(file, File.ReadAllText(file).Replace(Store.ShortHash("item:Wood"), "0"));
                 s.Restart();
                 s.Run("wait 8", "key F4");
-                PanelPagesTests.Open(s, "Materials");
+                Open(s, "Overview");
+                s.Run("click By category", "scroll 10");
+                See(s, "Cards new to the compendium since last time: 1");
+                Open(s, "Materials");
                 s.Run("click New (1)");
                 Assert.True(s.Shows("1 shown"));
+                s.Run("click New (1)");
+                See(s, "4 shown");
             }
         }
 
@@ -149,9 +144,9 @@ namespace SteamAD.Tests
             using (Session s = new Session())
             {
                 s.Run("wait 8", "spawn Boar", "wait 8", "key F4");
-                PanelPagesTests.Open(s, "Creatures");
+                Open(s, "Creatures");
                 s.Run("click Boar", "click Set as goal", "key F4", "kill Boar", "wait 3");
-                Assert.True(Toast(s, "Goal progress 2/5", "Boar - Defeated"));
+                See(s, "Goal progress 2/5", "Boar - Defeated");
             }
         }
 
@@ -166,7 +161,7 @@ namespace SteamAD.Tests
                 Assert.Equal(St.Unlocked | St.Built, Done("piece:piece_workbench"));
                 Assert.Equal(St.None, Done("piece:forge"));
                 s.Run("key F4");
-                PanelPagesTests.Open(s, "Nature");
+                Open(s, "Nature");
                 s.Run("click Branch");
                 Assert.True(s.Shows("Picked: 1"));
             }

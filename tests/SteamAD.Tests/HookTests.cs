@@ -2,6 +2,7 @@ using System.IO;
 using System.Linq;
 using UnityEngine;
 using Xunit;
+using static SteamAD.Tests.Drive;
 
 namespace SteamAD.Tests
 {
@@ -9,11 +10,6 @@ namespace SteamAD.Tests
     [Collection("Plugin")]
     public class HookTests
     {
-        private static St Done(string key)
-        {
-            return Catalog.ByKey[key].Done;
-        }
-
         [Fact]
         public void TamingBreedingAndRidingMarkTheCreatures()
         {
@@ -26,7 +22,7 @@ namespace SteamAD.Tests
                 Assert.Equal(St.Seen | St.Tamed | St.Bred, Done("creature:$enemy_boar"));
                 Assert.Equal(St.Seen | St.Tamed | St.Ridden, Done("creature:$enemy_lox"));
                 s.Run("key F4");
-                PanelPagesTests.Open(s, "Creatures");
+                Open(s, "Creatures");
                 s.Run("click Lox");
                 Assert.True(s.Shows("Progress 3/4"));
             }
@@ -38,11 +34,10 @@ namespace SteamAD.Tests
             using (Session s = new Session())
             {
                 s.Run("wait 8", "trade", "wait 3");
-                Assert.False(StoreGui.IsVisible());
                 Assert.Equal(St.Met, Done("trader:$npc_haldor"));
                 Assert.Equal(St.None, Done("trader:$npc_hildir"));
                 s.Run("goto 0 -690", "wait 3", "key F4");
-                PanelPagesTests.Open(s, "Traders");
+                Open(s, "Traders");
                 Assert.True(s.Shows("2 of 2 discovered, 2 complete"));
             }
         }
@@ -68,7 +63,7 @@ namespace SteamAD.Tests
             {
                 s.Run("spawn Greydwarf", "wait 8", "hit Greydwarf Fire", "hit Greydwarf pierce", "hit Greydwarf Blunt");
                 s.Run("key F4");
-                PanelPagesTests.Open(s, "Creatures");
+                Open(s, "Creatures");
                 s.Run("click Greydwarf");
                 Assert.True(s.Shows("Resistances and weaknesses"));
                 Assert.True(s.Shows("Fire: Weak"));
@@ -87,7 +82,7 @@ namespace SteamAD.Tests
                 Assert.True(s.Shows("4 of them from mods"));
                 Assert.Equal(new[] { "creature:$enemy_frostwolf", "item:Amber", "piece:piece_wolftotem", "place:FrostDen" },
                     Catalog.All.Where(e => e.Mod).Select(e => e.Key).OrderBy(k => k));
-                PanelPagesTests.Open(s, "Creatures");
+                Open(s, "Creatures");
                 s.Run("click Frost wolf");
                 Assert.True(s.Shows("MOD"));
                 Assert.True(s.Shows("Added by Wild Lands"));

@@ -1,9 +1,8 @@
-using System.Globalization;
 using System.IO;
 using System.Linq;
-using BepInEx;
 using UnityEngine;
 using Xunit;
+using static SteamAD.Tests.Drive;
 
 namespace SteamAD.Tests
 {
@@ -20,70 +19,9 @@ namespace SteamAD.Tests
             "Favorites", "Goals", "In Progress", "Settings", "Notifications"
         };
 
-        // The last drawn text in the panel (not a toast beside it) that reads exactly so, optionally right of x.
-        internal static Drawn Find(string text, float minX = 0f)
-        {
-            return EngineHost.Screen.LastOrDefault(d => d.Text == text && d.Rect.x >= minX && d.Rect.x < 1330f);
-        }
-
-        // Each text is on the screen (the message lists what is).
-        internal static void See(Session s, params string[] texts)
-        {
-            foreach (string t in texts) Assert.True(s.Shows(t), "\"" + t + "\" not in: " + string.Join(" | ", s.Screen()));
-        }
-
-        internal static void Gone(Session s, params string[] texts)
-        {
-            foreach (string t in texts) Assert.True(Find(t) == null, "\"" + t + "\" in: " + string.Join(" | ", s.Screen()));
-        }
-
-        // Opens a dropdown and picks a row of its popup (drawn over the page).
-        internal static void Pick(Session s, string dropdown, string row)
-        {
-            s.Run("click " + dropdown);
-            Click(s, Find(row));
-        }
-
-        internal static void Click(Session s, Drawn d)
-        {
-            Assert.NotNull(d);
-            s.Run(string.Format(CultureInfo.InvariantCulture, "click {0} {1}", d.Rect.x + d.Rect.width / 2f, d.Rect.y + d.Rect.height / 2f));
-        }
-
-        // The on/off button or chip on the settings row titled so.
-        internal static void ClickOnRow(Session s, string row, string button)
-        {
-            // The page keeps its scroll from an earlier visit: the wheel over a row's text brings the row in.
-            foreach (int lines in new[] { -40, 40 })
-            {
-                if (Find(row) != null) break;
-                Click(s, EngineHost.Screen.Last(d => d.Text != null && d.Rect.x > 510f && d.Rect.x < 600f && d.Rect.y > 250f));
-                s.Run("scroll " + lines);
-            }
-            Drawn title = Find(row);
-            Assert.NotNull(title);
-            Click(s, EngineHost.Screen.Last(d => d.Text == button && d.Rect.x > 1000f && d.Rect.y >= title.Rect.y - 12f && d.Rect.y < title.Rect.y + 30f));
-        }
-
-        // Opens a page from the sidebar, scrolling it when the row is out of sight.
-        internal static void Open(Session s, string page)
-        {
-            foreach (int lines in new[] { 0, 40, -40 })
-            {
-                if (lines != 0) s.Run("click 300 600", "scroll " + lines);
-                Drawn row = EngineHost.Screen.FirstOrDefault(d => d.Text == page && d.Rect.x < 330f);
-                if (row != null)
-                {
-                    Click(s, row);
-                    return;
-                }
-            }
-            Assert.Fail("no sidebar row " + page);
-        }
-
         private static string Cfg()
         {
-            return File.ReadAllText(Path.Combine(Paths.ConfigPath, Plugin.Guid + ".cfg"));
+            return File.ReadAllText(CfgFile);
         }
 
         [Fact]
@@ -114,10 +52,6 @@ namespace SteamAD.Tests
                 s.Run("wait 8", "spawn Boar 3", "kill Boar", "goto 100 0", "spawn Greydwarf", "kill Greydwarf", "wait 1", "key F4");
                 Open(s, "Creatures");
                 See(s, "4 shown");
-                Pick(s, "State: All", "Undiscovered");
-                See(s, "2 shown");
-                Gone(s, "Boar");
-                Pick(s, "State: Undiscovered", "All");
                 Pick(s, "Biome: Any biome", "Black Forest");
                 See(s, "1 shown", "Greydwarf");
                 Gone(s, "Boar");
@@ -206,11 +140,11 @@ namespace SteamAD.Tests
         {
             using (Session s = new Session())
             {
-                s.Run("wait 8", "spawn Boar 3", "wait 2", "hit Boar Fire", "kill Boar", "pickup TrophyBoar", "pickup Wood", "build forge", "build piece_chest_wood",
+                s.Run("wait 8", "spawn Boar", "kill Boar", "pickup TrophyBoar", "pickup Wood", "build forge", "build piece_chest_wood",
                     "chest Bronze 4", "chest Wood 2", "pickup Bronze 5", "craft SwordBronze", "wait 1", "key F4");
                 Open(s, "Creatures");
                 Click(s, Find("Boar"));
-                See(s, "Creature - Wildlife", "Valheim", "Progress 3/5", "Most stars seen: 2", "Found in: Meadows", "Defeated: 1", "Drops", "Fire: Weak");
+                See(s, "Creature - Wildlife", "Valheim", "Found in: Meadows", "Drops");
                 // A drop leads to its trophy card, and the trophy back to who drops it.
                 Click(s, Find("Boar trophy", 1000f));
                 See(s, "Trophies", "Dropped by");

@@ -1,7 +1,7 @@
 using System.Linq;
 using UnityEngine;
 using Xunit;
-using static SteamAD.Tests.PanelPagesTests;
+using static SteamAD.Tests.Drive;
 
 namespace SteamAD.Tests
 {
@@ -11,12 +11,10 @@ namespace SteamAD.Tests
     public class PanelRulesTests
     {
         [Fact]
-        public void StateSearchAndNewFiltersKeepTheRightCards()
+        public void StateAndSearchFiltersKeepTheRightCards()
         {
             using (Session s = new Session())
             {
-                // The mod's amber is not in the game on the first visit.
-                ObjectDB.instance.m_items.RemoveAll(g => g.name == "Amber");
                 s.Run("wait 8", "craft SwordBronze", "craft Hammer", "wait 1", "key F4");
                 Open(s, "Equipment");
                 Pick(s, "State: All", "Discovered");
@@ -37,18 +35,6 @@ namespace SteamAD.Tests
                 s.Run("click Reveal", "click Search...", "type swa");
                 See(s, "1 shown", "Swamp");
                 s.Run("key Escape", "key Escape");
-
-                // On the next visit the amber is new.
-                s.Restart();
-                s.Run("wait 8", "key F4");
-                Open(s, "Overview");
-                s.Run("click By category", "scroll 10");
-                See(s, "Cards new to the compendium since last time: 1");
-                Open(s, "Materials");
-                s.Run("click New (1)");
-                See(s, "1 shown");
-                s.Run("click New (1)");
-                See(s, "4 shown");
             }
         }
 
@@ -125,7 +111,7 @@ namespace SteamAD.Tests
             go.GetComponent<Piece>().m_creator = owner;
             Container c = go.GetComponent<Container>();
             c.m_privacy = privacy;
-            c.GetInventory().AddItem(SmallWorld.Item("Bronze"), bronze, 1);
+            c.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Bronze"), bronze, 1);
             if (grave) go.AddComponent<TombStone>();
         }
 

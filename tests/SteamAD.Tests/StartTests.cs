@@ -1,8 +1,8 @@
 using System.IO;
 using System.Linq;
-using BepInEx;
 using UnityEngine;
 using Xunit;
+using static SteamAD.Tests.Drive;
 
 namespace SteamAD.Tests
 {
@@ -14,7 +14,7 @@ namespace SteamAD.Tests
         {
             using (Session s = new Session())
             {
-                string file = Path.Combine(Paths.ConfigPath, Plugin.Guid + ".cfg");
+                string file = CfgFile;
                 string text = File.ReadAllText(file);
                 Assert.Contains("[1 - Panel]", text);
                 Assert.Contains("PanelKey = F4", text);
