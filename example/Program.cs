@@ -16,7 +16,7 @@ using UnityEngine;
 
 internal static class Program
 {
-    private const string Usage = "commands: wait SECONDS | frames N | key NAME | click TEXT | click X Y | scroll LINES | type TEXT | screen | console LINE | language NAME | skill NAME LEVEL | explore METRES | chest ITEM [COUNT] | tame | breed | ride | trade | vegvisir | summon | hit PREFAB DAMAGETYPE | read"
+    private const string Usage = "commands: wait SECONDS | frames N | key NAME | click TEXT | click X Y | scroll LINES | type TEXT | screen | console [LINE] | language NAME | skill NAME LEVEL | explore METRES | chest ITEM [COUNT] | tame | breed | ride | trade | vegvisir | summon | hit PREFAB DAMAGETYPE | read"
         + " | goto X Z | spawn PREFAB [LEVEL] | despawn PREFAB | kill PREFAB | pickup ITEM [N] | craft ITEM | upgrade ITEM | eat ITEM | build PIECE"
         + " | pick PREFAB | event [NAME] | sail helm|crew SECONDS | power BOSS | save | logout | login";
 
@@ -405,13 +405,20 @@ internal static class Program
     }
 
     // Opens the game's console, runs the line through it and shows what the console printed; the console
-    // is closed again afterwards if it is still open (as the player would close it).
+    // is closed again afterwards if it is still open (as the player would close it). Without a line the
+    // console opens, or closes when it is open.
     private static void RunConsole(string line)
     {
         global::Console console = global::Console.instance;
         if (console == null)
         {
             Print("the game has no console");
+            return;
+        }
+        if (line.Length == 0)
+        {
+            console.SetVisible(!global::Console.IsVisible());
+            EngineHost.Frames(2);
             return;
         }
         console.SetVisible(true);

@@ -72,7 +72,7 @@ public class Character : MonoBehaviour
     {
     }
 
-    // A hit lands: each kind of damage it carries counts after this creature's modifier for that
+    // A hit lands (the player is the only attacker here): each kind of damage it carries counts after this creature's modifier for that
     // kind; with no health left the creature dies.
     public void Damage(HitData hit)
     {
@@ -80,6 +80,7 @@ public class Character : MonoBehaviour
         {
             return;
         }
+        Game.instance.GetPlayerProfile().Stats.Inc(PlayerStatType.EnemyHits, 1f);
         foreach (HitData.DamageType t in System.Enum.GetValues(typeof(HitData.DamageType)))
         {
             m_health -= hit.m_damage.Get(t) * HitData.Factor(m_damageModifiers.GetModifier(t));
@@ -101,6 +102,10 @@ public class Character : MonoBehaviour
         }
         PlayerProfile.PlayerStats stats = Game.instance.GetPlayerProfile().Stats;
         stats.Inc(PlayerStatType.EnemyKills, 1f);
+        if (m_boss)
+        {
+            stats.Inc(PlayerStatType.BossKills, 1f);
+        }
         stats.Inc(stats.m_enemyStats[0], Utils.GetPrefabName(gameObject));
         CharacterDrop drop = GetComponent<CharacterDrop>();
         if (drop != null)

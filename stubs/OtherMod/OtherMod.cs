@@ -22,6 +22,8 @@ public class WildLandsPlugin : BaseUnityPlugin
             shared.m_name = "$item_amber";
             shared.m_itemType = ItemDrop.ItemData.ItemType.Material;
             shared.m_icons = new[] { SmallWorld.Icon("Amber") };
+            // What a picked-up or dropped Amber is made from: the prefab, once the database holds it.
+            g.GetComponent<ItemDrop>().m_itemData.m_dropPrefab = ObjectDB.instance.GetItemPrefab("Amber") ?? g;
         });
         GameObject wolf = SmallWorld.Prefab("Frostwolf", g =>
         {
@@ -56,6 +58,8 @@ public class WildLandsPlugin : BaseUnityPlugin
             m_quantity = 1,
             m_prefab = den
         });
+        // The world generates one den, in the mountains.
+        Location.Register(SmallWorld.Spawn("FrostDen", new Vector3(300f, 0f, 300f)).GetComponent<Location>());
     }
 }
 

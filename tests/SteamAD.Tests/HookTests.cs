@@ -78,10 +78,13 @@ namespace SteamAD.Tests
         {
             using (Session s = new Session())
             {
-                s.Run("spawn Frostwolf", "wait 8", "key F4");
+                s.Run("spawn Frostwolf", "wait 8", "pickup Amber", "goto 300 300", "wait 3", "key F4");
                 Assert.True(s.Shows("4 of them from mods"));
                 Assert.Equal(new[] { "creature:$enemy_frostwolf", "item:Amber", "piece:piece_wolftotem", "place:FrostDen" },
                     Catalog.All.Where(e => e.Mod).Select(e => e.Key).OrderBy(k => k));
+                // The mod's item and its place are found like the game's own.
+                Assert.Equal(St.Obtained, Done("item:Amber") & St.Obtained);
+                Assert.Equal(St.Seen, Done("place:FrostDen"));
                 Open(s, "Creatures");
                 s.Run("click Frost wolf");
                 Assert.True(s.Shows("MOD"));

@@ -47,10 +47,9 @@ namespace SteamAD.Tests
                 s.Run("key F4", "wait 0.5", "key Escape");
                 Assert.False(s.Shows("Overview"));
 
-                global::Console.instance.SetVisible(true);
-                s.Run("key F4");
+                s.Run("console", "key F4");
                 Assert.False(s.Shows("Overview"));
-                global::Console.instance.SetVisible(false);
+                s.Run("console");
             }
         }
     }
