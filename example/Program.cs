@@ -322,11 +322,13 @@ internal static class Program
                 Game.instance.SavePlayerProfile(false);
                 break;
             case "logout":
-                // The player leaves the world (the game saves the character) and the game goes on a moment.
+                // The player leaves the world (the game saves the character and unloads the world) and the game goes on a moment.
                 SmallWorld.DespawnPlayer();
+                SmallWorld.UnloadWorld();
                 EngineHost.Frames(2);
                 break;
             case "login":
+                SmallWorld.LoadWorld();
                 SmallWorld.SpawnPlayer();
                 break;
             default:

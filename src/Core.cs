@@ -246,14 +246,14 @@ namespace SteamAD
 
         /// <summary>
         /// Instance ids and per-world sets don't carry over to another world, so all of them are
-        /// dropped. Traders stay: after a respawn in the same world theirs do not start again, and
-        /// Observe drops destroyed ones.
+        /// dropped.
         /// </summary>
         private static void LeaveWorld()
         {
             _lastPlayer = null;
             Primed = false;
             _evalPos = -1;
+            Traders.Clear();
             _altarChecked.Clear();
             _locPrefab.Clear();
             _charEntry.Clear();

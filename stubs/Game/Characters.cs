@@ -233,11 +233,32 @@ public class Player : Humanoid
         // A recipe is learned once all its materials are known.
         foreach (Recipe recipe in ObjectDB.instance.m_recipes)
         {
-            if (recipe.m_item != null && System.Array.TrueForAll(recipe.m_resources, r => m_knownMaterial.Contains(r.m_resItem.m_itemData.m_shared.m_name)))
+            if (recipe.m_item != null && KnowsAll(recipe.m_resources))
             {
                 AddKnownRecipe(recipe);
             }
         }
+        // So is a piece that a carried tool builds; the known recipes hold its name too.
+        foreach (ItemDrop.ItemData tool in m_inventory.m_inventory)
+        {
+            if (tool.m_shared.m_buildPieces == null)
+            {
+                continue;
+            }
+            foreach (GameObject go in tool.m_shared.m_buildPieces.m_pieces)
+            {
+                Piece piece = go.GetComponent<Piece>();
+                if (KnowsAll(piece.m_resources))
+                {
+                    m_knownRecipes.Add(piece.m_name);
+                }
+            }
+        }
+    }
+
+    private bool KnowsAll(Piece.Requirement[] resources)
+    {
+        return System.Array.TrueForAll(resources, r => m_knownMaterial.Contains(r.m_resItem.m_itemData.m_shared.m_name));
     }
 
     public void AddKnownRecipe(Recipe recipe)

@@ -50,6 +50,8 @@ public static class SmallWorld
 
     // Everything Create and Spawn made, destroyed by Destroy.
     private static readonly List<UnityEngine.Object> s_objects = new List<UnityEngine.Object>();
+    // The live instances Spawn placed in the world.
+    private static readonly List<GameObject> s_placed = new List<GameObject>();
     // Prefab name -> what puts its components on a GameObject (used for the prefab and for every
     // live instance, so instances look like their prefab).
     private static readonly Dictionary<string, Action<GameObject>> s_makers = new Dictionary<string, Action<GameObject>>();
@@ -129,6 +131,7 @@ public static class SmallWorld
             UnityEngine.Object.Destroy(s_objects[i]);
         }
         s_objects.Clear();
+        s_placed.Clear();
         s_makers.Clear();
         s_items.Clear();
         s_icons.Clear();
@@ -177,6 +180,7 @@ public static class SmallWorld
             throw new ArgumentException("SmallWorld.Spawn: no prefab named " + prefab);
         }
         GameObject go = Track(new GameObject(prefab + "(Clone)"));
+        s_placed.Add(go);
         go.transform.position = position;
         make(go);
         Character c = go.GetComponent<Character>();
@@ -227,7 +231,31 @@ public static class SmallWorld
             CraftingStation.s_allStations.Remove(station);
         }
         s_objects.Remove(go);
+        s_placed.Remove(go);
         UnityEngine.Object.Destroy(go);
+    }
+
+    // The player has left: the world unloads and its placed objects leave the scene. The game keeps
+    // them in its world data; the stand-in keeps each object as it is.
+    public static void UnloadWorld()
+    {
+        foreach (GameObject go in s_placed)
+        {
+            go.SetActive(false);
+        }
+    }
+
+    // The world loads again for the player entering it: each placed object starts afresh.
+    public static void LoadWorld()
+    {
+        foreach (GameObject go in s_placed)
+        {
+            foreach (MonoBehaviour mb in go.GetComponentsInChildren<MonoBehaviour>(true))
+            {
+                mb.m_started = false;
+            }
+            go.SetActive(true);
+        }
     }
 
     // ------------------------------------------------------------------ character save
@@ -527,6 +555,8 @@ public static class SmallWorld
         Player p = g.AddComponent<Player>();
         p.m_name = "$player";
         p.m_faction = Character.Faction.Players;
+        // The game's camera follows the player: here it stands where the player does, looking along +z.
+        g.AddComponent<Camera>();
     }
 
     private static Character MakeCharacter(GameObject g, string token, Character.Faction faction, bool boss, params string[] drops)

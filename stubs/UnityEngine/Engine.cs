@@ -241,11 +241,16 @@ namespace UnityEngine
 
         // ---------------------------------------------------------------- reset ----
 
-        /// <summary>Destroys every object (so that what still holds one sees null) and forgets all scripts and coroutines.</summary>
+        /// <summary>
+        /// Destroys every object (so that what still holds one sees null) and forgets all scripts and coroutines.
+        /// What is kept out of unloading (HideAndDontSave) stays, as do the plugin's statics that hold it.
+        /// </summary>
         internal static void DestroyAll()
         {
-            foreach (var o in new List<Object>(s_objects.Values)) Object.Destroy(o);
-            s_objects.Clear();
+            foreach (var o in new List<Object>(s_objects.Values))
+            {
+                if (o.hideFlags != HideFlags.HideAndDontSave) Object.Destroy(o);
+            }
             s_behaviours.Clear();
             s_coroutines.Clear();
         }

@@ -116,6 +116,20 @@ namespace SteamAD.Tests
         }
 
         [Fact]
+        public void LinkedModsCardsDrawTheirIconsAndAnIconThatIsNoPngFallsBackToTheInitial()
+        {
+            using (var e = new Example(_data, "scm", "uqol"))
+            {
+                // Both packages are installed by now; SCM's icon is spoilt before the page first draws it.
+                e.Run("wait 8");
+                File.WriteAllText(Path.Combine(_data, "BepInEx", "plugins", "Cynotix-Ultimate_SCM", "icon.png"), "not a png");
+                List<string> page = e.Run("key F4", "click Linked Mods", "screen");
+                Rect initial = Drawn(page).Single(d => d.T == "U" && d.R.x > 500f).R;
+                Assert.True(Math.Abs(initial.y - At(page, "Ultimate SCM").y) < 40f);
+            }
+        }
+
+        [Fact]
         public void ScmListsThePluginsPanelWhenItLoadsAfterThePlugin()
         {
             using (var e = new Example(_data, "scm-late"))

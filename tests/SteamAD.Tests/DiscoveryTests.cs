@@ -32,6 +32,20 @@ namespace SteamAD.Tests
         }
 
         [Fact]
+        public void CreaturesBeyondEightMetresAreSeenOnlyAheadOfThePlayer()
+        {
+            using (Session s = new Session())
+            {
+                // The Boar stands 20 m ahead, the Greydwarf 20 m behind, then 6 m behind.
+                s.Run("wait 8", "spawn Boar", "goto 0 -15", "wait 3", "spawn Greydwarf", "goto 0 10", "wait 3");
+                Assert.Equal(St.Seen, Done("creature:$enemy_boar"));
+                Assert.Equal(St.None, Done("creature:$enemy_greydwarf"));
+                s.Run("goto 0 -4", "wait 3");
+                Assert.Equal(St.Seen, Done("creature:$enemy_greydwarf"));
+            }
+        }
+
+        [Fact]
         public void CreaturesAreSeenWithTheirStarsDefeatedAndTheirTrophiesKept()
         {
             using (Session s = new Session())
@@ -90,6 +104,9 @@ namespace SteamAD.Tests
                 Assert.False(s.Shows("Discovered!"));
                 s.Run("login", "wait 11");
                 Assert.False(s.Shows("Discovered!"));
+                // The world loaded again: its trader, first met now, starts afresh and is met.
+                s.Run("goto 100 -295", "wait 3");
+                See(s, "Discovered!", "Haldor");
                 s.Restart();
                 s.Run("wait 11");
                 Assert.False(s.Shows("Discovered!"));
@@ -151,6 +168,23 @@ namespace SteamAD.Tests
         }
 
         [Fact]
+        public void PiecesAreUnlockedOnceACarriedToolBuildsThemAndTheirMaterialsAreKnown()
+        {
+            using (Session s = new Session())
+            {
+                s.Run("wait 8", "craft Hammer", "pickup Wood 20", "wait 3", "key F4");
+                Open(s, "Building Pieces");
+                See(s, "2 of 4 discovered, 0 complete.");
+                s.Run("click Workbench");
+                See(s, "Progress 1/2", "Unlocked");
+                Assert.Equal(St.Unlocked, Done("piece:piece_chest_wood"));
+                Assert.Equal(St.None, Done("piece:forge"));
+                s.Run("key F4", "pickup Bronze", "wait 3");
+                Assert.Equal(St.Unlocked, Done("piece:forge"));
+            }
+        }
+
+        [Fact]
         public void RecipesPiecesAndNatureMarkTheirSteps()
         {
             using (Session s = new Session())
@@ -159,7 +193,6 @@ namespace SteamAD.Tests
                 Assert.Equal(St.Learned | St.Ingredients | St.Crafted, Done("recipe:Recipe_Hammer"));
                 Assert.Equal(St.Learned | St.Ingredients, Done("recipe:Recipe_SwordBronze"));
                 Assert.Equal(St.Unlocked | St.Built, Done("piece:piece_workbench"));
-                Assert.Equal(St.None, Done("piece:forge"));
                 s.Run("key F4");
                 Open(s, "Nature");
                 s.Run("click Branch");

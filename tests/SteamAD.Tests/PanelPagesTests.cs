@@ -29,10 +29,10 @@ namespace SteamAD.Tests
         {
             using (Session s = new Session())
             {
-                // A click outside the panel leaves the page for the home screen: the title in the middle
-                // of the content, the tip in the footer.
+                // A click outside the panel leaves the page for the home screen: the logo at its own size
+                // in the middle of the content (x 496 to 1334, y 149 to 758), the tip in the footer.
                 s.Run("wait 8", "key F4", "click 50 50");
-                Assert.NotNull(EngineHost.Screen.FirstOrDefault(d => d.Text == "Steam Achievements & Discoveries" && d.Rect.x > 600f && d.Rect.y > 300f));
+                Assert.Contains(EngineHost.Screen, d => d.ToString() == "texture (659,327 512x256)");
                 See(s, "Tip: click a card");
                 foreach (string page in SidebarPages)
                 {
@@ -319,6 +319,30 @@ namespace SteamAD.Tests
                 Assert.False(SteamAD.Cfg.TrackWorld.Value || SteamAD.Cfg.ShowMods.Value || SteamAD.Cfg.ScanModNames.Value || SteamAD.Cfg.GridView.Value);
                 See(s, "Off");
             }
+        }
+
+        [Fact]
+        public void ToastsChimeOnceABurstSmallForADiscoveryBigForACompletionAndNotWithTheSoundOff()
+        {
+            using (Session s = new Session())
+            {
+                s.Run("wait 8", "spawn Boar", "spawn Greydwarf", "wait 3");
+                Assert.Equal(new[] { "sound SAD.chime 7717 samples at (0, 0, 0) volume 0.5" }, Sounds());
+                s.Run("kill Greydwarf", "pickup TrophyGreydwarf", "wait 3");
+                See(s, "Completed!");
+                Assert.Equal("sound SAD.chime 14553 samples at (0, 0, 0) volume 0.5", Sounds().Last());
+                s.Run("key F4");
+                Open(s, "Notifications");
+                ClickOnRow(s, "Sound", "On");
+                s.Run("key F4", "goto 100 0", "wait 3");
+                See(s, "Black Forest");
+                Assert.Equal(2, Sounds().Length);
+            }
+        }
+
+        private static string[] Sounds()
+        {
+            return EngineHost.Printed.Where(l => l.StartsWith("sound ")).ToArray();
         }
 
         [Fact]
