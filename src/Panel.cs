@@ -812,7 +812,7 @@ namespace SteamAD
                         if (e.Mod && !Cfg.ShowMods.Value) continue;
                         total++;
                         EntryState st = e.State;
-                        // Any state other than Locked counts as discovered. Complete entries are
+                        // Any state other than Unknown counts as discovered. Complete entries are
                         // counted in both totals.
                         if (st != EntryState.Unknown) disc++;
                         if (st == EntryState.Complete) complete++;

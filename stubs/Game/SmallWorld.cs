@@ -1,6 +1,6 @@
 // Stand-in for the game's classes (the game assembly is not available here), written from the
 // plugin's callers: the small example world the stand-in game builds for the example program and
-// the tests (jobs.md "W1", extended so every card page holds at least two cards where it can).
+// the tests, with at least two cards on every card page where it can.
 //
 // The map (Heightmap.FindBiome): the x axis is cut into 100 m bands, z does not matter.
 //   x < -50 Ocean | -50..50 Meadows | 50..150 BlackForest | 150..250 Swamp | 250..350 Mountain

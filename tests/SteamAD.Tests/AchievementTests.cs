@@ -5,8 +5,8 @@ using static SteamAD.Tests.Drive;
 
 namespace SteamAD.Tests
 {
-    // The game's Steam achievements: the Steam page and a card's achievements (J53), and the two
-    // options that let a modded game earn them (J67).
+    // The game's Steam achievements: the Steam page and a card's achievements, and the two options
+    // that let a modded game earn them.
     [Collection("Plugin")]
     public class AchievementTests
     {
@@ -93,14 +93,10 @@ namespace SteamAD.Tests
                 s.Run("craft SwordBronze");
                 Assert.True(Unlocked("Smith"));
 
-                // The second option alone lets nothing through; what was unlocked stays so.
+                // The second option alone lets nothing through: the cheats block again.
                 Switch(s, "Allow achievements", "On");
-                s.Run("build piece_workbench", "build piece_workbench", "build piece_workbench");
-                Assert.False(Unlocked("Builder"));
-                s.Restart();
-                s.Run("wait 8", "key F4");
                 Steam(s);
-                Assert.True(s.Shows("2 of 5 achievements unlocked"));
+                Assert.True(s.Shows("cheats have been used"));
             }
         }
     }

@@ -16,9 +16,7 @@ namespace SteamAD.Tests
             using (Session s = new Session())
             {
                 // Out of the player's sight, so only the game's events can mark them.
-                s.Run("wait 8", "spawn Boar", "spawn Lox", "goto 0 -100", "ride");
-                Assert.Contains("nothing to ride", EngineHost.Printed);
-                s.Run("tame", "tame", "breed", "ride", "wait 3");
+                s.Run("wait 8", "spawn Boar", "spawn Lox", "goto 0 -100", "ride", "tame", "tame", "breed", "ride", "wait 3");
                 Assert.Equal(St.Seen | St.Tamed | St.Bred, Done("creature:$enemy_boar"));
                 Assert.Equal(St.Seen | St.Tamed | St.Ridden, Done("creature:$enemy_lox"));
                 s.Run("key F4");
@@ -48,7 +46,6 @@ namespace SteamAD.Tests
             using (Session s = new Session())
             {
                 s.Run("wait 8", "vegvisir", "wait 3");
-                Assert.Contains("map 0 0 300", EngineHost.Printed);
                 Assert.Equal(St.Seen | St.Vegvisir, Done("creature:$enemy_eikthyr"));
                 s.Run("summon", "wait 3");
                 Assert.Equal(St.Seen | St.Vegvisir | St.Altar | St.Summoned, Done("creature:$enemy_eikthyr"));

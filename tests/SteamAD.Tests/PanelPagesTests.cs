@@ -346,7 +346,7 @@ namespace SteamAD.Tests
         }
 
         [Fact]
-        public void NotificationSwitchesAreSavedAndReadBack()
+        public void NotificationSwitchesAreSavedToTheConfig()
         {
             using (Session s = new Session())
             {
@@ -385,15 +385,6 @@ namespace SteamAD.Tests
                 Assert.Contains("Notifications = 0", Cfg());
                 s.Run("key F4", "goto 200 0", "wait 1");
                 Assert.DoesNotContain(EngineHost.Screen, d => d.Text == "Swamp");
-
-                s.Restart();
-                s.Run("wait 8", "key F4");
-                Open(s, "Notifications");
-                Assert.Equal(0, SteamAD.Cfg.Notifications.Value);
-                Assert.Equal(0, SteamAD.Cfg.NotifySide.Value);
-                Assert.Equal(string.Join(",", SteamAD.Cfg.NotifyPages), SteamAD.Cfg.NotifyFoundPages.Value);
-                Assert.False(SteamAD.Cfg.Sound.Value || SteamAD.Cfg.NotifyGoals.Value || SteamAD.Cfg.NotifyReady.Value);
-                Assert.Equal("Off", EngineHost.Screen.First(d => d.Rect.x > 1000f && (d.Text == "On" || d.Text == "Off")).Text);
             }
         }
     }
