@@ -58,8 +58,8 @@ internal static class Catalog
     private static bool _spawnBiomes;
     /// <summary>
     /// Returns false on the first call after a reset and starts the clock. After that it returns
-    /// true once 3 ms have passed and restarts the clock, so each resumed slice gets a fresh 3 ms
-    /// window.
+    /// true once 3 ms have passed and resets the clock, so the time between frames does not count
+    /// and each resumed slice gets a fresh 3 ms window.
     /// </summary>
     private static bool OverBudget()
     {
@@ -71,7 +71,6 @@ internal static class Catalog
 
         if (Clock.ElapsedMilliseconds < BudgetMs) return false;
         Clock.Reset();
-        Clock.Start();
         return true;
     }
     // Spawn biomes resolved yet?

@@ -300,6 +300,8 @@ namespace SteamAD
                 _znet = net;
                 long uid = 0;
                 try { uid = ZNet.instance != null ? ZNet.instance.GetWorldUID() : 0L; } catch { }
+                // No real number yet, so it is read again next time.
+                if (uid == 0) _znet = null;
                 if (uid == 0)
                 {
                     // The game may send back 0 while it gets ready, so a number made from
@@ -313,8 +315,6 @@ namespace SteamAD
                     }
                     catch { }
                 }
-                // Nothing yet, so it is read again next time.
-                if (uid == 0) _znet = null;
                 if (uid != _world)
                 {
                     // The old world's places are saved under the old key before the key changes,

@@ -612,7 +612,8 @@ namespace SteamAD
             if (AnyMods(page))
             {
                 int o = FlowDropdown(_capOrigin, _originLabels, ps.Origin, "origin", ps.Origin != 0);
-                if (o >= 0) { ps.Origin = o; ps.Scroll = 0f; }
+                // The game's own cards hide the mod dropdown, so its filter goes too.
+                if (o >= 0) { ps.Origin = o; ps.Scroll = 0f; if (o == 1) ps.ModFilter = null; }
             }
             DrawExtraFilters(page, ps);
             // подгруппа страницы

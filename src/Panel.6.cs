@@ -391,7 +391,11 @@ namespace SteamAD
             }
             foreach (string k in Store.WorldPlaces.Set)
             {
-                if (k.StartsWith("loc:", StringComparison.Ordinal)) locs++;
+                // A mod's place counts only while mods are shown, as in the total below.
+                if (k.StartsWith("loc:", StringComparison.Ordinal))
+                {
+                    if (Cfg.ShowMods.Value || !Catalog.PlaceByPrefab.TryGetValue(k.Substring(4), out Entry pe) || !pe.Mod) locs++;
+                }
                 else if (k.StartsWith("trader:", StringComparison.Ordinal)) traders++;
             }
             // Place entries live in the catalog; places from mods only count

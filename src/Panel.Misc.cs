@@ -497,7 +497,7 @@ namespace SteamAD
             }
 
             // the names at the top of each list, each counted once
-            int box = PlayerView.Version * 31 + Translation.Version * 7 + (Cfg.ShowMods.Value ? 1 : 0);
+            int box = (PlayerView.Version * 31 + Translation.Version * 7 + (Cfg.ShowMods.Value ? 1 : 0)) * 31 + Catalog.Version;
             // Both top lists are rebuilt only on a signature change, or when none exist yet.
             if (box != _topSig || _topKills == null) { _topSig = box; _topKills = Top(PlayerView.Kills, true, TSearch); _topCrafts = Top(PlayerView.Crafted, false, TSearch); }
             List<TopItem> tk = _topKills, tc = _topCrafts;

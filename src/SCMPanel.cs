@@ -54,6 +54,8 @@ internal static class SCMPanel
                 AppDomain.CurrentDomain.AssemblyLoad += OnAssemblyLoad;
             }
         }
+        // SCM may have loaded between the first try and the hook, so the queue is tried once more.
+        FlushPending();
     }
 
     private static void OnAssemblyLoad(object sender, AssemblyLoadEventArgs args)

@@ -13,7 +13,11 @@ namespace SteamAD.Tests
         {
             using (Session s = new Session())
             {
-                s.Run("wait 8", "goto 100 0", "wait 3");
+                // The game gives the world's number once it is ready; the places found are kept under it.
+                ZNet.instance.m_worldUID = 0;
+                s.Run("wait 1");
+                ZNet.instance.m_worldUID = SmallWorld.WorldUID;
+                s.Run("wait 7", "goto 100 0", "wait 3");
                 See(s, "Discovered!", "Black Forest");
                 // Ruin1 is found under the label it shows.
                 s.Run("goto -20 -280", "wait 3");
@@ -28,6 +32,9 @@ namespace SteamAD.Tests
                 Open(s, "Places");
                 Assert.True(s.Shows("2 of 4 discovered, 2 complete."));
                 Assert.True(s.Shows("Old ruin"));
+                s.Run("key F4", "logout", "login", "wait 8", "key F4");
+                Open(s, "World");
+                See(s, "Places found", "2 / 4");
             }
         }
 

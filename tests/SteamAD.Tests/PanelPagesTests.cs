@@ -66,7 +66,11 @@ namespace SteamAD.Tests
                 Pick(s, "Origin: Mods", "All");
                 Pick(s, "Mod: Any mod", "Wild Lands");
                 See(s, "1 shown");
-                Pick(s, "Mod: Wild Lands", "Any mod");
+                // The game's own cards drop the mod filter, whose dropdown they hide.
+                Pick(s, "Origin: All", "Valheim");
+                See(s, "3 shown");
+                Pick(s, "Origin: Valheim", "All");
+                See(s, "Mod: Any mod");
                 s.Run("click Recent");
                 See(s, "2 shown");
                 s.Run("click Recent");

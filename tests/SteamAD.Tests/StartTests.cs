@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using System.Threading;
 using UnityEngine;
 using Xunit;
 using static SteamAD.Tests.Drive;
@@ -38,7 +39,16 @@ namespace SteamAD.Tests
                 Assert.Contains(EngineHost.Printed, l => l.Contains("still being prepared"));
                 Assert.False(s.Shows("Overview"));
 
-                s.Run("wait 8", "key F4");
+                // Frames that take their time still leave the build 3 ms each: a few frames, not one a card.
+                while (!Catalog.Building) EngineHost.Frames(1);
+                int frames = 0;
+                for (; !Catalog.Ready; frames++)
+                {
+                    Thread.Sleep(5);
+                    EngineHost.Frames(1);
+                }
+                Assert.InRange(frames, 1, 20);
+                s.Run("key F4");
                 Assert.True(s.Shows("Overview"));
                 Assert.True(s.Shows("cards in the compendium"));
                 s.Run("key F4");
