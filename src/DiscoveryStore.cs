@@ -300,10 +300,10 @@ namespace SteamAD
                 _znet = net;
                 long uid = 0;
                 try { uid = ZNet.instance != null ? ZNet.instance.GetWorldUID() : 0L; } catch { }
-                // No real number yet, so it is read again next time.
-                if (uid == 0) _znet = null;
                 if (uid == 0)
                 {
+                    // No real number yet, so it is read again next time.
+                    _znet = null;
                     // The game may send back 0 while it gets ready, so a number made from
                     // the world name stands in meanwhile.
                     try
