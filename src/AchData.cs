@@ -83,7 +83,7 @@ namespace SteamAD
         {
             if (!Ready || game.Count != All.Count) return false;
             for (int i = 0; i < game.Count; i++)
-                if (!ReferenceEquals(game[i], All[i].A)) return false;
+                if (!ReferenceEquals(game[i], All[i].Achievement)) return false;
             return true;
         }
 
@@ -95,7 +95,7 @@ namespace SteamAD
                 Achievement ach = game[i];
                 AchInfo a = new AchInfo
                 {
-                    A = ach,
+                    Achievement = ach,
                     Id = !string.IsNullOrEmpty(ach.m_id) ? ach.m_id : ach.m_name ?? "",
                     Secret = ach.m_secret,
                     Icon = ach.m_icon,
@@ -117,7 +117,7 @@ namespace SteamAD
             if (s.Source == FromGeneral) s.Stat = r.m_stat.ToString();
             else s.Stat = string.IsNullOrEmpty(r.m_prefab) ? null : r.m_prefab;
             // A step with nothing to read cannot be compared; it follows the card's unlock instead.
-            s.Compare = s.Source != FromNone && s.Stat != null;
+            s.Comparable = s.Source != FromNone && s.Stat != null;
             return s;
         }
 
@@ -218,13 +218,13 @@ namespace SteamAD
                 AchInfo a = All[i];
                 if (a.NameVersion != Translation.Version) changed |= ResolveTexts(a);
 
-                bool isUnlocked = a.A.m_unlocked;
+                bool isUnlocked = a.Achievement.m_unlocked;
                 int done = 0;
                 float sum = 0f;
                 for (int k = 0; k < a.Steps.Count; k++)
                 {
                     AchStep s = a.Steps[k];
-                    if (s.Compare)
+                    if (s.Comparable)
                     {
                         s.Have = PlayerView.Value(MapOf(s.Source), s.Stat);
                         s.Done = Meets(s.Have, s.Op, s.Need);
@@ -275,7 +275,7 @@ namespace SteamAD
         private static float StepFraction(AchStep s)
         {
             if (s.Done) return 1f;
-            if (!s.Compare || s.Need <= 0f) return 0f;
+            if (!s.Comparable || s.Need <= 0f) return 0f;
             if (s.Op != RequirementOperator.GreaterOrEqual && s.Op != RequirementOperator.Greater) return 0f;
             return Mathf.Min(0.99f, Mathf.Clamp01(s.Have / s.Need));
         }
@@ -283,7 +283,7 @@ namespace SteamAD
         /// <summary>"3/10" for a count towards a target, "3 (&lt;= 5)" for the other comparisons, "" when nothing is read.</summary>
         private static string Progress(AchStep s)
         {
-            if (!s.Compare) return "";
+            if (!s.Comparable) return "";
             switch (s.Op)
             {
                 case RequirementOperator.Greater: return Num(s.Have) + " (> " + Num(s.Need) + ")";
@@ -313,9 +313,9 @@ namespace SteamAD
         private static bool ResolveTexts(AchInfo a)
         {
             string name;
-            bool resolved = GameAccess.TryName(a.A.m_name, out name) && !string.IsNullOrEmpty(name);
+            bool resolved = GameAccess.TryName(a.Achievement.m_name, out name) && !string.IsNullOrEmpty(name);
             if (!resolved) name = GameAccess.Humanize(a.Id.TrimStart('$'));
-            string desc = Names.Token(a.A.m_description, "");
+            string desc = Names.Token(a.Achievement.m_description, "");
             bool changed = !string.Equals(name, a.Name, StringComparison.Ordinal) || !string.Equals(desc, a.Desc, StringComparison.Ordinal);
             a.Name = name;
             a.Desc = desc;

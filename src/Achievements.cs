@@ -31,7 +31,7 @@ namespace SteamAD
         /// <summary>
         /// Defaults to true.
         /// </summary>
-        internal bool Compare = true;
+        internal bool Comparable = true;
     }
 
     /// <summary>
@@ -40,7 +40,7 @@ namespace SteamAD
     /// </summary>
     internal sealed class AchInfo
     {
-        internal Achievement A;
+        internal Achievement Achievement;
         internal string Id = "", ObjectName = "", Name = "", Desc = "";
         internal bool Secret, Unlocked, Dynamic;
         internal Sprite Icon, IconLocked;

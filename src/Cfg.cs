@@ -117,9 +117,9 @@ namespace SteamAD
             // The overall mode allows 0..2, while the per-kind options below also allow -1 to
             // defer to it.
             Spoilers = c.Bind("2 - Discoveries", "SpoilerMode", 0,
-                new ConfigDescription("0 = no spoilers (undiscovered content is shown as ?), 1 = hints (a little information about what is missing), 2 = reveal everything. Looking at a card never counts as discovering it.", new AcceptableValueRange<int>(0, 2)));
+                new ConfigDescription("0 = no spoilers (undiscovered content is shown as ?), 1 = hints (a little information about what is missing), 2 = reveal everything. Looking at a card never counts as discovering it.", new AcceptableValueRange<int>(0, Spoiler.Full)));
             var sp = new ConfigDescription("-1 = follow SpoilerMode, 0 = no spoilers, 1 = hints, 2 = reveal everything, only for this kind of content.",
-                new AcceptableValueRange<int>(-1, 2));
+                new AcceptableValueRange<int>(-1, Spoiler.Full));
             SpoilBosses = c.Bind("2 - Discoveries", "SpoilerBosses", -1, sp);
             SpoilCreatures = c.Bind("2 - Discoveries", "SpoilerCreatures", -1, sp);
             SpoilWorld = c.Bind("2 - Discoveries", "SpoilerWorld", -1, sp);

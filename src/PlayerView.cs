@@ -10,7 +10,7 @@ namespace SteamAD
         /// <summary>
         /// The player passed to the last Refresh.
         /// </summary>
-        internal static Player P;
+        internal static Player LastPlayer;
         /// <summary>
         /// Bumped on each Refresh so readers can tell the data changed.
         /// </summary>
@@ -53,7 +53,7 @@ namespace SteamAD
         internal static void Refresh(Player p)
         {
             Version++;
-            P = p;
+            LastPlayer = p;
             // When a read fails, the previous set is kept rather than emptied.
             Trophies = ReadSet(TrophyField, p) ?? Trophies;
             Materials = ReadSet(MaterialField, p) ?? Materials;

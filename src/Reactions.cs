@@ -20,10 +20,10 @@ namespace SteamAD
         private static readonly string[] TypeTokens = { "$inventory_blunt", "$inventory_slash", "$inventory_pierce", "$inventory_chop", "$inventory_pickaxe",
             "$inventory_fire", "$inventory_frost", "$inventory_lightning", "$inventory_poison", "$inventory_spirit" };
         // HitData's modifier names; remembered as index+1 (0 = not revealed).
-        private static readonly string[] Mods = { "Normal", "Resistant", "VeryResistant", "SlightlyResistant", "Weak", "VeryWeak", "SlightlyWeak", "Immune" };
+        private static readonly string[] ModifierNames = { "Normal", "Resistant", "VeryResistant", "SlightlyResistant", "Weak", "VeryWeak", "SlightlyWeak", "Immune" };
 
         /// <summary>
-        /// One byte per damage kind for each entry: 0 = not revealed, otherwise the Mods index plus
+        /// One byte per damage kind for each entry: 0 = not revealed, otherwise the ModifierNames index plus
         /// one.
         /// </summary>
         private static readonly Dictionary<Entry, byte[]> Known = new Dictionary<Entry, byte[]>();
@@ -80,11 +80,11 @@ namespace SteamAD
                 if (cut <= 0 || (cut2 = token.LastIndexOf('|', cut - 1)) <= 0) continue;
                 if (!int.TryParse(token.Substring(cut2 + 1, cut - cut2 - 1), NumberStyles.Integer, CultureInfo.InvariantCulture, out ti) ||
                     !int.TryParse(token.Substring(cut + 1), NumberStyles.Integer, CultureInfo.InvariantCulture, out mi)) continue;
-                // Out-of-range indexes are dropped so they can never index past a slot or the Mods
+                // Out-of-range indexes are dropped so they can never index past a slot or the ModifierNames
                 // array.
-                if (ti < 0 || ti >= Types.Length || mi < 0 || mi >= Mods.Length) continue;
+                if (ti < 0 || ti >= Types.Length || mi < 0 || mi >= ModifierNames.Length) continue;
                 if (!Catalog.ByKey.TryGetValue(token.Substring(0, cut2), out e)) continue;       // mod removed: kept on file, ignored
-                // Saved as the bare Mods index, held in memory plus one; a second token for the
+                // Saved as the bare ModifierNames index, held in memory plus one; a second token for the
                 // same entry and kind overwrites the first.
                 Slot(e)[ti] = (byte)(mi + 1);
             }
@@ -152,7 +152,7 @@ namespace SteamAD
                 // Only kinds this hit actually carried count; a modifier for damage not dealt
                 // stays unrevealed.
                 if (seen[i] != 0 || Amount(d, i) <= 0f) continue;
-                int m = Array.IndexOf(Mods, dm.GetModifier(Types[i]).ToString());
+                int m = Array.IndexOf(ModifierNames, dm.GetModifier(Types[i]).ToString());
                 if (m < 0) continue;                                // a modifier without a listed name is not recorded
                 seen[i] = (byte)(m + 1);
                 // Written as the bare index; Ensure adds the one back when loading.
@@ -181,15 +181,15 @@ namespace SteamAD
             CheckLanguage();
             // Separate caches because reveal mode adds the prefab's modifiers to the same entry.
             Dictionary<Entry, string[]> texts = reveal ? RevealTexts : Texts;
-            string[] line;
-            if (texts.TryGetValue(e, out line)) return line.Length == 0 ? null : line;
+            string[] lines;
+            if (texts.TryGetValue(e, out lines)) return lines.Length == 0 ? null : lines;
             byte[] seen;
             // seen stays null for a creature never hit; the loop below allows for that.
             Known.TryGetValue(e, out seen);
-            int[] rung = new int[Types.Length];
+            int[] levels = new int[Types.Length];
             bool any = false;
-            for (int i = 0; i < rung.Length; i++)
-                if (seen != null && seen[i] != 0) { rung[i] = seen[i]; any = true; }
+            for (int i = 0; i < levels.Length; i++)
+                if (seen != null && seen[i] != 0) { levels[i] = seen[i]; any = true; }
             if (reveal)
             {
                 Character prefab = null;
@@ -205,12 +205,12 @@ namespace SteamAD
                 if (prefab != null)
                 {
                     HitData.DamageModifiers dm = prefab.m_damageModifiers;
-                    for (int i = 0; i < rung.Length; i++)
+                    for (int i = 0; i < levels.Length; i++)
                     {
                         // A modifier revealed by hits is kept over the prefab's value.
-                        if (rung[i] != 0) continue;
-                        int m = Array.IndexOf(Mods, dm.GetModifier(Types[i]).ToString());
-                        if (m > 0) { rung[i] = m + 1; any = true; }    // Normal (0) is not worth showing on every card
+                        if (levels[i] != 0) continue;
+                        int m = Array.IndexOf(ModifierNames, dm.GetModifier(Types[i]).ToString());
+                        if (m > 0) { levels[i] = m + 1; any = true; }    // Normal (0) is not worth showing on every card
                     }
                 }
             }
@@ -219,12 +219,12 @@ namespace SteamAD
             if (!any) { texts[e] = None; return null; }
             List<string> list = new List<string>(Types.Length);
             // Lines follow the order of Types, not the order of discovery.
-            for (int i = 0; i < rung.Length; i++)
-                if (rung[i] != 0)
-                    list.Add(GameAccess.Name(TypeTokens[i], Types[i].ToString()) + ": " + Translation.T("res_" + Mods[rung[i] - 1]));
-            line = list.ToArray();
-            texts[e] = line;
-            return line;
+            for (int i = 0; i < levels.Length; i++)
+                if (levels[i] != 0)
+                    list.Add(GameAccess.Name(TypeTokens[i], Types[i].ToString()) + ": " + Translation.T("res_" + ModifierNames[levels[i] - 1]));
+            lines = list.ToArray();
+            texts[e] = lines;
+            return lines;
         }
     }
 }

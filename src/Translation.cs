@@ -23,7 +23,7 @@ namespace SteamAD
         private static readonly Dictionary<string, string> Active = new Dictionary<string, string>(StringComparer.Ordinal);
 
         private static string _folder;
-        private static string _loaded;
+        private static string _loadedLanguage;
 
         // Raised by Refresh() when the active language really changes, and by Bump().
         internal static int Version;
@@ -34,13 +34,13 @@ namespace SteamAD
             bool hasFiles = File.Exists(Path.Combine(_folder, "English.json"));
             if (!hasFiles) Plugin.Warn("The Translations folder was not found next to the DLL (" + _folder + "): the English texts built into the DLL are used.");
             Load(ReadLanguage("English"), EnglishTexts);
-            // With _loaded cleared, Refresh below always loads the language and raises Version,
+            // With _loadedLanguage cleared, Refresh below always loads the language and raises Version,
             // even on a repeated Initialize.
-            _loaded = null;
+            _loadedLanguage = null;
             Refresh();
         }
 
-        internal static string Current { get { return _loaded ?? "English"; } }
+        internal static string Current { get { return _loadedLanguage ?? "English"; } }
 
         // Reads a file's text into the given dictionary.
         internal static void ParseInto(string json, Dictionary<string, string> into) { Load(json, into); }
@@ -54,8 +54,8 @@ namespace SteamAD
             string lang = Normalize(GameAccess.SelectedLanguage());
             // The same language again means no reload and no Version change, so nothing is
             // rebuilt.
-            if (lang == _loaded) return;
-            _loaded = lang;
+            if (lang == _loadedLanguage) return;
+            _loadedLanguage = lang;
             Active.Clear();
             if (!string.Equals(lang, "English", StringComparison.Ordinal)) Load(ReadLanguage(lang), Active);
             Version++;

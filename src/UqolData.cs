@@ -23,14 +23,14 @@ namespace SteamAD
 
         // ---------------------------------------------------------------------
         // Presence
-        private static BepInEx.PluginInfo _info;
+        private static PluginInfo _info;
         private static bool _infoTried;
         private static string _folder;
         private static float _nextInfo;       // re-look-up by then, if the first missed
 
         // Null when absent. `ModName` for captions, `Info` for whether any of
         // these features should appear at all.
-        internal static BepInEx.PluginInfo Info
+        internal static PluginInfo Info
         {
             get
             {
@@ -43,7 +43,7 @@ namespace SteamAD
                     try
                     {
                         if (BepInEx.Bootstrap.Chainloader.PluginInfos
-                                .TryGetValue(Integration.UqolGuid, out BepInEx.PluginInfo found))
+                                .TryGetValue(Integration.UqolGuid, out PluginInfo found))
                             _info = found;
                     }
                     catch { }
@@ -68,7 +68,7 @@ namespace SteamAD
                 // Only a found folder is cached; a null result is worked out again on the next
                 // call.
                 if (_folder != null) return _folder;
-                BepInEx.PluginInfo info = Info;
+                PluginInfo info = Info;
                 if (info == null || string.IsNullOrEmpty(info.Location)) return null;
                 try { _folder = Path.GetDirectoryName(info.Location); }
                 catch { _folder = null; }
