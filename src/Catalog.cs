@@ -55,7 +55,7 @@ internal static class Catalog
     internal static int Version;
     private static ObjectDB _db;
     private static ZNetScene _scene;
-    private static bool _spawnBiomes;
+    private static bool _spawnResolved;
     /// <summary>
     /// Returns false on the first call after a reset and starts the clock. After that it returns
     /// true once 3 ms have passed and resets the clock, so the time between frames does not count
@@ -74,7 +74,7 @@ internal static class Catalog
         return true;
     }
     // Spawn biomes resolved yet?
-    internal static bool SpawnResolved => _spawnBiomes;
+    internal static bool SpawnResolved => _spawnResolved;
     /// <summary>
     ///     True exactly when the built catalog belongs to the world the client IS PLAYING - unlike Building/Progress,
     ///     which only mean "a build is running".
@@ -106,7 +106,7 @@ internal static class Catalog
         PieceByToken.Clear();
         NatureByToken.Clear();
         PlaceByGroup.Clear();
-        _spawnBiomes = false;
+        _spawnResolved = false;
         HasTraitCards = false;
     }
     private static void Add(Entry e)
@@ -230,7 +230,7 @@ internal static class Catalog
                 var info = pair.Value;
                 if (info == null || info.Instance == null || info.Metadata == null ||
                     string.Equals(info.Metadata.GUID, "com.jotunn.jotunn", StringComparison.OrdinalIgnoreCase) ||
-                    string.Equals(info.Metadata.GUID, "Cynotix.SteamAchievementsDiscoveries", StringComparison.OrdinalIgnoreCase))
+                    string.Equals(info.Metadata.GUID, Plugin.Guid, StringComparison.OrdinalIgnoreCase))
                     continue;
                 var a = info.Instance.GetType().Assembly;
                 // The first plugin seen for an assembly names it. A null Name falls back to the
@@ -262,9 +262,8 @@ internal static class Catalog
                     {
                         // Every MonoBehaviour on the tree, not just the root - a wrapper component can be vanilla
                         // while the mod's scripts hang off children.
-                        var behaviours = p.GetComponentsInChildren<MonoBehaviour>(true);
-                        foreach (var b in behaviours)
-                            if (b != null && map.TryGetValue(b.GetType().Assembly, out var names)) { e.ModName = names; break; }
+                        foreach (var b in p.GetComponentsInChildren<MonoBehaviour>(true))
+                            if (b != null && map.TryGetValue(b.GetType().Assembly, out var modName)) { e.ModName = modName; break; }
                     }
                 }
                 catch { }
@@ -402,8 +401,8 @@ internal static class Catalog
             // Fader never gets the Vegvisir state.
             if (prefab != "Fader") e.Applicable |= St.Vegvisir;
         }
-        var tp = new List<string>();
-        var tt = new List<string>();
+        var trophyPrefabs = new List<string>();
+        var trophyTokens = new List<string>();
         var drops = RF.Obj(go.GetComponent<CharacterDrop>(), "m_drops") as System.Collections.IList;
         if (drops != null)
             for (var i = 0; i < drops.Count; i++)
@@ -414,17 +413,17 @@ internal static class Catalog
                 // icon.
                 if (idr != null && idr.m_itemData?.m_shared != null && idr.m_itemData.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Trophy)
                 {
-                    tp.Add(pf.name);
-                    tt.Add(idr.m_itemData.m_shared.m_name);
+                    trophyPrefabs.Add(pf.name);
+                    trophyTokens.Add(idr.m_itemData.m_shared.m_name);
                 }
             }
-        if (tp.Count > 0)
+        if (trophyPrefabs.Count > 0)
         {
-            e.TrophyPrefabs = tp.ToArray();
-            e.TrophyTokens = tt.ToArray();
+            e.TrophyPrefabs = trophyPrefabs.ToArray();
+            e.TrophyTokens = trophyTokens.ToArray();
             e.Applicable |= St.Trophy;
             // Copied to a local so the lambda captures the name, not the list.
-            var first = tp[0];
+            var first = trophyPrefabs[0];
             e.IconFn = () => GameAccess.ItemIcon(first);
         }
         var tameable = go.GetComponent<Tameable>();
@@ -464,9 +463,9 @@ internal static class Catalog
     }
     private static void AddNature(GameObject go, Pickable pick)
     {
-        var yield = RF.Obj(pick, "m_itemPrefab") as GameObject;
-        if (yield == null) return;
-        var idr = yield.GetComponent<ItemDrop>();
+        var itemPrefab = RF.Obj(pick, "m_itemPrefab") as GameObject;
+        if (itemPrefab == null) return;
+        var idr = itemPrefab.GetComponent<ItemDrop>();
         if (idr == null || idr.m_itemData?.m_shared == null) return;
         var prefab = go.name;
         // Nature cards are keyed by prefab. The token is the pickable's override name when set,
@@ -484,7 +483,7 @@ internal static class Catalog
             Gate = St.Picked,
             Applicable = St.Picked
         };
-        var itemPrefabName = yield.name;
+        var itemPrefabName = itemPrefab.name;
         e.IconFn = () => GameAccess.ItemIcon(itemPrefabName);
         Add(e);
         NatureByPrefab[prefab] = e;
@@ -741,8 +740,8 @@ internal static class Catalog
         if (!UqolData.HasTraits) return;
         // Makes twenty "t" traits and six "e" infusions, keyed "uqtrait:t1"..."uqtrait:t20" and
         // "uqtrait:e1"..."uqtrait:e6".
-        for (var i = 1; i <= 20; i++) AddTrait("t", i, mod);
-        for (var i = 1; i <= 6; i++) AddTrait("e", i, mod);
+        for (var i = 1; i <= UqolData.TraitCount; i++) AddTrait("t", i, mod);
+        for (var i = 1; i <= UqolData.ElementCount; i++) AddTrait("e", i, mod);
         HasTraitCards = true;
     }
     // Trait cards: no object behind them.
@@ -751,13 +750,13 @@ internal static class Catalog
         var tag = "ci_tag_" + kind + n;
         var help = "ci_" + kind + n + "_help";
         // Only kind "t" files under "sub_trait", and any other kind goes under "sub_infusion".
-        var rare = kind == "t";
+        var isTrait = kind == "t";
         Add(new Entry
         {
             Kind = Kind.Trait,
             Key = "uqtrait:" + kind + n,
             Page = "traits",
-            Sub = rare ? "sub_trait" : "sub_infusion",
+            Sub = isTrait ? "sub_trait" : "sub_infusion",
             Token = tag,
             Prefab = tag,
             Mod = true,
@@ -917,9 +916,9 @@ internal static class Catalog
     {
         // Runs at most once per catalog, and only while a build is running or after one finished.
         // Build calls it while Building is still true, before Ready is set.
-        if (_spawnBiomes || !Ready && !Building) return;
+        if (_spawnResolved || !Ready && !Building) return;
         // SpawnSystem's instance list is a private static.
-        if (!(RF.Static(typeof(SpawnSystem), "m_instances") is System.Collections.Generic.List<SpawnSystem> instances)) return;
+        if (!(RF.Static(typeof(SpawnSystem), "m_instances") is List<SpawnSystem> instances)) return;
         for (var s = 0; s < instances.Count; s++)
         {
             var sys = instances[s];
@@ -944,7 +943,7 @@ internal static class Catalog
             }
             // Only the first spawn system with a non-empty spawn list is read. The flag is set and
             // the method returns without looking at later systems.
-            _spawnBiomes = true;
+            _spawnResolved = true;
             // Spawn biomes can arrive after Ready, so Version moves again to let views refresh.
             Version++; // biome filters and cards can refresh
             return;

@@ -106,7 +106,7 @@ namespace SteamAD
 
         private static float _nextObserve;
         private static float _nextEval;
-        private static float _nextSpawn;
+        private static float _nextSpawnResolve;
         private static float _spawnedAt;
         private const float StartDelay = 6.0f;
         /// <summary>
@@ -125,7 +125,7 @@ namespace SteamAD
         /// 0 means there is no earlier sample, so the first Observe gets dt 0.
         /// </summary>
         private static float _lastObserveTime;
-        private static FieldInfo _allLocations;
+        private static FieldInfo _allLocationsField;
         /// <summary>
         /// Holds null for characters without a card too, so the lookup runs once per instance.
         /// </summary>
@@ -173,9 +173,9 @@ namespace SteamAD
             // Everything below needs the catalog of the current world.
             if (!Catalog.CurrentForWorld) return;
             // Spawn biomes are retried every 5 s until they resolve.
-            if (!Catalog.SpawnResolved && now >= _nextSpawn)
+            if (!Catalog.SpawnResolved && now >= _nextSpawnResolve)
             {
-                _nextSpawn = now + 5f;
+                _nextSpawnResolve = now + 5f;
                 try { Catalog.TryResolveSpawnBiomes(); }
                 catch (Exception ex) { Plugin.WarnOnce("spawn", ex.Message); }
             }
@@ -425,13 +425,13 @@ namespace SteamAD
                         if (_charEntry.Count > 4000) _charEntry.Clear();
                         _charEntry[iid] = byName;
                     }
-                    bool traced = Catalog.HasTraitCards;
+                    bool traitCards = Catalog.HasTraitCards;
                     // With trait cards present, creatures without a card still go on to
                     // UqolData.Note.
-                    if (byName == null && !traced) continue;
+                    if (byName == null && !traitCards) continue;
                     // 64 is 8 m squared.
                     if (d.sqrMagnitude > 64f && !OnScreen(cam, c.transform.position)) continue;
-                    if (traced && UqolData.Note(c, iid)) MarkChanged();
+                    if (traitCards && UqolData.Note(c, iid)) MarkChanged();
                     if (byName != null)
                     {
                         if (Store.Seen.Add(byName.Key)) MarkChanged();
@@ -446,9 +446,9 @@ namespace SteamAD
 
             // Locations within their exterior radius plus a margin count as found; their
             // altar and place label are noted too.
-            if (_allLocations == null) _allLocations = RF.Field(typeof(Location), "s_allLocations");
+            if (_allLocationsField == null) _allLocationsField = RF.Field(typeof(Location), "s_allLocations");
             List<Location> locations = null;
-            try { locations = _allLocations != null ? _allLocations.GetValue(null) as List<Location> : null; } catch { }
+            try { locations = _allLocationsField != null ? _allLocationsField.GetValue(null) as List<Location> : null; } catch { }
             if (locations != null)
                 for (int i = 0; i < locations.Count; i++)
                 {
@@ -636,7 +636,7 @@ namespace SteamAD
         {
             List<Entry> all = Catalog.All;
             // Uses long because _evalPos + int.MaxValue from RefreshNow would overflow an int.
-            int stop = (int)Math.Min((long)all.Count, (long)_evalPos + count);
+            int stop = (int)Math.Min(all.Count, (long)_evalPos + count);
             for (int i = _evalPos; i < stop; i++) Evaluate(all[i], notifyLevel);
             _evalPos = stop;
             if (_evalPos >= all.Count)
@@ -790,8 +790,8 @@ namespace SteamAD
             bool started = was == EntryState.Unknown && after != EntryState.Unknown;
             bool completed = was != EntryState.Complete && after == EntryState.Complete;
             if (started) { Store.AddJournal(e.Key, St.None); Store.SetFirst(e.Key); }
-            // (St)(-1) sets every bit; it marks the completion entry in the journal.
-            if (completed) Store.AddJournal(e.Key, (St)(-1));
+            // St.Complete sets every bit; it marks the completion entry in the journal.
+            if (completed) Store.AddJournal(e.Key, St.Complete);
             if (notifyLevel <= 0) return;
             // goals notify independent of the page toggle switches
             if (Cfg.NotifyGoals.Value && Store.Goals.Contains(e.Key)) { Notifier.PushGoal(e, completed, newBits); return; }

@@ -8,12 +8,12 @@ namespace SteamAD
         /// <summary>
         /// -1 marks a value not yet set or built.
         /// </summary>
-        internal int Stage = -1, HaveVer = -1;
+        internal int Stage = -1, HaveVersion = -1;
         internal Color Tint = new Color(0, 0, 0, 0);
         internal int Index;
         internal Kind Kind;
         internal string Fallback;        // the fixed fallback text
-        internal string EndToken;        // for boss entries: the $enemy_* token of the final station
+        internal string EndToken;        // for event entries: the token of the event's end message
         internal string[] Prefabs;
         internal string[] ResTokens;     // costs with names
         internal int[] ResAmounts;       // then as numbers
@@ -23,9 +23,9 @@ namespace SteamAD
         internal string[] PieceRes;      // what the piece costs
         internal int[] HaveNow;          // how many of those the player carries, resolved when showing
         internal string[] HaveTexts;
-        // present state: which steps are real, which are known at all, which are met
         internal bool Mod;
         internal Heightmap.Biome Biome;
+        // present state: which steps are real, which are known at all, which are met
         internal St Applicable, Gate, Done;
         internal float Count;
         internal bool Boss;

@@ -12,17 +12,17 @@ namespace SteamAD
         private const float Every = 1.5f;
         private static readonly Dictionary<string, int> Counts = new Dictionary<string, int>(StringComparer.Ordinal);
         private static readonly List<Piece> Near = new List<Piece>(64);
-        private static string _stationName;
+        private static string _countedStation;
         private static bool _stationNear;
         /// <summary>
         /// Starts far in the past so the first Refresh counts at once: at time 0, 0 - (-10) = 10 is
         /// past the 1.5 s wait.
         /// </summary>
-        private static float _at = -10f;
+        private static float _countedAt = -10f;
         /// <summary>
         /// Matches no recipe index, so the first recipe always counts as a new selection.
         /// </summary>
-        private static int _stationFor = int.MinValue;
+        private static int _countedRecipe = int.MinValue;
         /// <summary>
         /// Raised on every recount and on Forget so readers can tell the counts were replaced.
         /// </summary>
@@ -30,7 +30,7 @@ namespace SteamAD
 
         internal static void Forget()
         {
-            Counts.Clear(); Near.Clear(); _at = -10f; _stationName = null; _stationFor = int.MinValue; Version++;
+            Counts.Clear(); Near.Clear(); _countedAt = -10f; _countedStation = null; _countedRecipe = int.MinValue; Version++;
         }
 
         private static void Add(Inventory inv)
@@ -54,14 +54,14 @@ namespace SteamAD
             float now = Time.unscaledTime;
             // The station is compared by reference, so a different string instance, even with the
             // same text, counts as a new selection.
-            bool same = _stationFor == recipe.Index && ReferenceEquals(_stationName, recipe.Sub);
+            bool same = _countedRecipe == recipe.Index && ReferenceEquals(_countedStation, recipe.Sub);
             // Recounts when the clock is behind the last count, 1.5 s after it (a count at 3.0 s
             // next runs at 4.5 s), or at once for a different recipe.
-            if (now < _at || now - _at >= Every || !same)
+            if (now < _countedAt || now - _countedAt >= Every || !same)
             {
-                _at = now;
-                _stationFor = recipe.Index;
-                _stationName = recipe.Sub;
+                _countedAt = now;
+                _countedRecipe = recipe.Index;
+                _countedStation = recipe.Sub;
                 Version++;
                 Counts.Clear();
                 _stationNear = false;
@@ -128,12 +128,12 @@ namespace SteamAD
                 int n = r.ResTokens.Length;
                 r.HaveNow = new int[n]; r.HaveTexts = new string[n];
                 for (int k = 0; k < n; k++) r.HaveNow[k] = -1;
-                r.HaveVer = Translation.Version;
+                r.HaveVersion = Translation.Version;
             }
-            else if (r.HaveVer != Translation.Version)
+            else if (r.HaveVersion != Translation.Version)
             {
                 // A language change marks every text stale, not just the one asked for.
-                r.HaveVer = Translation.Version;
+                r.HaveVersion = Translation.Version;
                  for (int k = 0; k < r.HaveNow.Length; k++) r.HaveNow[k] = -1;
             }
             if (r.HaveNow[i] != h || r.HaveTexts[i] == null)

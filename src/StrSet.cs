@@ -8,7 +8,7 @@ namespace SteamAD
     internal sealed class StrSet
     {
         internal readonly string Key;
-        internal readonly System.Collections.Generic.HashSet<string> Set = new System.Collections.Generic.HashSet<string>(StringComparer.Ordinal);
+        internal readonly HashSet<string> Set = new HashSet<string>(StringComparer.Ordinal);
         internal bool Dirty;
 
         // bumped on every real change, load included
@@ -42,7 +42,7 @@ namespace SteamAD
             return removed;
         }
 
-        internal void Load(System.Collections.Generic.Dictionary<string, string> data)
+        internal void Load(Dictionary<string, string> data)
         {
             Set.Clear();
             // A fresh load is not dirty, so Save writes nothing until a real change.
@@ -56,7 +56,7 @@ namespace SteamAD
             for (int i = 0; i < parts.Length; i++) if (parts[i].Length > 0) Set.Add(parts[i]);
         }
 
-        internal void Save(System.Collections.Generic.Dictionary<string, string> data)
+        internal void Save(Dictionary<string, string> data)
         {
             // An unchanged set leaves the existing value in data untouched.
             if (!Dirty || data == null) return;
