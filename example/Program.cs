@@ -69,14 +69,14 @@ internal static class Program
         return 0;
     }
 
+    // null: the player hosts the world; "client" or "admin": the player joined it (--as ROLE).
+    internal static string Role;
+
     // What the host does before the first command: the loader and the plugin (its patches in place
     // before the game wakes), the world, another installed mod adding its content to the game's,
     // then the player.
     // Companions (with: "uqol", "scm", "scm-late") load before the plugin, Ultimate QOL as its soft dependency;
     // "scm-late" loads SCM after it.
-    // null: the player hosts the world; "client" or "admin": the player joined it (--as ROLE).
-    internal static string Role;
-
     internal static void Start(string data, params string[] with)
     {
         Paths.SetDataFolder(data);
@@ -159,7 +159,7 @@ internal static class Program
                 break;
             case "skill":
                 // The player's skill stands at the level (skill Swords 23.5).
-                Me.GetSkills().GetSkill((Skills.SkillType)Enum.Parse(typeof(Skills.SkillType), words[0], true)).m_level = Number(words[1]);
+                Me.GetSkills().GetSkill(Enum.Parse<Skills.SkillType>(words[0], true)).m_level = Number(words[1]);
                 break;
             case "explore":
                 // The player roams the land within that many metres around them: the map uncovers it.

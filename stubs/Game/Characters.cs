@@ -354,7 +354,7 @@ public class Player : Humanoid
     {
         switch (line[1])
         {
-            case "m_knownBiome": m_knownBiome.Add((Heightmap.Biome)System.Enum.Parse(typeof(Heightmap.Biome), line[2])); break;
+            case "m_knownBiome": m_knownBiome.Add(System.Enum.Parse<Heightmap.Biome>(line[2])); break;
             case "m_knownMaterial": m_knownMaterial.Add(line[2]); break;
             case "m_knownRecipes": m_knownRecipes.Add(line[2]); break;
             case "m_trophies": m_trophies.Add(line[2]); break;

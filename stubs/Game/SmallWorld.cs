@@ -32,7 +32,7 @@ public static class SmallWorld
     public const int MapTextureSize = 2048;
     public const float MapPixelSize = 12f;
 
-    public static readonly Vector3 SpawnPoint = new Vector3(0f, 0f, 0f);
+    public static readonly Vector3 SpawnPoint = Vector3.zero;
 
     // Where Create puts the world's placed objects.
     public static readonly Vector3 EikthyrnirPos = new Vector3(0f, 0f, 300f);
@@ -627,7 +627,7 @@ public static class SmallWorld
             {
                 GameObject altar = Track(new GameObject("offeraltar"));
                 altar.transform.SetParent(g.transform);
-                altar.transform.localPosition = new Vector3(0f, 0f, 0f);
+                altar.transform.localPosition = Vector3.zero;
                 OfferingBowl bowl = altar.AddComponent<OfferingBowl>();
                 bowl.m_name = "$piece_offerbowl";
                 bowl.m_bossPrefab = bossPrefab;

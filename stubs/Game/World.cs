@@ -448,7 +448,7 @@ public class PlayerProfile
         float v = line.Length > 3 ? float.Parse(line[3], System.Globalization.CultureInfo.InvariantCulture) : 0f;
         if (line[1] == "m_stats")
         {
-            Stats.m_stats[(PlayerStatType)System.Enum.Parse(typeof(PlayerStatType), line[2])] = v;
+            Stats.m_stats[System.Enum.Parse<PlayerStatType>(line[2])] = v;
         }
         else if (table != null)
         {

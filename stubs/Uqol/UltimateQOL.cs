@@ -16,7 +16,7 @@ namespace UltimateQOL
     [BepInPlugin("Cynotix.UltimateQOL", "Ultimate QOL", "2.3.1")]
     public sealed class UltimateQolPlugin : BaseUnityPlugin
     {
-        private const string Feed = "150 - Performance (personal)";
+        private const string PersonalSection = "150 - Performance (personal)";
         private static readonly int TraitKey = "Igao.UQ.Trait".GetStableHashCode();
 
         private static readonly string[] Pieces =
@@ -32,10 +32,10 @@ namespace UltimateQOL
         private void Awake()
         {
             Settings.Bind(Config);
-            Config.Bind(Feed, "PickupList", true, "Lists what you pick up at a corner of the screen.");
-            Config.Bind(Feed, "PickupListCorner", 3, "0 top left, 1 top right, 2 bottom left, 3 bottom right");
-            Config.Bind(Feed, "PickupListLines", 6, "Lines of the list");
-            Config.Bind(Feed, "PickupListSize", 100, "Size of the list in percent");
+            Config.Bind(PersonalSection, "PickupList", true, "Lists what you pick up at a corner of the screen.");
+            Config.Bind(PersonalSection, "PickupListCorner", 3, "0 top left, 1 top right, 2 bottom left, 3 bottom right");
+            Config.Bind(PersonalSection, "PickupListLines", 6, "Lines of the list");
+            Config.Bind(PersonalSection, "PickupListSize", 100, "Size of the list in percent");
             new Terminal.ConsoleCommand("ultimateqol_config", "Opens the Ultimate QOL panel", args => Logger.LogInfo("Panel opened."));
         }
 

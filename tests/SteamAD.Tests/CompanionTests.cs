@@ -67,7 +67,7 @@ namespace SteamAD.Tests
         }
 
         // The texts a "screen" printed, with where they were drawn.
-        private static List<(Rect R, string T)> Drawn(List<string> lines)
+        private static List<(Rect R, string T)> ScreenTexts(List<string> lines)
         {
             var drawn = new List<(Rect, string)>();
             foreach (string l in lines)
@@ -81,17 +81,17 @@ namespace SteamAD.Tests
 
         private static Rect At(List<string> lines, string text)
         {
-            return Drawn(lines).First(d => d.T == text).R;
+            return ScreenTexts(lines).First(d => d.T == text).R;
         }
 
         // The on/off button on the settings row titled so.
         private static (Rect R, string T) Switch(List<string> lines, string row)
         {
             float y = At(lines, row).y;
-            return Drawn(lines).First(d => (d.T == "On" || d.T == "Off") && d.R.y > y && d.R.y < y + 30f);
+            return ScreenTexts(lines).First(d => (d.T == "On" || d.T == "Off") && d.R.y > y && d.R.y < y + 30f);
         }
 
-        private string UqolConfig => Path.Combine(_data, "BepInEx", "config", "Cynotix.UltimateQOL.cfg");
+        private string UqolConfig => Path.Combine(_data, "BepInEx", "config", Integration.UqolGuid + ".cfg");
 
         [Fact]
         public void WithBothTheLinkedModsAreListedFromTheirManifestsAndOpenTheirPanels()
@@ -104,7 +104,7 @@ namespace SteamAD.Tests
                 Assert.Contains(page, l => l.Contains("Smart Config Manager: one in-game panel"));
                 Assert.Contains(page, l => l.EndsWith("\"v1.4.2\""));
                 Assert.Contains(page, l => l.EndsWith("\"v2.3.1\""));
-                Rect[] open = Drawn(page).Where(d => d.T == "Open").Select(d => d.R).ToArray();
+                Rect[] open = ScreenTexts(page).Where(d => d.T == "Open").Select(d => d.R).ToArray();
                 Assert.Equal(2, open.Length);
                 // SCM, loaded before the plugin, lists the plugin's panel.
                 List<string> scmPanel = e.Run("click Open", "screen");
@@ -124,7 +124,7 @@ namespace SteamAD.Tests
                 e.Run("wait 8");
                 File.WriteAllText(Path.Combine(_data, "BepInEx", "plugins", "Cynotix-Ultimate_SCM", "icon.png"), "not a png");
                 List<string> page = e.Run("key F4", "click Linked Mods", "screen");
-                Rect initial = Drawn(page).Single(d => d.T == "U" && d.R.x > 500f).R;
+                Rect initial = ScreenTexts(page).Single(d => d.T == "U" && d.R.x > 500f).R;
                 Assert.True(Math.Abs(initial.y - At(page, "Ultimate SCM").y) < 40f);
             }
         }

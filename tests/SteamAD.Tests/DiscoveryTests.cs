@@ -147,7 +147,7 @@ namespace SteamAD.Tests
                 Assert.False(s.Shows("New ("));
                 // The last visit did not know Wood yet, as when a game update or a mod brings it.
                 s.Run("key F4", "logout");
-                string file = Path.Combine(s.Data, "characters", "Ragnar.txt");
+                string file = Path.Combine(s.Data, "characters", SmallWorld.PlayerName + ".txt");
                 File.WriteAllText(file, File.ReadAllText(file).Replace(Store.ShortHash("item:Wood"), "0"));
                 s.Restart();
                 s.Run("wait 8", "key F4");

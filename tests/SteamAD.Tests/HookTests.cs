@@ -110,7 +110,7 @@ namespace SteamAD.Tests
                 // The rune stone has no label: its text is read as "|text".
                 s.Run("spawn Boar", "goto 0 -100", "wait 8", "tame", "read");
                 s.Restart();
-                string saved = File.ReadAllText(Path.Combine(s.Data, "characters", "Ragnar.txt"));
+                string saved = File.ReadAllText(Path.Combine(s.Data, "characters", SmallWorld.PlayerName + ".txt"));
                 Assert.Contains("SAD.tamed\tcreature:$enemy_boar", saved);
                 Assert.Contains("SAD.texts\t|$lore_meadows_text", saved);
                 s.Run("wait 8");

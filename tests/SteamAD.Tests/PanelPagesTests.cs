@@ -19,7 +19,7 @@ namespace SteamAD.Tests
             "Favorites", "Goals", "In Progress", "Settings", "Notifications"
         };
 
-        private static string Cfg()
+        private static string CfgText()
         {
             return File.ReadAllText(CfgFile);
         }
@@ -92,7 +92,7 @@ namespace SteamAD.Tests
                 See(s, "Still missing: Trophy collected, Tamed, Bred");
                 See(s, "Not discovered");
                 s.Run("click Grid view");
-                Assert.Contains("GridView = true", Cfg());
+                Assert.Contains("GridView = true", CfgText());
                 // The stage filter of the item pages names the stages by their biomes once known.
                 Open(s, "Trophies");
                 Pick(s, "Stage: Any stage", "Black Forest");
@@ -306,7 +306,7 @@ namespace SteamAD.Tests
                 // Without world tracking the World page says why its figures stand still.
                 Open(s, "World");
                 See(s, "Records the biomes, places and traders of each world");
-                string cfg = Cfg();
+                string cfg = CfgText();
                 foreach (string line in new[] { "SpoilerMode = 1", "SpoilerBosses = 0", "TrackWorldExploration = false", "ShowModContent = false", "DetectModOfOrigin = false", "GridView = false", "PanelScale = 1.15", "PanelKey = F8" })
                 {
                     Assert.Contains(line, cfg);
@@ -317,10 +317,10 @@ namespace SteamAD.Tests
                 Assert.False(s.Shows("Overview"));
                 s.Run("key F8");
                 Open(s, "Settings");
-                Assert.Equal(1, SteamAD.Cfg.Spoilers.Value);
-                Assert.Equal(0, SteamAD.Cfg.SpoilBosses.Value);
-                Assert.Equal(1.15f, SteamAD.Cfg.Scale.Value);
-                Assert.False(SteamAD.Cfg.TrackWorld.Value || SteamAD.Cfg.ShowMods.Value || SteamAD.Cfg.ScanModNames.Value || SteamAD.Cfg.GridView.Value);
+                Assert.Equal(1, Cfg.Spoilers.Value);
+                Assert.Equal(0, Cfg.SpoilBosses.Value);
+                Assert.Equal(1.15f, Cfg.Scale.Value);
+                Assert.False(Cfg.TrackWorld.Value || Cfg.ShowMods.Value || Cfg.ScanModNames.Value || Cfg.GridView.Value);
                 See(s, "Off");
             }
         }
@@ -361,32 +361,32 @@ namespace SteamAD.Tests
                 ClickOnRow(s, "Compendium ready", "On");
                 ClickOnRow(s, "Position", "Left");
                 ClickOnRow(s, "Height", "Low");
-                Assert.Contains("NotificationSide = 1", Cfg());
-                Assert.Contains("NotificationHeight = 2", Cfg());
+                Assert.Contains("NotificationSide = 1", CfgText());
+                Assert.Contains("NotificationHeight = 2", CfgText());
                 // The next discovery is announced on the left.
                 s.Run("key F4", "goto 100 0", "wait 1");
                 Assert.True(EngineHost.Screen.Last(d => d.Text == "Black Forest").Rect.x < 300f);
                 s.Run("key F4");
                 // The reset button beside its row title puts both back.
                 Click(s, Find("Reset position", 1000f));
-                Assert.Contains("NotificationSide = -1", Cfg());
-                Assert.Contains("NotificationHeight = 1", Cfg());
+                Assert.Contains("NotificationSide = -1", CfgText());
+                Assert.Contains("NotificationHeight = 1", CfgText());
                 ClickOnRow(s, "Position", "Right");
                 ClickOnRow(s, "Biomes", "Discovered");
                 ClickOnRow(s, "Creatures", "Completed");
-                string cfg = Cfg();
+                string cfg = CfgText();
                 Assert.Contains("NotifyDiscovered = creatures,traits,bosses,places,events,traders", cfg);
                 Assert.Contains("NotifyCompleted = biomes,traits,bosses,places,events,traders", cfg);
                 Assert.Contains("NotificationSound = false", cfg);
                 Assert.Contains("NotifyGoals = false", cfg);
                 Assert.Contains("NotifyCompendiumReady = false", cfg);
                 Click(s, Find("All off"));
-                Assert.Contains("NotifyCompleted = \n", Cfg().Replace("\r", ""));
+                Assert.Contains("NotifyCompleted = \n", CfgText().Replace("\r", ""));
                 Click(s, Find("All on"));
-                Assert.Contains("NotifyDiscovered = biomes,creatures,traits,bosses,places,events,traders,nature,materials,food,equipment,fish,trophies,recipes,pieces", Cfg());
+                Assert.Contains("NotifyDiscovered = biomes,creatures,traits,bosses,places,events,traders,nature,materials,food,equipment,fish,trophies,recipes,pieces", CfgText());
                 // The master switch silences every category.
                 ClickOnRow(s, "Notifications", "On");
-                Assert.Contains("Notifications = 0", Cfg());
+                Assert.Contains("Notifications = 0", CfgText());
                 s.Run("key F4", "goto 200 0", "wait 1");
                 Assert.DoesNotContain(EngineHost.Screen, d => d.Text == "Swamp");
             }

@@ -99,7 +99,7 @@ namespace SteamAD.Tests
                 Open(s, "Recipes");
                 Click(s, Find("Bronze sword"));
                 See(s, "  x8   (you have 17)");
-                SteamAD.Cfg.ChestRange.Value = 0f;
+                Cfg.ChestRange.Value = 0f;
                 s.Run("wait 2");
                 See(s, "  x8   (you have 0)");
             }
