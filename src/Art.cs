@@ -84,7 +84,7 @@ namespace SteamAD
         /// <summary>A round medallion in <paramref name="bg"/>; the caller fades it through GUI.color.</summary>
         internal static Texture2D Emblem(Color bg)
         {
-            int key = (Byte(bg.r) << 24) | (Byte(bg.g) << 16) | (Byte(bg.b) << 8) | Byte(bg.a);
+            int key = (ToByte(bg.r) << 24) | (ToByte(bg.g) << 16) | (ToByte(bg.b) << 8) | ToByte(bg.a);
             Texture2D t;
             if (Emblems.TryGetValue(key, out t) && t != null) return t;
             t = MakeEmblem(bg);
@@ -280,7 +280,7 @@ namespace SteamAD
             return new Color(a.r + (b.r - a.r) * t, a.g + (b.g - a.g) * t, a.b + (b.b - a.b) * t, a.a + (b.a - a.a) * t);
         }
 
-        private static int Byte(float v)
+        private static int ToByte(float v)
         {
             return Mathf.RoundToInt(Mathf.Clamp01(v) * 255f);
         }

@@ -231,8 +231,8 @@ namespace SteamAD
         // What was remembered about a text; nothing is known if it was never recorded.
         internal static TextPlace TextPlaceOf(string text)
         {
-            TextPlace r = new TextPlace();
-            if (string.IsNullOrEmpty(text)) return r;
+            TextPlace place = new TextPlace();
+            if (string.IsNullOrEmpty(text)) return place;
             string start = TextHash(text) + "|";
             foreach (string line in TextInfo.Set)
             {
@@ -240,27 +240,27 @@ namespace SteamAD
                 string[] f = line.Split('|');
                 // A line with too few fields stops the search with Known left false.
                 if (f.Length < 6) break;
-                r.Known = true;
+                place.Known = true;
                 long world;
                 // z starts at 0 because its parse only runs when x parsed.
                 float x, z = 0f;
                 int biome;
-                double min;
+                double minutes;
                 // World 0 means the world was unknown, so it never matches, not even against
                 // another 0.
-                r.SameWorld = long.TryParse(f[1], NumberStyles.Integer, CultureInfo.InvariantCulture, out world)
+                place.SameWorld = long.TryParse(f[1], NumberStyles.Integer, CultureInfo.InvariantCulture, out world)
                     && world == WorldId && world != 0L;
-                r.HasPos = float.TryParse(f[2], NumberStyles.Float, CultureInfo.InvariantCulture, out x)
+                place.HasPos = float.TryParse(f[2], NumberStyles.Float, CultureInfo.InvariantCulture, out x)
                     && float.TryParse(f[3], NumberStyles.Float, CultureInfo.InvariantCulture, out z);
                 // Height was never stored, so y is always 0.
-                if (r.HasPos) r.Pos = new Vector3(x, 0, z);
-                if (int.TryParse(f[4], NumberStyles.Integer, CultureInfo.InvariantCulture, out biome)) r.Biome = (Heightmap.Biome)biome;
+                if (place.HasPos) place.Pos = new Vector3(x, 0, z);
+                if (int.TryParse(f[4], NumberStyles.Integer, CultureInfo.InvariantCulture, out biome)) place.Biome = (Heightmap.Biome)biome;
                 // A bad minutes field leaves Minutes at 0 while Known stays true.
-                if (!double.TryParse(f[5], NumberStyles.Float, CultureInfo.InvariantCulture, out min)) break;
-                r.Minutes = min;
+                if (!double.TryParse(f[5], NumberStyles.Float, CultureInfo.InvariantCulture, out minutes)) break;
+                place.Minutes = minutes;
                 break;
             }
-            return r;
+            return place;
         }
 
         private static Player _player;
@@ -414,15 +414,15 @@ namespace SteamAD
             for (int s = 0; s < sets.Length; s++)
             {
                 // A copy is walked because the set is changed inside the loop.
-                List<string> stale = new List<string>(sets[s].Set);
-                for (int i = 0; i < stale.Count; i++)
+                List<string> keys = new List<string>(sets[s].Set);
+                for (int i = 0; i < keys.Count; i++)
                 {
-                    Entry fresh;
+                    Entry entry;
                     // byKey may hold old keys as well as current ones; an entry already under its
                     // current key, or one with no entry, stays as it is.
-                    if (!byKey.TryGetValue(stale[i], out fresh) || fresh.Key == stale[i]) continue;
-                    sets[s].Remove(stale[i]);
-                    sets[s].Add(fresh.Key);
+                    if (!byKey.TryGetValue(keys[i], out entry) || entry.Key == keys[i]) continue;
+                    sets[s].Remove(keys[i]);
+                    sets[s].Add(entry.Key);
                 }
             }
         }

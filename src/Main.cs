@@ -82,7 +82,7 @@ namespace SteamAD
         }
 
         internal static void Log(string message) { try { if (Instance != null) Instance.Logger.LogInfo(message); } catch { } }
-        internal static void Warn(string message) { try { if (Instance != null) Instance.Logger.LogWarning(message); else UnityEngine.Debug.LogWarning("[Steam Achievements & Discoveries] " + message); } catch { } }
+        internal static void Warn(string message) { try { if (Instance != null) Instance.Logger.LogWarning(message); else Debug.LogWarning("[" + Name + "] " + message); } catch { } }
 
         /// <summary>
         /// Rate-limits warnings per source to one every 30 seconds of unscaled time. At 60 fps, an
@@ -109,7 +109,7 @@ namespace SteamAD
         internal bool IsUqol;           // Ultimate QoL: rounded icon + featured row
         internal string Url;            // set for promo targets (thunderstore page)
         internal string IconSpec;       // icon reference of a promo card
-        internal bool ScmSelf;          // this mod's own config entry inside Ultimate SCM
+        internal bool ScmSelf;          // Ultimate SCM's own entry (opened through its ConfigPanel)
 
         /// <summary>The Ultimate SCM registration this entry came from, if any.</summary>
         internal object ScmRegistration;
@@ -174,10 +174,10 @@ namespace SteamAD
             // { guid, name, blurb, url, icon }
             { UqolGuid, "Ultimate QOL",
               "All-in-one QOL: craft/build from chests, station automation, animals, farming, portals, bosses and progression, difficulty, advanced building, map sharing, smooth saves. Server-synced in-game admin panel, 15 languages.",
-              "https://thunderstore.io/c/valheim/p/Cynotix/Ultimate_QOL/", "p:piece_workbench" },
+              Plugin.UqolUrl, "p:piece_workbench" },
             { "OdinBet.ForgeOfPotential", "OdinBet ForgeOfPotential",
               "Gamble on your gear. Or lose it. Set the odds at the Refinement Forge, choose what a failure costs, announce every win and wreck. Plus an in-game settings panel, a Hall of Fame, Elemental Infusions on Thunder Nights and Odin's visit.",
-              "https://thunderstore.io/c/valheim/p/Cynotix/OdinBet_ForgeOfPotential/", "p:forge" },
+              Plugin.OdinBetUrl, "p:forge" },
         };
         /// <summary>
         /// A count of -1 never equals a real plugin count, so the first Refresh always rebuilds.
@@ -225,34 +225,34 @@ namespace SteamAD
             try
             {
                 // 1) Ultimate SCM — always named, whether or not it registers anything
-                if (_scmPanel != null && Chainloader.PluginInfos.TryGetValue(ScmGuid, out var scmInfo) && scmInfo != null)
+                if (_scmPanelType != null && Chainloader.PluginInfos.TryGetValue(ScmGuid, out var scmInfo) && scmInfo != null)
                 {
-                    var scmReg = Reuse(old, ScmGuid) ?? FromPlugin(scmInfo);
-                    scmReg.ScmSelf = true;
+                    var scmEntry = Reuse(old, ScmGuid) ?? FromPlugin(scmInfo);
+                    scmEntry.ScmSelf = true;
                     seen.Add(ScmGuid);
-                    found.Add(scmReg);
+                    found.Add(scmEntry);
                 }
 
                 // 2) a well-known mod outside SCM's registry (its own console command)
                 for (var i = 0; i < Known.GetLength(0); i++)
                 {
-                    var g = Known[i, 0];
-                    if (seen.Contains(g)) continue;
-                    if (Chainloader.PluginInfos.TryGetValue(g, out var info) && info != null)
+                    var guid = Known[i, 0];
+                    if (seen.Contains(guid)) continue;
+                    if (Chainloader.PluginInfos.TryGetValue(guid, out var info) && info != null)
                     {
-                        seen.Add(g);
-                        var it = Reuse(old, g) ?? FromPlugin(info);
+                        seen.Add(guid);
+                        var it = Reuse(old, guid) ?? FromPlugin(info);
                         // Set on every rebuild, including for an entry reused from the previous
                         // list.
                         it.Command = Known[i, 1];
-                        it.IsUqol = string.Equals(g, UqolGuid, StringComparison.OrdinalIgnoreCase);
+                        it.IsUqol = string.Equals(guid, UqolGuid, StringComparison.OrdinalIgnoreCase);
                         found.Add(it);
                     }
                 }
 
                 // 3) Ultimate SCM — whatever a mod registered there (a snapshot, not a live view)
                 IDictionary regs = null;
-                try { regs = _scmRegistrations?.GetValue(null) as IDictionary; } catch { }
+                try { regs = _scmRegistrationsField?.GetValue(null) as IDictionary; } catch { }
                 if (regs != null)
                 {
                     object[] values;
@@ -277,8 +277,8 @@ namespace SteamAD
                         var it = Reuse(old, key);
                         if (it == null)
                         {
-                            it = !string.IsNullOrEmpty(owner) && Chainloader.PluginInfos.TryGetValue(owner, out var oi) && oi != null
-                                    ? FromPlugin(oi) : new LinkedMod();
+                            it = !string.IsNullOrEmpty(owner) && Chainloader.PluginInfos.TryGetValue(owner, out var ownerInfo) && ownerInfo != null
+                                    ? FromPlugin(ownerInfo) : new LinkedMod();
                             // The Guid becomes the key, so the next rebuild's Reuse finds this
                             // entry again.
                             it.Guid = key;
@@ -288,16 +288,16 @@ namespace SteamAD
                         var adminRaw = RegValue(reg, "AdminOnly");
                         // A missing or non-bool field counts as not admin-only.
                         it.AdminOnly = adminRaw is bool && (bool)adminRaw;
-                        var rn = RegString(reg, "Name");
-                        var rd = RegString(reg, "Description");
-                        var rv = RegString(reg, "Version");
-                        var ri = RegString(reg, "IconPath");
+                        var regName = RegString(reg, "Name");
+                        var regDescription = RegString(reg, "Description");
+                        var regVersion = RegString(reg, "Version");
+                        var regIconPath = RegString(reg, "IconPath");
                         // Registration text overrides manifest text only when non-empty, and the
                         // name falls back to the command.
-                        if (!string.IsNullOrEmpty(rn)) it.Name = rn.Trim();
-                        if (!string.IsNullOrEmpty(rd)) it.Description = rd.Trim();
-                        if (!string.IsNullOrEmpty(rv)) it.Version = rv.Trim();
-                        if (!string.IsNullOrEmpty(ri)) it.IconPath = ri;
+                        if (!string.IsNullOrEmpty(regName)) it.Name = regName.Trim();
+                        if (!string.IsNullOrEmpty(regDescription)) it.Description = regDescription.Trim();
+                        if (!string.IsNullOrEmpty(regVersion)) it.Version = regVersion.Trim();
+                        if (!string.IsNullOrEmpty(regIconPath)) it.IconPath = regIconPath;
                         if (string.IsNullOrEmpty(it.Name)) it.Name = command;
                         found.Add(it);
                     }
@@ -323,14 +323,14 @@ namespace SteamAD
                 // If the plugin table cannot be read, the card is shown.
                 try { installed = Chainloader.PluginInfos.ContainsKey(Promos[i, 0]); } catch { installed = false; }
                 if (installed) continue;
-                var p = new LinkedMod();
-                p.Guid = "promo:" + Promos[i, 0];
-                p.Name = Promos[i, 1];
-                p.Description = Promos[i, 2];
-                p.Url = Promos[i, 3];
-                p.IconSpec = Promos[i, 4];
-                p.IsUqol = string.Equals(Promos[i, 0], UqolGuid, StringComparison.OrdinalIgnoreCase);
-                if (!string.IsNullOrEmpty(p.Url)) Mods.Add(p);
+                var promo = new LinkedMod();
+                promo.Guid = "promo:" + Promos[i, 0];
+                promo.Name = Promos[i, 1];
+                promo.Description = Promos[i, 2];
+                promo.Url = Promos[i, 3];
+                promo.IconSpec = Promos[i, 4];
+                promo.IsUqol = string.Equals(Promos[i, 0], UqolGuid, StringComparison.OrdinalIgnoreCase);
+                if (!string.IsNullOrEmpty(promo.Url)) Mods.Add(promo);
             }
         }
 
@@ -357,9 +357,9 @@ namespace SteamAD
                 // reset", "odinbet_config" is looked up and "odinbet_config reset" is run.
                 var space = full.IndexOf(' ');
                 var name = space < 0 ? full : full.Substring(0, space);
-                if (_commands == null)
-                    _commands = typeof(Terminal).GetField("commands", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
-                var commands = _commands != null ? _commands.GetValue(null) as IDictionary : null;
+                if (_commandsField == null)
+                    _commandsField = typeof(Terminal).GetField("commands", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
+                var commands = _commandsField != null ? _commandsField.GetValue(null) as IDictionary : null;
                 if (commands == null) return false;
                 // commands are keyed in lower case; fall back to the current culture's lowering
                 var key = name.ToLowerInvariant();
@@ -384,19 +384,19 @@ namespace SteamAD
         /// </summary>
         private static bool OpenScm()
         {
-            if (_scmPanel == null) return false;
-            var inst = _scmPanel.GetProperty("Instance", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
-            var panel = inst != null ? inst.GetValue(null, null) : null;
+            if (_scmPanelType == null) return false;
+            var instanceProperty = _scmPanelType.GetProperty("Instance", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
+            var panel = instanceProperty != null ? instanceProperty.GetValue(null, null) : null;
             if (panel == null) return false;
-            var open = _scmPanel.GetMethod("Open", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null);
+            var open = _scmPanelType.GetMethod("Open", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null);
             if (open == null) return false;
             open.Invoke(panel, null);
             return true;
         }
 
-        private static FieldInfo _scmRegistrations;
+        private static FieldInfo _scmRegistrationsField;
         private static PropertyInfo _scmRevisionProp;
-        private static Type _scmPanel;
+        private static Type _scmPanelType;
         private static bool _scmResolved;
 
         /// <summary>
@@ -424,19 +424,19 @@ namespace SteamAD
             try
             {
                 const BindingFlags lookup = BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
-                var reg = asm.GetType("UltimateSCM.ExternalPanelRegistry", false);
-                if (reg != null)
+                var registryType = asm.GetType("UltimateSCM.ExternalPanelRegistry", false);
+                if (registryType != null)
                 {
-                    _scmRegistrations = reg.GetField("Registrations", lookup);
-                    _scmRevisionProp = reg.GetProperty("Revision", lookup);
+                    _scmRegistrationsField = registryType.GetField("Registrations", lookup);
+                    _scmRevisionProp = registryType.GetProperty("Revision", lookup);
                 }
-                _scmPanel = asm.GetType("UltimateSCM.UI.ConfigPanel", false);
+                _scmPanelType = asm.GetType("UltimateSCM.UI.ConfigPanel", false);
             }
             catch (Exception exception) { Plugin.Warn("Ultimate SCM integration: " + exception.Message); }
         }
 
         private static PropertyInfo _regIcon;
-        private static FieldInfo _commands;
+        private static FieldInfo _commandsField;
 
         /// <summary>
         /// -1 means no SCM, -2 means SCM without a Revision property, and -3 means the read failed.
@@ -447,7 +447,7 @@ namespace SteamAD
             try
             {
                 return _scmRevisionProp != null ? (int)_scmRevisionProp.GetValue(null, null)
-                     : _scmPanel != null ? -2 : -1;
+                     : _scmPanelType != null ? -2 : -1;
             }
             catch { return -3; }
         }
@@ -503,15 +503,15 @@ namespace SteamAD
                     if (File.Exists(manifest))
                     {
                         var json = File.ReadAllText(manifest);
-                        var n = JsonString(json, "name");
-                        var d = JsonString(json, "description");
-                        var v = JsonString(json, "version_number");
+                        var name = JsonString(json, "name");
+                        var description = JsonString(json, "description");
+                        var version = JsonString(json, "version_number");
                         // Underscores in the package name become spaces, so "Ultimate_QOL" shows
                         // as "Ultimate QOL". An empty description is still taken, but an empty
                         // version is not.
-                        if (!string.IsNullOrEmpty(n)) m.Name = n.Replace('_', ' ');
-                        if (d != null) m.Description = d;
-                        if (!string.IsNullOrEmpty(v)) m.Version = v;
+                        if (!string.IsNullOrEmpty(name)) m.Name = name.Replace('_', ' ');
+                        if (description != null) m.Description = description;
+                        if (!string.IsNullOrEmpty(version)) m.Version = version;
                     }
                     var icon = Path.Combine(root, "icon.png");
                     if (File.Exists(icon)) m.IconPath = icon;
@@ -563,7 +563,7 @@ namespace SteamAD
             try
             {
                 // Batch mode has no graphics device, so no texture is created.
-                if (UnityEngine.Application.isBatchMode || !File.Exists(path)) return null;
+                if (Application.isBatchMode || !File.Exists(path)) return null;
                 // Resolved once. If the module is absent, every later load returns null without
                 // retrying.
                 if (!_loadImageResolved)

@@ -47,11 +47,11 @@ internal static class Notifier
         if (!complete && gained != St.None)
         {
             // One quest step may advance many times; name the first newly completed condition.
-            St stepName = St.None;
+            St firstStep = St.None;
             // The pick follows Panel.StepOrder, not the bit order of the flags.
             for (int i = 0; i < Panel.StepOrder.Length; i++)
-                if ((gained & Panel.StepOrder[i]) != 0) { stepName = Panel.StepOrder[i]; break; }
-            if (stepName != St.None) line += " - " + Panel.StepName(e, stepName);
+                if ((gained & Panel.StepOrder[i]) != 0) { firstStep = Panel.StepOrder[i]; break; }
+            if (firstStep != St.None) line += " - " + Panel.StepName(e, firstStep);
         }
         for (int i = 0; i < Queue.Count; i++)
         {
@@ -71,7 +71,7 @@ internal static class Notifier
     }
 
     private static bool _audioResolved;
-    private static System.Reflection.MethodInfo _clipCreate, _clipSetData, _playAt;
+    private static MethodInfo _clipCreate, _clipSetData, _playAt;
     private static object _clipSmall, _clipBig;
     private static float _lastChime;
 
@@ -101,26 +101,26 @@ internal static class Notifier
     private static object MakeClip(float[] notes, float step)
     {
         if (_clipCreate == null || _clipSetData == null) return null;
-        const int SR = 22050;
+        const int SampleRate = 22050;
         // Samples per note. For example, 22050 * 0.35 truncates to 7717 for the small clip; 22050
         // * 0.22 gives 4851, times 3 notes = 14553 for the big one.
-        int n = (int)(SR * step);
-        float[] data = new float[n * notes.Length];
+        int samplesPerNote = (int)(SampleRate * step);
+        float[] data = new float[samplesPerNote * notes.Length];
         for (int k = 0; k < notes.Length; k++)
-            for (int i = 0; i < n; i++)
+            for (int i = 0; i < samplesPerNote; i++)
             {
-                float t = i / (float)SR;
+                float t = i / (float)SampleRate;
                 // Short attack, exponential decay on what's left of the tone - no click at either end.
-                float e = Mathf.Exp(-5f * i / n) * Mathf.Min(1f, i / 200f);
+                float envelope = Mathf.Exp(-5f * i / samplesPerNote) * Mathf.Min(1f, i / 200f);
                 // A fundamental plus a quarter-strength octave. The peak is at most 1.25 * 0.28 =
                 // 0.35, well inside -1..1.
-                data[k * n + i] = (Mathf.Sin(6.2831855f * notes[k] * t) + 0.25f * Mathf.Sin(12.566371f * notes[k] * t)) * 0.28f * e;
+                data[k * samplesPerNote + i] = (Mathf.Sin(6.2831855f * notes[k] * t) + 0.25f * Mathf.Sin(12.566371f * notes[k] * t)) * 0.28f * envelope;
             }
         // The arguments are name, length in samples, one channel, the sample rate, and no
         // streaming.
-        object c = _clipCreate.Invoke(null, new object[] { "SAD.chime", data.Length, 1, SR, false });
-        if (c != null) _clipSetData.Invoke(c, new object[] { data, 0 });
-        return c;
+        object clip = _clipCreate.Invoke(null, new object[] { "SAD.chime", data.Length, 1, SampleRate, false });
+        if (clip != null) _clipSetData.Invoke(clip, new object[] { data, 0 });
+        return clip;
     }
 
     /// <summary>
@@ -142,11 +142,11 @@ internal static class Notifier
             // Clips are built once and cached. A null result is retried on the next chime.
             if (_clipSmall == null) _clipSmall = MakeClip(new[] { 880f }, 0.35f);
             if (_clipBig == null) _clipBig = MakeClip(new[] { 659f, 880f, 1319f }, 0.22f); // E5 A5 E6
-            object c = big ? _clipBig : _clipSmall;
-            if (c == null) return;
+            object clip = big ? _clipBig : _clipSmall;
+            if (clip == null) return;
             Camera cam = Camera.main;
             // Without a main camera the sound plays at the world origin, at volume 0.5.
-            _playAt.Invoke(null, new object[] { c, cam != null ? cam.transform.position : Vector3.zero, 0.5f });
+            _playAt.Invoke(null, new object[] { clip, cam != null ? cam.transform.position : Vector3.zero, 0.5f });
         }
         catch { }
     }
@@ -160,7 +160,7 @@ internal static class Notifier
     /// <summary>
     /// -1 means not checked yet. The install state is read once and kept.
     /// </summary>
-    private static int _uq = -1;
+    private static int _uqolInstalled = -1;
     private static float _readyUntil;
 
     /// <summary>Cached texts for the loading banner.</summary>
@@ -173,32 +173,32 @@ internal static class Notifier
         get
         {
             // Explicit sides win; only Auto follows UQoL.
-            int ns = Cfg.NotifySide != null ? Cfg.NotifySide.Value : -1;
+            int configuredSide = Cfg.NotifySide != null ? Cfg.NotifySide.Value : -1;
             // Any explicit value above 1 means left.
-            if (ns >= 0) return ns <= 1 ? ns : 1;
+            if (configuredSide >= 0) return configuredSide <= 1 ? configuredSide : 1;
             // Auto: UQoL's log in corner 1 or 3 (right side) moves the toasts to the left.
-            if (_uq < 0) _uq = Integration.UqolInstalled ? 1 : 0;
-            if (_uq == 0) return 0;
-            int fc = UqolData.FeedCorner; // -1 while unknown
+            if (_uqolInstalled < 0) _uqolInstalled = Integration.UqolInstalled ? 1 : 0;
+            if (_uqolInstalled == 0) return 0;
+            int feedCorner = UqolData.FeedCorner; // -1 while unknown
             // With UQoL present but its corner still unknown, the toasts go left.
-            if (fc < 0) return 1;
-            return fc == 1 || fc == 3 ? 1 : 0;
+            if (feedCorner < 0) return 1;
+            return feedCorner == 1 || feedCorner == 3 ? 1 : 0;
         }
     }
 
     /// <summary>Top edge of the toast, picked from the Height setting with clamping against UQoL's log.</summary>
     private static float ToastTop(float s)
     {
-        int hg = Cfg.NotifyHeight != null ? Cfg.NotifyHeight.Value : 1;
+        int heightSetting = Cfg.NotifyHeight != null ? Cfg.NotifyHeight.Value : 1;
         // Height 0 sits near the top, 2 at mid-screen, and anything else at about 30%.
-        float top = hg <= 0 ? Mathf.Max(120f * s, Screen.height * 0.12f)
-                  : hg >= 2 ? Screen.height * 0.5f
+        float top = heightSetting <= 0 ? Mathf.Max(120f * s, Screen.height * 0.12f)
+                  : heightSetting >= 2 ? Screen.height * 0.5f
                             : Mathf.Max(300f * s, Screen.height * 0.3f);
         // ...and out of UQoL's log when both are on the same side. 136 is UQoL's own bottom offset.
-        int fc = UqolData.FeedCorner;
+        int feedCorner = UqolData.FeedCorner;
         // This maps the feed's corner to Side's encoding (1 or 3 become 0) and acts only when the
         // feed is on the toasts' side.
-        if (fc >= 0 && (fc == 1 || fc == 3 ? 0 : 1) == Side)
+        if (feedCorner >= 0 && (feedCorner == 1 || feedCorner == 3 ? 0 : 1) == Side)
         {
             // 34 px per feed line, scaled by FeedSize percent. For example, 5 lines at size 100
             // and scale 1 give 170 px.
@@ -207,7 +207,7 @@ internal static class Notifier
             float toastH = 216f * s;                            // 3 stacked toasts at worst
             // Top corners push the toasts below the feed. Bottom corners lift them above it, but
             // never above 78 px.
-            if (fc <= 1) { float feedTop = 76f * s + feedH + 12f * s; if (top < feedTop) top = feedTop + 70f * s; }
+            if (feedCorner <= 1) { float feedTop = 76f * s + feedH + 12f * s; if (top < feedTop) top = feedTop + 70f * s; }
             else { float feedBot = Screen.height - 136f * s - feedH - 12f * s; if (top + toastH > feedBot) top = Mathf.Max(78f * s, feedBot - toastH); }
         }
         return top;
@@ -228,11 +228,11 @@ internal static class Notifier
         // The OK flash fades out over the last 0.8 s of its 4 s.
         float alpha = okFlash ? Mathf.Clamp01((_readyUntil - Time.unscaledTime) / 0.8f) : 1f;
         // Alpha and dot colours change GUI.color, so it is restored at the end.
-        Color tint = GUI.color;
+        Color before = GUI.color;
         GUI.color = new Color(1f, 1f, 1f, alpha);
         Ui.FillRect(r, Ui.Bg);
         Ui.Frame(r, Mathf.Max(1f, 2f * s), okFlash ? Ui.Green : Ui.Line);
-        Vector2 c = new Vector2(r.x + 30f * s, r.y + h * 0.5f);
+        Vector2 center = new Vector2(r.x + 30f * s, r.y + h * 0.5f);
         if (building)
         {
             // Eight dots orbiting, the head the strongest and each one after it fading - a spinner rather than
@@ -247,28 +247,28 @@ internal static class Notifier
                 float lum = 1f - trail / 8f;                            // 1 at the head, fading behind it
                 float d = (4f + 3f * lum) * s;
                 GUI.color = new Color(1f, 0.78f, 0.2f, alpha * (0.25f + 0.75f * lum));
-                Ui.FillRect(new Rect(c.x + Mathf.Cos(a) * 15f * s - d * 0.5f, c.y + Mathf.Sin(a) * 15f * s - d * 0.5f, d, d), Ui.Gold);
+                Ui.FillRect(new Rect(center.x + Mathf.Cos(a) * 15f * s - d * 0.5f, center.y + Mathf.Sin(a) * 15f * s - d * 0.5f, d, d), Ui.Gold);
             }
             GUI.color = new Color(1f, 1f, 1f, alpha);
         }
         else
         {
             // Ready: an OK where the spinner was.
-            Ui.Centered(new Rect(c.x - 15f * s, c.y - 15f * s, 30f * s, 30f * s), "OK", Ui.OkText);
+            Ui.Centered(new Rect(center.x - 15f * s, center.y - 15f * s, 30f * s, 30f * s), "OK", Ui.OkText);
         }
         float tx = r.x + 62f * s, tw = r.width - 74f * s;
-        Ui.Label(new Rect(tx, r.y + 7f * s, tw, 18f * s), "Steam Achievements & Discoveries", Ui.Badge);
+        Ui.Label(new Rect(tx, r.y + 7f * s, tw, 18f * s), Plugin.Name, Ui.Badge);
         if (building)
         {
             int pct = Mathf.RoundToInt(Catalog.Progress * 100f);
             // Before the build starts there is no honest fraction; say so instead of a 0%.
             string state = Catalog.Building ? _mLoading.T("loading_pct", pct) : Translation.T("loading_wait");
             Ui.Label(new Rect(tx, r.y + 26f * s, tw, 18f * s), state, Ui.Small);
-            Ui.Bar(new Rect(tx, r.y + 46f * s, tw, 5f * s), Catalog.Building ? Catalog.Progress : 0f, Ui.Fill_);
+            Ui.Bar(new Rect(tx, r.y + 46f * s, tw, 5f * s), Catalog.Building ? Catalog.Progress : 0f, Ui.BarFill);
         }
         else
             Ui.Label(new Rect(tx, r.y + 26f * s, tw, 18f * s), _mDone.T("loading_done", GameAccess.KeyName(Cfg.PanelKey.Value)), Ui.OkText);
-        GUI.color = tint;
+        GUI.color = before;
     }
 
     internal static void Draw()
@@ -299,7 +299,7 @@ internal static class Notifier
             // Fades in over 0.25 s and out over the last 0.6 s. For example, at age 5.2 the alpha
             // is (5.5 - 5.2) / 0.6 = 0.5.
             float age = now - t.Start, a = Mathf.Clamp01(Mathf.Min(age / 0.25f, (Life - age) / 0.6f));
-            Color tint = GUI.color;
+            Color before = GUI.color;
             GUI.color = new Color(1f, 1f, 1f, a);
             Rect box = new Rect(x, top + i * (h + 8f * s), w, h);
             Ui.FillRect(box, Ui.Bg);
@@ -312,7 +312,7 @@ internal static class Notifier
             // Plain toasts leave Head and Line null and fall back to the generic texts.
             Ui.Label(new Rect(tx, box.y + 8f * s, box.width - (tx - box.x) - 10f * s, 20f * s), t.Head ?? Translation.T(t.Complete ? "n_completed" : "n_discovered"), t.Complete ? Ui.OkText : Ui.Badge);
             Ui.Label(new Rect(tx, box.y + 28f * s, box.width - (tx - box.x) - 10f * s, 28f * s), t.Line ?? Names.Of(t.E), Ui.Small);
-            GUI.color = tint;
+            GUI.color = before;
         }
     }
 

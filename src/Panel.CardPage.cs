@@ -596,7 +596,7 @@ namespace SteamAD
                 // The bar shows the discovered fraction, and a 2-unit strip shows the complete
                 // fraction. With 200 total, 50 discovered and 20 complete, the bar is 25% full and
                 // the strip 10% wide.
-                Ui.Bar(bar, (float)page.Discovered / total, Ui.Fill_);
+                Ui.Bar(bar, (float)page.Discovered / total, Ui.BarFill);
                 if (page.Complete > 0)
                     Ui.FillRect(new Rect(bar.x, bar.y + 4f * s, bar.width * page.Complete / total, 2f * s), Ui.Green);
                 y += 14f * s;

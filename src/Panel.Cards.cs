@@ -79,7 +79,7 @@ namespace SteamAD
             if (state == EntryState.Complete)
                 Ui.FillRect(new Rect(r.x, r.yMax - 4f * z, r.width, 4f * z), Ui.Green);
             else if (state == EntryState.Discovered && e.StepsTotal > 0)
-                Ui.FillRect(new Rect(r.x, r.yMax - 4f * z, r.width * e.StepsDone / e.StepsTotal, 4f * z), Ui.Fill_);
+                Ui.FillRect(new Rect(r.x, r.yMax - 4f * z, r.width * e.StepsDone / e.StepsTotal, 4f * z), Ui.BarFill);
 
             // Last, so the favourite button wins, exactly like Row.
             if (GUI.Button(r, GUIContent.none, Ui.Hit))
@@ -269,7 +269,7 @@ namespace SteamAD
                 // An entry with no steps shows an empty bar instead of dividing by zero.
                 Ui.Bar(new Rect(status.x, status.y + 28f * z, status.width, 5f * z),
                     e.StepsTotal == 0 ? 0f : (float)e.StepsDone / e.StepsTotal,
-                    state == EntryState.Complete ? Ui.Green : Ui.Fill_);
+                    state == EntryState.Complete ? Ui.Green : Ui.BarFill);
             }
             else
             {

@@ -247,7 +247,7 @@ namespace SteamAD
                             InfoLine(fr, it, false);
                             // The fill is clamped to 0..1 and turns green once the fraction
                             // reaches 1.
-                            Ui.Bar(new Rect(fr.x + 1f, fr.yMax - 5f * s, fr.width - 2f, 4f * s), Mathf.Clamp01(it.Frac), it.Frac >= 1f ? Ui.Green : Ui.Fill_);
+                            Ui.Bar(new Rect(fr.x + 1f, fr.yMax - 5f * s, fr.width - 2f, 4f * s), Mathf.Clamp01(it.Frac), it.Frac >= 1f ? Ui.Green : Ui.BarFill);
                         }
                         y += row + 3f * s;
                         break;

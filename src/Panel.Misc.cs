@@ -167,7 +167,7 @@ namespace SteamAD
                 // (0.456 gives 46).
                 string progress = a.Steps.Count > 1 ? AchData.StepsText(a) : Ui.Percent(Mathf.RoundToInt(a.Fraction * 100));
                 Ui.Label(new Rect(ps.x, ps.y + 10 * S, ps.width, 22 * S), progress, Ui.Small);
-                Ui.Bar(new Rect(ps.x, ps.y + 36 * S, ps.width, 6 * S), a.Fraction, Ui.Fill_);
+                Ui.Bar(new Rect(ps.x, ps.y + 36 * S, ps.width, 6 * S), a.Fraction, Ui.BarFill);
             }
 
             // the whole card is the button

@@ -408,7 +408,7 @@ namespace SteamAD
                 Ui.Label(new Rect(row.xMax - cw - 10 * s, row.y + 3 * s, cw + 4, 20 * s), counts, Ui.Small);
                 Rect bar = new Rect(row.x + colW * 0.42f, row.y + 9 * s,
                     row.width - colW * 0.42f - cw - FlowH * s, 6 * s);
-                Ui.Bar(bar, pg.Total == 0 ? 0 : (float)pg.Discovered / pg.Total, Ui.Fill_);
+                Ui.Bar(bar, pg.Total == 0 ? 0 : (float)pg.Discovered / pg.Total, Ui.BarFill);
                 // The completed share, drawn under what is merely discovered.
                 if (pg.Total > 0 && pg.Complete > 0)
                     Ui.FillRect(new Rect(bar.x, bar.y + 4 * s, bar.width * pg.Complete / pg.Total, 2 * s), Ui.Green);
@@ -431,7 +431,7 @@ namespace SteamAD
                 Ui.Label(new Rect(row.xMax - cw - 10 * s, row.y + 3 * s, cw + 4, 20 * s), counts, Ui.Small);
                 Rect bar = new Rect(row.x + colW * 0.42f, row.y + 9 * s,
                     row.width - colW * 0.42f - cw - FlowH * s, 6 * s);
-                Ui.Bar(bar, origin.Total == 0 ? 0 : (float)origin.Disc / origin.Total, Ui.Fill_);
+                Ui.Bar(bar, origin.Total == 0 ? 0 : (float)origin.Disc / origin.Total, Ui.BarFill);
                 if (origin.Total > 0 && origin.Comp > 0)
                     Ui.FillRect(new Rect(bar.x, bar.y + 4 * s, bar.width * origin.Comp / origin.Total, 2 * s), Ui.Green);
                 ly += rowH;
@@ -561,7 +561,7 @@ namespace SteamAD
             Ui.Label(new Rect(r.x, r.y, r.width, 22 * s), title, Ui.GoldText);
             Ui.Label(new Rect(r.x, r.y + FlowH * s, r.width, 20 * s), counts, Ui.Small);
             Rect bar = new Rect(r.x, r.y + 52 * s, r.width, 10 * s);
-            Ui.Bar(bar, fraction, Ui.Fill_);
+            Ui.Bar(bar, fraction, Ui.BarFill);
             // complete is a share from 0 to 1 of the bar width.
             if (complete > 0) Ui.FillRect(new Rect(bar.x, bar.y + 6 * s, bar.width * complete, 4 * s), Ui.Green);
             // The percent is rounded, while the exported text floors it. For 2 of 3, this shows

@@ -36,7 +36,7 @@ namespace SteamAD
 
         internal static Texture2D Bg, Side, SideSel, SideHover, Card, CardHover, CardUnknown;
         internal static Texture2D Box, Line, Btn, BtnHover, Primary, PrimaryHover;
-        internal static Texture2D On, OnHover, Off, OffHover, Field, FieldFocus, Track, Fill_;
+        internal static Texture2D On, OnHover, Off, OffHover, Field, FieldFocus, Track, BarFill;
         internal static Texture2D Gold, Grey, Green, Red, Dim, Shade, Cyan, ModTag;
 
         private static Texture2D Solid(Color color)
@@ -109,7 +109,7 @@ namespace SteamAD
                 Field = Solid(new Color(0.04f, 0.035f, 0.03f, 1f));
                 FieldFocus = Solid(new Color(0.10f, 0.085f, 0.06f, 1f));
                 Track = Solid(new Color(0.26f, 0.22f, 0.16f, 1f));
-                Fill_ = Solid(new Color(0.80f, 0.58f, 0.16f, 1f));
+                BarFill = Solid(new Color(0.80f, 0.58f, 0.16f, 1f));
                 Gold = Solid(ColGold);
                 Grey = Solid(new Color(0.45f, 0.45f, 0.45f, 1f));
                 Green = Solid(ColOk);
@@ -198,12 +198,12 @@ namespace SteamAD
             GUI.color = before;
         }
 
-        internal static void Frame(Rect r, float th, Texture2D t)
+        internal static void Frame(Rect r, float thickness, Texture2D t)
         {
-            FillRect(new Rect(r.x, r.y, r.width, th), t);
-            FillRect(new Rect(r.x, r.yMax - th, r.width, th), t);
-            FillRect(new Rect(r.x, r.y, th, r.height), t);
-            FillRect(new Rect(r.xMax - th, r.y, th, r.height), t);
+            FillRect(new Rect(r.x, r.y, r.width, thickness), t);
+            FillRect(new Rect(r.x, r.yMax - thickness, r.width, thickness), t);
+            FillRect(new Rect(r.x, r.y, thickness, r.height), t);
+            FillRect(new Rect(r.xMax - thickness, r.y, thickness, r.height), t);
         }
 
         /// <summary>Label size for <paramref name="text"/> in <paramref name="style"/>, reused rather than allocated every draw.</summary>
@@ -251,27 +251,27 @@ namespace SteamAD
         /// other value looks like 0 without the frame. <paramref name="enabled"/> false
         /// keeps the button on screen, faded, and ignores clicks.
         /// </summary>
-        internal static bool Button(Rect r, string text, int kind = 0, bool enabled = true)
+        internal static bool Button(Rect r, string text, int kind = Action.Normal, bool enabled = true)
         {
-            bool was = GUI.enabled;
+            bool wasEnabled = GUI.enabled;
             // This is combined with the caller's GUI.enabled so a button inside a disabled area
             // stays disabled. It is restored before returning.
-            GUI.enabled = was && enabled;
+            GUI.enabled = wasEnabled && enabled;
             bool hover = GUI.enabled && r.Contains(Event.current.mousePosition);
 
             if (Event.current.type == EventType.Repaint)
             {
-                Texture2D bg = kind == 1 ? (hover ? PrimaryHover : Primary)
-                             : kind == 2 ? (hover ? OnHover : On)
-                             : kind == 3 ? (hover ? OffHover : Off)
+                Texture2D bg = kind == Action.Primary ? (hover ? PrimaryHover : Primary)
+                             : kind == Action.Accent ? (hover ? OnHover : On)
+                             : kind == Action.Secondary ? (hover ? OffHover : Off)
                              : (hover ? BtnHover : Btn);
                 Color before = GUI.color;
                 // A disabled button is drawn at 45% of the current alpha.
                 if (!GUI.enabled) GUI.color = new Color(before.r, before.g, before.b, before.a * 0.45f);
                 FillRect(r, bg);
-                if (kind == 0) Frame(r, 1f, Line);
+                if (kind == Action.Normal) Frame(r, 1f, Line);
                 // Coloured kinds (1 and above) draw white text. Kind 0 turns gold on hover.
-                Centered(r, text, kind >= 1 ? BtnTextOff : (hover ? BtnTextHover : BtnText));
+                Centered(r, text, kind >= Action.Primary ? BtnTextOff : (hover ? BtnTextHover : BtnText));
                 GUI.color = before;
             }
 
@@ -279,7 +279,7 @@ namespace SteamAD
             // sees the click. While GUI.enabled is false it returns false, and "&& enabled" makes
             // that explicit.
             bool clicked = GUI.Button(r, GUIContent.none, Hit);
-            GUI.enabled = was;
+            GUI.enabled = wasEnabled;
             return clicked && enabled;
         }
 
@@ -369,7 +369,7 @@ namespace SteamAD
 
         // ------------------------------------------------------------- numbers ----
 
-        private static string[] _pct = null;
+        private static string[] _percentTexts = null;
 
         /// <summary>A whole percentage as text; the strings for 0 to 100 are built once and reused.</summary>
         internal static string Percent(int p)
@@ -377,9 +377,9 @@ namespace SteamAD
             // Out-of-range values are formatted on every call and not cached. Invariant culture
             // keeps the digits the same whatever the player's locale.
             if (p < 0 || p > 100) return p.ToString(CultureInfo.InvariantCulture) + "%";
-            if (_pct == null) _pct = new string[101];
+            if (_percentTexts == null) _percentTexts = new string[101];
             // Each string is built the first time it is asked for.
-            return _pct[p] ?? (_pct[p] = p.ToString(CultureInfo.InvariantCulture) + "%");
+            return _percentTexts[p] ?? (_percentTexts[p] = p.ToString(CultureInfo.InvariantCulture) + "%");
         }
 
         /// <summary>The middle of <paramref name="r"/>, leaving a border <paramref name="fraction"/> of its size all round.</summary>
@@ -397,8 +397,8 @@ namespace SteamAD
             FillRect(r, Track);
             fraction = Mathf.Clamp01(fraction);
             // The fill is at least 1 px wide so any progress above zero shows. A null fill uses
-            // Fill_.
-            if (fraction > 0f) FillRect(new Rect(r.x, r.y, Mathf.Max(1f, r.width * fraction), r.height), fill ?? Fill_);
+            // BarFill.
+            if (fraction > 0f) FillRect(new Rect(r.x, r.y, Mathf.Max(1f, r.width * fraction), r.height), fill ?? BarFill);
         }
 
         /// <summary>A thin scrollbar thumb at the right of a viewport.</summary>
@@ -430,20 +430,20 @@ namespace SteamAD
         private string _text;
         private int _a, _b, _c;
         /// <summary>
-        /// Same fails until the first Keep regardless of _v, because _text starts null.
+        /// Same fails until the first Keep regardless of _version, because _text starts null.
         /// </summary>
-        private int _v = int.MinValue;
+        private int _version = int.MinValue;
 
         private bool Same(string key, string s1, string s2, int a, int b, int c)
         {
             // A new Translation.Version invalidates the kept text even when every input matches.
-            return _text != null && _v == Translation.Version && string.Equals(_key, key) && string.Equals(_s1, s1) && string.Equals(_s2, s2)
+            return _text != null && _version == Translation.Version && string.Equals(_key, key) && string.Equals(_s1, s1) && string.Equals(_s2, s2)
                 && _a == a && _b == b && _c == c;
         }
 
         private string Keep(string key, string s1, string s2, int a, int b, int c, string text)
         {
-            _key = key; _s1 = s1; _s2 = s2; _a = a; _b = b; _c = c; _v = Translation.Version;
+            _key = key; _s1 = s1; _s2 = s2; _a = a; _b = b; _c = c; _version = Translation.Version;
             // Null text is kept as "" so the next identical call can match.
             return _text = text ?? "";
         }
