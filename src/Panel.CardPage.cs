@@ -7,32 +7,27 @@ using UnityEngine;
 
 namespace SteamAD
 {
-    // Панель: главная страница, нижняя панель, списки и фильтры страниц каталога.
+    // Panel: the home page, the footer, and the lists and filters of the catalogue pages.
     internal sealed partial class Panel : MonoBehaviour
     {
-        // типы страниц
-        private const int PgOverview = 0, PgAchievements = 1, PgCards = 2, PgDiary = 3, PgFavorites = 4, PgGoals = 5,
-            PgInProgress = 6, PgSettings = 7, PgStats = 8, PgIntegration = 9, PgWorld = 11, PgSkills = 12,
-            PgLibrary = 13, PgNotifications = 14;
-
         private static void DrawHome(Rect view)
         {
             float s = Ui.Scale;
-            // лого - в размер панели, не больше исходного размера
-            Texture2D l = Logo;
-            if (l != null)
+            // the logo fits the panel, never larger than its own size
+            Texture2D logo = Logo;
+            if (logo != null)
             {
                 // The factor is capped at 1, so the logo shrinks to fit but never grows past its
                 // own size. A 1024x512 logo in an 800x600 view gives f = 0.78125, a drawn size of
                 // 800x400, and a top offset of 100.
-                float f = Mathf.Min(1f, Mathf.Min(view.width / l.width, view.height / l.height));
-                float w = Mathf.Floor(l.width * f), h = Mathf.Floor(l.height * f);
+                float f = Mathf.Min(1f, Mathf.Min(view.width / logo.width, view.height / logo.height));
+                float w = Mathf.Floor(logo.width * f), h = Mathf.Floor(logo.height * f);
                 Rect r = new Rect(Mathf.Round(view.x + (view.width - w) * 0.5f),
                                   Mathf.Round(view.y + (view.height - h) * 0.5f), w, h);
                 // The texture is drawn only during the repaint pass. Layout and input passes skip
                 // it.
                 if (Event.current.type == EventType.Repaint)
-                    GUI.DrawTexture(r, l, ScaleMode.StretchToFill, true);
+                    GUI.DrawTexture(r, logo, ScaleMode.StretchToFill, true);
                 // The frame sits one pixel outside the image on every side.
                 Ui.Frame(new Rect(r.x - 1, r.y - 1, r.width + 2, r.height + 2), 1f, Ui.Line);
             }
@@ -50,23 +45,23 @@ namespace SteamAD
             PageDef page = Pages[_pageIndex];
             switch (page.Type)
             {
-                case PgOverview: DrawOverview(view, page); break;
-                case PgAchievements: DrawAchievements(view, page); break;
-                case PgDiary: DrawDiary(view, page); break;
-                case PgSettings: DrawSettings(view, page); break;
-                case PgStats: DrawStats(view, page); break;
-                case PgIntegration: DrawIntegration(view, page); break;
-                case PgWorld: DrawWorld(view, page); break;
-                case PgSkills: DrawSkills(view, page); break;
-                case PgLibrary: DrawLibrary(view, page); break;
-                case PgNotifications: DrawNotifications(view, page); break;
+                case TOverview: DrawOverview(view, page); break;
+                case TAch: DrawAchievements(view, page); break;
+                case TDiary: DrawDiary(view, page); break;
+                case TSettings: DrawSettings(view, page); break;
+                case TStats: DrawStats(view, page); break;
+                case TIntegration: DrawIntegration(view, page); break;
+                case TWorld: DrawWorld(view, page); break;
+                case TSkills: DrawSkills(view, page); break;
+                case TLibrary: DrawLibrary(view, page); break;
+                case TNotify: DrawNotifications(view, page); break;
                 // Cards, favourites, goals, in-progress and any other unlisted type all share the
                 // catalogue page.
                 default: DrawCardPage(view, page); break;
             }
         }
 
-        // ---- нижняя панель: подсказка и ссылка на сообщество ----
+        // ---- footer: the hint and the community link ----
         private static void DrawFooter(Rect footer)
         {
             float s = Ui.Scale;
@@ -75,28 +70,28 @@ namespace SteamAD
             float m = 20f * s, bh = 34f * s;
             float by = footer.y + (footer.height - bh) * 0.5f;
             float right = footer.xMax - m;
-            string dl = Translation.T("discord_button");
+            string discordLabel = Translation.T("discord_button");
             // The button is at least 150 scaled units wide, or the label width plus 30 if that is
             // larger.
-            float bw = Mathf.Max(150f * s, Ui.Measure(dl, Ui.BtnText).x + 30f * s);
+            float bw = Mathf.Max(150f * s, Ui.Measure(discordLabel, Ui.BtnText).x + 30f * s);
             // Layout runs right to left: button, then hint, and whatever is left becomes the tip
             // area.
             right -= bw;
-            if (Ui.Button(new Rect(right, by, bw, bh), dl))
+            if (Ui.Button(new Rect(right, by, bw, bh), discordLabel))
             {
                 // A failure to open the link is swallowed, so the rest of the footer is still
                 // drawn.
                 try { Application.OpenURL("https://community.example/invite"); } catch { }
             }
-            string fh = Translation.T("discord_hint");
+            string hint = Translation.T("discord_hint");
             // The hint takes 35% of the space left of the button, clamped to 120..260 scaled
             // units. With 600 units left at scale 1 it is 210 wide.
-            float fhw = Mathf.Min(260f * s, Mathf.Max(120f * s, (right - footer.x) * 0.35f));
+            float hintW = Mathf.Min(260f * s, Mathf.Max(120f * s, (right - footer.x) * 0.35f));
             // The hint height never exceeds the footer minus an 8-unit margin.
-            float fhh = Mathf.Min(footer.height - 8f * s, Ui.HeightOf(fh, Ui.Hint, fhw));
-            right -= fhw + 12f * s;
-            Ui.Label(new Rect(right, footer.y + (footer.height - fhh) * 0.5f, fhw, fhh), fh, Ui.Hint);
-            Rect lr = new Rect(footer.x + m, footer.y + 6f * s, right - footer.x - m * 2, footer.height - 12f * s);
+            float hintH = Mathf.Min(footer.height - 8f * s, Ui.HeightOf(hint, Ui.Hint, hintW));
+            right -= hintW + 12f * s;
+            Ui.Label(new Rect(right, footer.y + (footer.height - hintH) * 0.5f, hintW, hintH), hint, Ui.Hint);
+            Rect tipRect = new Rect(footer.x + m, footer.y + 6f * s, right - footer.x - m * 2, footer.height - 12f * s);
             string t; GUIStyle st;
             // A toast replaces the tip until _toastUntil. Level 2 uses the error style, 1 the ok
             // style, anything else the intro style.
@@ -104,10 +99,10 @@ namespace SteamAD
             { t = _toast; st = _toastLevel == 2 ? Ui.ErrorText : _toastLevel == 1 ? Ui.OkText : Ui.Intro; }
             else
             { t = Translation.T("footer_tip"); st = Ui.Note; }
-            float h = Mathf.Min(lr.height, Ui.HeightOf(t, st, lr.width));
-            Ui.Label(new Rect(lr.x, lr.y + (lr.height - h) * 0.5f, lr.width, h), t, st);
+            float h = Mathf.Min(tipRect.height, Ui.HeightOf(t, st, tipRect.width));
+            Ui.Label(new Rect(tipRect.x, tipRect.y + (tipRect.height - h) * 0.5f, tipRect.width, h), t, st);
         }
-        // ---- списки/фильтры страниц каталога ----
+        // ---- texts of catalogue pages ----
         internal static string CountText(PageDef p)
         {
             // A null text forces the first build. After that it is rebuilt only when CountVersion
@@ -130,10 +125,10 @@ namespace SteamAD
             string d = Translation.Has(k) ? Translation.T(k) : "";
             // Card pages put the counts first. The three-space separator is added only when a
             // description exists.
-            if (page.Type == PgCards) d = Translation.T("page_counts", page.Discovered, page.Total, page.Complete) + (d.Length > 0 ? "   " + d : "");
+            if (page.Type == TCards) d = Translation.T("page_counts", page.Discovered, page.Total, page.Complete) + (d.Length > 0 ? "   " + d : "");
             return page.DescText = d;
         }
-        // запись биома по значению Heightmap.Biome (кэш сбрасывается по Catalog.Version)
+        // a biome's entry by its Heightmap.Biome value (the cache resets with Catalog.Version)
         private static Entry BiomeEntry(Heightmap.Biome b)
         {
             // The cache is emptied whenever the catalog version changes.
@@ -146,7 +141,7 @@ namespace SteamAD
             BiomeEntries[(int)b] = e;
             return e;
         }
-        // подписи количеств ресурсов (кэшируются в записи)
+        // labels of resource amounts (cached in the entry)
         private static string AmountText(Entry e, int i)
         {
             // Labels are built once per entry and rebuilt when the number of amounts changes.
@@ -160,7 +155,7 @@ namespace SteamAD
             }
             return e.ResAmountTexts[i];
         }
-        // ---- состав таблицы/сетки ----
+        // ---- what the list or grid holds ----
         private static int ExtraSig(PageState ps)
         {
             // OR-ing the mod filter hash with 1 makes any set filter contribute a non-zero value,
@@ -168,17 +163,17 @@ namespace SteamAD
             return (((((((ps.ModFilter != null ? ps.ModFilter.GetHashCode() | 1 : 0) * 31 +
                 ps.BiomeFilter) * 31 + ps.KindFilter) * 31 + ps.StageFilter) * 31 + (ps.Recent ? 1 : 0)) * 31 + (ps.OnlyNew ? 1 : 0)));
         }
-        // видна ли запись игроку (открыта, раскрыта спойлерами или вручную)
+        // whether the player may see an entry (discovered, revealed by spoilers or by hand)
         internal static bool Shown(Entry e)
         {
             // An entry is visible once discovered, when its spoiler level is 2 or more, or when it
             // was revealed by hand.
             if (e.State != EntryState.Unknown) return true;
-            if (Cfg.SpoilerOf(e) >= 2) return true;             // спойлеры: всё открыто
+            if (Cfg.SpoilerOf(e) >= Spoiler.Full) return true;  // spoilers: everything shown
             return Store.Revealed.Contains(e.Key);
         }
-        // название шага (у разных видов записей - свои подписи; кэш по (kind<<24|step)
-        // и версии перевода)
+        // a step's name (each kind of entry has its own labels; cached by (kind<<24|step)
+        // and the language version)
         internal static string StepName(Entry e, St step)
         {
             if (_stepNamesVersion != Translation.Version) { StepNames.Clear(); _stepNamesVersion = Translation.Version; }
@@ -187,15 +182,15 @@ namespace SteamAD
             int key = ((int)e.Kind << 24) | (int)step;
             string s;
             if (StepNames.TryGetValue(key, out s)) return s;
-            string g = "st_" + step.ToString().ToLowerInvariant();
-            string gkey = "st_" + e.Kind.ToString().ToLowerInvariant() + "_" + step.ToString().ToLowerInvariant();
+            string genericKey = "st_" + step.ToString().ToLowerInvariant();
+            string kindKey = "st_" + e.Kind.ToString().ToLowerInvariant() + "_" + step.ToString().ToLowerInvariant();
             // The kind-specific key "st_<kind>_<step>" wins. Otherwise the generic "st_<step>" is
             // used.
-            s = Translation.Has(gkey) ? Translation.T(gkey) : Translation.T(g);
+            s = Translation.Has(kindKey) ? Translation.T(kindKey) : Translation.T(genericKey);
             StepNames[key] = s;
             return s;
         }
-        // «не добыто: …» - непройденные шаги записи
+        // "missing: …" - the entry's steps not yet done
         private static void EnsureMissing(Entry e)
         {
             // The cached text stays valid while the done mask and the language are unchanged.
@@ -203,9 +198,9 @@ namespace SteamAD
             StringBuilder sb = new StringBuilder();
             // Names follow StepOrder, not bit order. Only applicable steps that are not done are
             // listed, so a finished entry gets an empty string.
-            for (int s = 0; s < StepOrder.Length; s++)
+            for (int i = 0; i < StepOrder.Length; i++)
             {
-                St bit = StepOrder[s];
+                St bit = StepOrder[i];
                 if ((e.Applicable & bit) == 0 || (e.Done & bit) != 0) continue;
                 if (sb.Length > 0) sb.Append(", ");
                 sb.Append(StepName(e, bit));
@@ -217,7 +212,7 @@ namespace SteamAD
         }
         internal static string MissingText(Entry e) { EnsureMissing(e); return e.MissText; }
         internal static string MissingLine(Entry e) { EnsureMissing(e); return e.MissLine; }
-        // сигнатура ВСЕГО, что влияет на состав/вид списков и карточек
+        // signature of EVERYTHING that changes what the lists and cards hold or show
         private static int ListVersion()
         {
             // Any change in discovery state, catalog, language, spoiler settings, mod visibility
@@ -226,7 +221,7 @@ namespace SteamAD
                 + Cfg.Spoilers.Value + Cfg.SpoilerSum()) * 31 + (Cfg.ShowMods.Value ? 1 : 0)) * 31
                 + StrSet.Changes);
         }
-        // пересчёт текущего списка страницы (только при смене сигнатуры)
+        // rebuilds the page's current list (only when the signature changes)
         private static void EnsureList(PageDef page, PageState ps)
         {
             int ver = ListVersion();
@@ -243,32 +238,32 @@ namespace SteamAD
             RecentKeys.Clear();
             // At most 60 keys are taken, walking the journal from its newest end.
             if (ps.Recent)
-                // недавние - ключи последних записей журнала
+                // recent: keys of the latest journal records
                 for (int j = Store.Journal.Count - 1; j >= 0 && RecentKeys.Count < 60; j--)
                     RecentKeys.Add(Store.Journal[j].Key);
             if (!Catalog.Ready) return;
             // A null search counts as empty. The text is trimmed and lowercased once per rebuild.
             string search = (ps.Search ?? "").Trim().ToLowerInvariant();
             bool showMods = Cfg.ShowMods.Value;
-            if (page.Type == PgFavorites || page.Type == PgGoals)
+            if (page.Type == TFav || page.Type == TGoal)
             {
-                // избранное/цели - записи из отмеченного набора, которые есть в каталоге
-                StrSet set = page.Type == PgFavorites ? Store.Fav : Store.Goals;
+                // favourites/goals: entries of the marked set that are in the catalog
+                StrSet set = page.Type == TFav ? Store.Fav : Store.Goals;
                 // Set order does not matter because the view is sorted afterwards. Keys with no
                 // catalog entry are dropped.
-                foreach (string bk in set.Set)
+                foreach (string key in set.Set)
                 {
-                    Entry be;
-                    if (Catalog.ByKey.TryGetValue(bk, out be)) Consider(View, be, ps, search, showMods, page);
+                    Entry entry;
+                    if (Catalog.ByKey.TryGetValue(key, out entry)) Consider(View, entry, ps, search, showMods, page);
                 }
             }
             else if (page.Type == TSearch)
             {
-                // глобальный поиск: совпадения по названию/подзаголовку во всех категориях
+                // global search: matches by name or subtitle in every category
                 if (search.Length > 0)
                     for (int i = 0; i < Catalog.All.Count; i++) Consider(View, Catalog.All[i], ps, search, showMods, page);
             }
-            else if (page.Type == PgInProgress)
+            else if (page.Type == TMissing)
             {
                 // Every entry is considered here. Consider keeps only those in the Discovered
                 // state.
@@ -292,8 +287,8 @@ namespace SteamAD
             // With mods hidden in settings, mod entries are dropped whatever the origin filter
             // says.
             if (e.Mod && !showMods) return;
-            if (ps.Origin == 1 && e.Mod) return;                                   // из Valheim
-            if (ps.Origin == 2 && !e.Mod) return;                                  // из модов
+            if (ps.Origin == 1 && e.Mod) return;                                   // from Valheim
+            if (ps.Origin == 2 && !e.Mod) return;                                  // from mods
             // Sub must be non-null. An empty Sub means no subgroup filter.
             if (ps.Sub.Length > 0 && e.Sub != ps.Sub) return;
             if (ps.ModFilter != null)
@@ -310,10 +305,10 @@ namespace SteamAD
             if (ps.StageFilter != 0 && Stages.Of(e) != ps.StageFilter) return;
             if (ps.OnlyNew && !Store.NewKeys.Contains(e.Key)) return;
             if (ps.Recent && !RecentKeys.Contains(e.Key)) return;
-            EntryState sx = e.State;
-            if (page.Type == PgInProgress)
+            EntryState state = e.State;
+            if (page.Type == TMissing)
             {
-                if (sx != EntryState.Discovered) return;
+                if (state != EntryState.Discovered) return;
             }
             else
             {
@@ -321,15 +316,15 @@ namespace SteamAD
                 // discovered but not complete, 4 complete.
                 switch (ps.StateFilter)
                 {
-                    case 1: if (sx == EntryState.Unknown) return; break;
-                    case 2: if (sx != EntryState.Unknown) return; break;
-                    case 3: if (sx != EntryState.Discovered) return; break;
-                    case 4: if (sx != EntryState.Complete) return; break;
+                    case 1: if (state == EntryState.Unknown) return; break;
+                    case 2: if (state != EntryState.Unknown) return; break;
+                    case 3: if (state != EntryState.Discovered) return; break;
+                    case 4: if (state != EntryState.Complete) return; break;
                 }
             }
             if (search.Length > 0)
             {
-                if (!Shown(e)) return;                                        // пока не открыто, название не ищется
+                if (!Shown(e)) return;                                        // not searched by name until discovered
                 // This makes sure SortName is filled before it is searched.
                 Names.Of(e);
                 if ((e.SortName ?? "").IndexOf(search, StringComparison.Ordinal) < 0
@@ -341,9 +336,9 @@ namespace SteamAD
         {
             // Hidden entries always come after visible ones and keep catalog Index order under any
             // sort, so their order reveals no names.
-            bool sa = Shown(a), sb = Shown(b);
-            if (sa != sb) return sa ? -1 : 1;                                // скрытые записи — ниже
-            if (!sa) return a.Index.CompareTo(b.Index);
+            bool shownA = Shown(a), shownB = Shown(b);
+            if (shownA != shownB) return shownA ? -1 : 1;                    // hidden entries go below
+            if (!shownA) return a.Index.CompareTo(b.Index);
             if (sort == 1)
             {
                 // An entry with no steps counts as 0 progress. Higher progress comes first, so 3/4
@@ -357,14 +352,14 @@ namespace SteamAD
             // Equal progress, or the name sort, falls back to an ordinal name comparison.
             return String.CompareOrdinal(a.SortName ?? "", b.SortName ?? "");
         }
-        // подгруппы страницы (значения и переводы по Key)
+        // the page's subgroups (values and their labels by Key)
         private static void EnsureSubs(PageDef page)
         {
             // Subgroups are rebuilt when the page, the catalog or the language changes.
             int sig = (Catalog.Version * 31 + Translation.Version);
             if (_subPage == page.Id && _subVersion == sig) return;
             _subPage = page.Id; _subVersion = sig; SubKeys.Clear(); SubLabels.Clear();
-            if (page.Type != PgCards || page.CatPages == null) return;
+            if (page.Type != TCards || page.CatPages == null) return;
             HashSet<string> seen = new HashSet<string>(StringComparer.Ordinal);
             List<KeyValuePair<string, string>> all = new List<KeyValuePair<string, string>>();
             for (int k = 0; k < page.CatPages.Length; k++)
@@ -382,7 +377,7 @@ namespace SteamAD
             }
             all.Sort((a, b) => String.CompareOrdinal(a.Value, b.Value));
             for (int i = 0; i < all.Count; i++) { SubKeys.Add(all[i].Key); SubLabels.Add(all[i].Value); }
-            // готовые метки чипов
+            // the chip labels, ready to draw
             _subChipLabels = new string[SubKeys.Count + 1];
             _subChipLabels[0] = Translation.T("f_all");
             for (int i = 0; i < SubKeys.Count; i++) _subChipLabels[i + 1] = SubLabels[i];
@@ -391,7 +386,7 @@ namespace SteamAD
         private static bool AnyMods(PageDef page)
         {
             // Pages other than card pages look at the global mod count.
-            if (page.Type != PgCards) return CountMods() > 0;
+            if (page.Type != TCards) return CountMods() > 0;
             if (page.CatPages == null) return false;
             for (int k = 0; k < page.CatPages.Length; k++)
             {
@@ -402,7 +397,7 @@ namespace SteamAD
             return false;
         }
 
-        // ---- строка чипов с переносом строк (каждый чип по ширине своей подписи) ----
+        // ---- a wrapping row of chips (each chip as wide as its label) ----
         private static int ChipRow(Rect area, ref float y, string[] labels, int selected)
         {
             float s = Ui.Scale;
@@ -423,10 +418,10 @@ namespace SteamAD
             return clicked;
         }
 
-        // показывать ли фильтр биомов для страницы (монстры и прочее - без него)
+        // whether the page shows the biome filter (creatures, bosses, places and nature)
         private static bool PageHasBiomes(PageDef page)
         {
-            if (page.Type != PgCards || page.CatPages == null) return false;
+            if (page.Type != TCards || page.CatPages == null) return false;
             for (int k = 0; k < page.CatPages.Length; k++)
             {
                 string id = page.CatPages[k];
@@ -435,10 +430,10 @@ namespace SteamAD
             return false;
         }
 
-        // показывать ли фильтр стадии для страницы (материалы, еда, снаряжение и т.п.)
+        // whether the page shows the stage filter (materials, food, equipment and the like)
         private static bool PageHasStages(PageDef page)
         {
-            if (page.Type != PgCards || page.CatPages == null) return false;
+            if (page.Type != TCards || page.CatPages == null) return false;
             for (int k = 0; k < page.CatPages.Length; k++)
             {
                 string id = page.CatPages[k];
@@ -447,7 +442,7 @@ namespace SteamAD
             return false;
         }
 
-        // фильтры страницы: мод, биом, стадия, вид
+        // the page's filters: mod, biome, stage, kind
         private static void DrawExtraFilters(PageDef page, PageState ps)
         {
             float s = Ui.Scale;
@@ -505,9 +500,9 @@ namespace SteamAD
                     _stageLabelsSig = sig;
                     // There are eight slots: "any" plus stages 1-7. A stage shows its biome name
                     // only when that biome is visible, otherwise a numbered label.
-                    _stageLabels = new string[8];
+                    _stageLabels = new string[Stages.Count + 1];
                     _stageLabels[0] = Translation.T("stage_any");
-                    for (int i = 1; i <= 7; i++)
+                    for (int i = 1; i <= Stages.Count; i++)
                     {
                         Entry se;
                         _stageLabels[i] = Catalog.BiomeByName.TryGetValue(Stages.BiomeNames[i], out se) && Shown(se) ? Names.Of(se) : Translation.T("stage_n", i);
@@ -519,13 +514,13 @@ namespace SteamAD
                 if (r >= 0) { ps.StageFilter = r; ps.Scroll = 0f; }
             }
             // The kind filter appears only on pages that mix categories.
-            if (page.Type == TSearch || page.Type == PgInProgress || page.Type == PgFavorites || page.Type == PgGoals)
+            if (page.Type == TSearch || page.Type == TMissing || page.Type == TFav || page.Type == TGoal)
             {
                 int sig = Translation.Version;
                 if (sig != _kindLabelsSig || _kindLabels == null)
                 {
                     // This assumes Kind values run from 0 to n-1 without gaps.
-                    _kindLabelsSig = sig; int n = System.Enum.GetValues(typeof(Kind)).Length;
+                    _kindLabelsSig = sig; int n = Enum.GetValues(typeof(Kind)).Length;
                     _kindLabels = new string[n + 1];
                     _kindLabels[0] = Translation.T("kind_any");
                     for (int i = 0; i < n; i++) _kindLabels[i + 1] = Kinds.Label((Kind)i);
@@ -535,8 +530,8 @@ namespace SteamAD
             }
         }
 
-        // ---- страница-категория (каталог) ----
-        // метки фильтров (Translation.T на каждый кадр дал бы мусор) - кэш по версии языка
+        // ---- a category page (the catalog) ----
+        // filter labels (Translation.T every frame would make garbage), cached by language version
         private static void EnsureChipTexts()
         {
             if (_chipTextVersion == Translation.Version && _stateLabels != null) return;
@@ -558,7 +553,7 @@ namespace SteamAD
             EnsureSubs(page);
             EnsureList(page, ps);
             // The selection is dropped when its entry is no longer in the catalog.
-            if (_sel != null && !Catalog.ByKey.ContainsKey(_sel.Key)) _sel = null;   // выбранная запись исчезла из каталога
+            if (_sel != null && !Catalog.ByKey.ContainsKey(_sel.Key)) _sel = null;
             DropdownPage(page.Id);
             DropdownBegin(page.Id, view.yMax, view.xMax);
             // The detail pane is at most 350 scaled units or 42% of the view.
@@ -567,7 +562,7 @@ namespace SteamAD
             Count(page);
             // Card pages measure against the whole category total. Other pages use the filtered
             // view count.
-            int total = page.Type == PgCards ? page.Total : View.Count;
+            int total = page.Type == TCards ? page.Total : View.Count;
             string title = Translation.T(page.TitleKey);
             DrawPageTitle(new Rect(main.x, main.y, main.width * 0.5f, 30f * s), page, title);
             float y = main.y + 30f * s;
@@ -578,19 +573,19 @@ namespace SteamAD
                 Ui.Label(new Rect(main.x, y, main.width - 250f * s, h), desc, Ui.Sub);
                 y += h + 4f * s;
             }
-            // поиск (только по открытым: пока запись не открыта, её название не гадать)
-            Rect srF = new Rect(main.xMax - 230f * s, main.y + 2f * s, 230f * s, 28f * s);
+            // search (discovered entries only: an undiscovered entry's name is not to be guessed)
+            Rect searchRect = new Rect(main.xMax - 230f * s, main.y + 2f * s, 230f * s, 28f * s);
             GUI.SetNextControlName(SearchControl);
             string prev = ps.Search;
-            ps.Search = GUI.TextField(srF, ps.Search ?? "", 40, Ui.FieldStyle);
+            ps.Search = GUI.TextField(searchRect, ps.Search ?? "", 40, Ui.FieldStyle);
             // The placeholder is painted only while the field is empty and not focused.
             if (String.IsNullOrEmpty(ps.Search) && Event.current.type == EventType.Repaint
                 && (GUIUtility.keyboardControl == 0 || GUI.GetNameOfFocusedControl() != SearchControl))
-                Ui.Label(new Rect(srF.x + 8f * s, srF.y + 5f * s, srF.width - 16f * s, 20f * s), Translation.T("search_hint"), Ui.Key);
+                Ui.Label(new Rect(searchRect.x + 8f * s, searchRect.y + 5f * s, searchRect.width - 16f * s, 20f * s), Translation.T("search_hint"), Ui.Key);
             // Changing the search jumps back to the top.
             if (prev != ps.Search) ps.Scroll = 0f;
-            // прогресс-бар справочника
-            if (page.Type == PgCards && total > 0)
+            // the compendium's progress bar
+            if (page.Type == TCards && total > 0)
             {
                 Rect bar = new Rect(main.x, y, main.width, 6f * s);
                 // The bar shows the discovered fraction, and a 2-unit strip shows the complete
@@ -601,22 +596,22 @@ namespace SteamAD
                     Ui.FillRect(new Rect(bar.x, bar.y + 4f * s, bar.width * page.Complete / total, 2f * s), Ui.Green);
                 y += 14f * s;
             }
-            // фильтры - в строку с переносом
+            // filters, in a wrapping row
             DropdownPage(page.Id);
             FlowBegin(main, y);
-            if (page.Type != PgInProgress)
+            if (page.Type != TMissing)
             {
-                int sf = FlowDropdown(_capState, _stateLabels, ps.StateFilter, "state", ps.StateFilter != 0);
-                if (sf >= 0) { ps.StateFilter = sf; ps.Scroll = 0f; }
+                int statePick = FlowDropdown(_capState, _stateLabels, ps.StateFilter, "state", ps.StateFilter != 0);
+                if (statePick >= 0) { ps.StateFilter = statePick; ps.Scroll = 0f; }
             }
             if (AnyMods(page))
             {
-                int o = FlowDropdown(_capOrigin, _originLabels, ps.Origin, "origin", ps.Origin != 0);
+                int originPick = FlowDropdown(_capOrigin, _originLabels, ps.Origin, "origin", ps.Origin != 0);
                 // The game's own cards hide the mod dropdown, so its filter goes too.
-                if (o >= 0) { ps.Origin = o; ps.Scroll = 0f; if (o == 1) ps.ModFilter = null; }
+                if (originPick >= 0) { ps.Origin = originPick; ps.Scroll = 0f; if (originPick == 1) ps.ModFilter = null; }
             }
             DrawExtraFilters(page, ps);
-            // подгруппа страницы
+            // the page's subgroup
             if (SubKeys.Count > 1)
             {
                 int cur = 0;
@@ -628,17 +623,17 @@ namespace SteamAD
             { ps.Recent = !ps.Recent; ps.Scroll = 0f; }
             if (Store.NewKeys.Count > 0 && FlowChip(_mNew.T("flt_new", Store.NewKeys.Count), ps.OnlyNew))
             { ps.OnlyNew = !ps.OnlyNew; ps.Scroll = 0f; }
-            int so = FlowDropdown(_capSort, _sortLabels, ps.Sort, "sort", false);
-            if (so >= 0) { ps.Sort = so; ps.Scroll = 0f; }
+            int sortPick = FlowDropdown(_capSort, _sortLabels, ps.Sort, "sort", false);
+            if (sortPick >= 0) { ps.Sort = sortPick; ps.Scroll = 0f; }
             if (!page.Wide && FlowChip(Translation.T(Cfg.GridView.Value ? "view_list" : "view_grid"), false))
             { Cfg.GridView.Value = !Cfg.GridView.Value; ps.Scroll = 0f; }
             string shown = _mShown.T("shown_count", View.Count);
-            Rect sr = FlowNext(Ui.Measure(shown, Ui.Meta).x + 6f * s);
-            Ui.Label(new Rect(sr.x, sr.y + 4f * s, sr.width, sr.height), shown, Ui.Meta);
+            Rect shownRect = FlowNext(Ui.Measure(shown, Ui.Meta).x + 6f * s);
+            Ui.Label(new Rect(shownRect.x, shownRect.y + 4f * s, shownRect.width, shownRect.height), shown, Ui.Meta);
             y = FlowEnd();
             Rect list = new Rect(main.x, y, main.width, main.yMax - y);
             if (!Catalog.Ready) Ui.Label(new Rect(list.x, list.y + 10f * s, list.width, 30f * s), Translation.T("building"), Ui.Intro);
-            else if (View.Count == 0) Ui.Label(new Rect(list.x, list.y + 10f * s, list.width, 60f * s), Translation.T(page.Type == PgFavorites || page.Type == PgGoals ? "empty_marked" : page.Type == TSearch && string.IsNullOrEmpty(ps.Search) ? "search_global_hint" : "empty_list"), Ui.Note);
+            else if (View.Count == 0) Ui.Label(new Rect(list.x, list.y + 10f * s, list.width, 60f * s), Translation.T(page.Type == TFav || page.Type == TGoal ? "empty_marked" : page.Type == TSearch && string.IsNullOrEmpty(ps.Search) ? "search_global_hint" : "empty_list"), Ui.Note);
             else if (page.Wide || (!Cfg.GridView.Value)) DrawRows(list, ps, page);
             else DrawGrid(list, ps);
             if (_sel != null) DrawDetail(new Rect(main.xMax + 12f * s, view.y, detailW, view.height));
@@ -652,13 +647,13 @@ namespace SteamAD
             float sbW = 10f * s;
             // Width is reserved on the right for the scrollbar.
             float w = list.width - sbW;
-            const float base_ = 172f;
+            const float baseCardH = 172f;
             const float minW = 148f;
             // As many minimum-width cards fit as possible, but never fewer than one column. At 800
             // wide and scale 1 that is 5 columns of 152.
             int cols = Mathf.Max(1, Mathf.FloorToInt((w + gap) / (minW * s + gap)));
             float cw = (w - gap * (cols - 1)) / cols;
-            float ch = base_ * s;
+            float ch = baseCardH * s;
             // This is ceiling division, so a partial last row still counts.
             int rows = (View.Count + cols - 1) / cols;
             // max is 0 when all rows fit.

@@ -7,7 +7,7 @@ namespace SteamAD
 {
     internal sealed partial class Panel : MonoBehaviour
     {
-        // ------------------------------------------------------------------ styling
+        // ------------------------------------------------------------ cards and rows
 
         private static void DrawCard(Rect r, Entry e)
         {
@@ -22,9 +22,9 @@ namespace SteamAD
             {
                 Ui.FillRect(r, seen ? (here ? Ui.CardHover : Ui.Card) : Ui.CardUnknown);
 
-                var scheme = state == EntryState.Complete ? Ui.Gold
+                var frameColor = state == EntryState.Complete ? Ui.Gold
                            : state == EntryState.Discovered ? Ui.Line : Ui.Dim;
-                Ui.Frame(r, selected ? Mathf.Max(2f, 2f * z) : 1f, selected ? Ui.Gold : scheme);
+                Ui.Frame(r, selected ? Mathf.Max(2f, 2f * z) : 1f, selected ? Ui.Gold : frameColor);
             }
 
             // The favourite button must OWN its click, so it is handled before the
@@ -45,16 +45,16 @@ namespace SteamAD
             }
 
             float icon = 78f * z;
-            var medal = new Rect(r.x + (r.width - icon) * 0.5f, r.y + 10f * z, icon, icon);
-            DrawSlot(medal, e, seen);
-            var art = Ui.Inset(medal, 0.12f);
+            var slot = new Rect(r.x + (r.width - icon) * 0.5f, r.y + 10f * z, icon, icon);
+            DrawSlot(slot, e, seen);
+            var art = Ui.Inset(slot, 0.12f);
             if (seen)
                 DrawEntryIcon(art, e,
                               state == EntryState.Unknown
                                   ? new Color(1f, 1f, 1f, 0.45f) : Color.white);
             else Ui.Centered(art, "?", Ui.BigDim);
 
-            // Status tags sit in the card's top-left corner, above the medal.
+            // Status tags sit in the card's top-left corner, above the slot.
             float tagY = r.y + 5f * z;
             if (e.Mod && seen)
             {
@@ -64,8 +64,8 @@ namespace SteamAD
             if (Store.Goals.Contains(e.Key))
                 Ui.Tag(r.x + 5f * z, tagY, "G", Ui.Primary);
 
-            string card = seen ? Names.Of(e) : "???";
-            Ui.Label(new Rect(r.x + 6f * z, medal.yMax + 7f * z, r.width - 12f * z, 36f * z), card, seen && state != EntryState.Unknown ? Ui.CardName : Ui.CardNameDim);
+            string name = seen ? Names.Of(e) : "???";
+            Ui.Label(new Rect(r.x + 6f * z, slot.yMax + 7f * z, r.width - 12f * z, 36f * z), name, seen && state != EntryState.Unknown ? Ui.CardName : Ui.CardNameDim);
             if (!seen && Cfg.SpoilerOf(e) == Spoiler.NameOnly)
             {
                 string tag = Names.Sub(e);
@@ -96,7 +96,7 @@ namespace SteamAD
             float z = Ui.Scale;
             int n = e.StepsTotal;
             // A single-step entry gets no pips; the bar alone shows its progress.
-            if (n <= 1) return; // one step
+            if (n <= 1) return;
             float d = 8f * z, gap = 3f * z;
             float width = n * d + (n - 1) * gap;
             float x = r.x + (r.width - width) * 0.5f;
@@ -117,9 +117,9 @@ namespace SteamAD
         {
             if (Event.current.type != EventType.Repaint) return;
             var state = e.State;
-            Texture2D families = !shown || state == EntryState.Unknown ? Art.SlotDim
+            Texture2D slotTexture = !shown || state == EntryState.Unknown ? Art.SlotDim
                                          : state == EntryState.Complete ? Art.SlotGold : Art.Slot;
-            GUI.DrawTexture(r, families);
+            GUI.DrawTexture(r, slotTexture);
         }
 
         // What is inside a slot: the entry's own icon, or an emblem with the icon inset
@@ -127,14 +127,14 @@ namespace SteamAD
         internal static void DrawEntryIcon(Rect r, Entry e, Color tint)
         {
             if (Event.current.type != EventType.Repaint) return;
-            Sprite original = Names.IconOf(e);
-            if (!e.Emblem && original != null) { Ui.Icon(r, original, tint); return; }
+            Sprite icon = Names.IconOf(e);
+            if (!e.Emblem && icon != null) { Ui.Icon(r, icon, tint); return; }
             // A tint with zero alpha counts as no tint and falls back to the default emblem
             // colour.
-            Color bg = e.Tint.a > 0 ? e.Tint : new Color(0.50f, 0.42f, 0.30f, 1f);
+            Color emblemColor = e.Tint.a > 0 ? e.Tint : new Color(0.50f, 0.42f, 0.30f, 1f);
             // The emblem takes only the tint's alpha, not its colour.
-            Ui.Tex(r, Art.Emblem(bg), tint.a);
-            if (original != null) { Ui.Icon(Ui.Inset(r, 0.18f), original, tint); return; }
+            Ui.Tex(r, Art.Emblem(emblemColor), tint.a);
+            if (icon != null) { Ui.Icon(Ui.Inset(r, 0.18f), icon, tint); return; }
             Color was = GUI.color;
             // The glyph fades with the tint alpha; GUI.color is restored right after so later
             // controls are not dimmed.
@@ -184,8 +184,7 @@ namespace SteamAD
             float w = list.width - strip;
             for (int i = first; i <= last; i++)
             {
-                var entry = View[i];
-                DrawRow(new Rect(0f, i * (rowH + gap) - ps.Scroll, w, rowH), entry);
+                DrawRow(new Rect(0f, i * (rowH + gap) - ps.Scroll, w, rowH), View[i]);
             }
 
             Ui.Scrollbar(new Rect(0f, 0f, list.width, list.height), ps.Scroll, maxScroll, content);
@@ -204,9 +203,9 @@ namespace SteamAD
             {
                 Ui.FillRect(r, seen ? (here ? Ui.CardHover : Ui.Card) : Ui.CardUnknown);
 
-                var scheme = state == EntryState.Complete ? Ui.Gold
+                var frameColor = state == EntryState.Complete ? Ui.Gold
                            : state == EntryState.Discovered ? Ui.Line : Ui.Dim;
-                Ui.Frame(r, selected ? 2f : 1f, selected ? Ui.Gold : scheme);
+                Ui.Frame(r, selected ? 2f : 1f, selected ? Ui.Gold : frameColor);
             }
 
             // ---- favourite star, right edge. Claim its click before the row button so the
@@ -221,30 +220,30 @@ namespace SteamAD
             }
 
             // ---- icon slot
-            Rect islot = new Rect(r.x + 6f * z, r.y + 4f * z, r.height - 8f * z, r.height - 8f * z);
-            DrawSlot(islot, e, seen);
-            var art = Ui.Inset(islot, 0.12f);
+            Rect slot = new Rect(r.x + 6f * z, r.y + 4f * z, r.height - 8f * z, r.height - 8f * z);
+            DrawSlot(slot, e, seen);
+            var art = Ui.Inset(slot, 0.12f);
             if (seen)
                 DrawEntryIcon(art, e,
                               state == EntryState.Unknown
                                   ? new Color(1f, 1f, 1f, 0.45f) : Color.white);
             else Ui.Centered(art, "?", Ui.Row);
 
-            float nameX = islot.xMax + 12f * z;
+            float nameX = slot.xMax + 12f * z;
 
             // ---- right column: progress
-            float strip = 250f * z;
+            float statusW = 250f * z;
 
             // ---- centre column: name, MOD tag beside it, then the sub line
-            string hero = seen ? Names.Of(e) : "???";
-            float hero_area = r.width - nameX - strip - 40f * z;
-            Ui.Label(new Rect(nameX, r.y + 4f * z, hero_area, 20f * z),
-                hero, seen ? Ui.Row : Ui.Meta);
+            string name = seen ? Names.Of(e) : "???";
+            float nameW = r.width - nameX - statusW - 40f * z;
+            Ui.Label(new Rect(nameX, r.y + 4f * z, nameW, 20f * z),
+                name, seen ? Ui.Row : Ui.Meta);
             if (e.Mod && seen)
             {
                 // The MOD tag follows the measured name, capped so it stays inside the name
                 // column.
-                float w = Mathf.Min(hero_area - 40f * z, Ui.Measure(hero, Ui.Row).x);
+                float w = Mathf.Min(nameW - 40f * z, Ui.Measure(name, Ui.Row).x);
                 Ui.Tag(nameX + w + 8f * z, r.y + 6f * z, "MOD", Ui.ModTag);
             }
             // An unseen entry gets no sub line unless its spoiler setting is NameOnly; an empty
@@ -253,27 +252,27 @@ namespace SteamAD
                 ? Names.Sub(e) : "";
             if (eyebrow.Length == 0 && (seen || Cfg.SpoilerOf(e) == Spoiler.NameOnly))
                 eyebrow = Kinds.Label(e.Kind);
-            Ui.Label(new Rect(nameX, r.y + 23f * z, r.width - nameX - strip - 40f * z, 18f * z), eyebrow, Ui.Key);
+            Ui.Label(new Rect(nameX, r.y + 23f * z, r.width - nameX - statusW - 40f * z, 18f * z), eyebrow, Ui.Key);
 
             // ---- progress: SHORT label + straight bar
-            var status = new Rect(r.xMax - strip - 36f * z, r.y, strip, r.height);
+            var statusRect = new Rect(r.xMax - statusW - 36f * z, r.y, statusW, r.height);
             if (seen && state != EntryState.Unknown)
             {
-                string main = state == EntryState.Complete
+                string statusText = state == EntryState.Complete
                     ? Translation.T("complete")
                     : MissingLine(e);
-                Ui.Label(new Rect(status.x, status.y + 4f * z, status.width, 20f * z),
-                    main,
+                Ui.Label(new Rect(statusRect.x, statusRect.y + 4f * z, statusRect.width, 20f * z),
+                    statusText,
                     state == EntryState.Complete ? Ui.OkText : Ui.Small);
 
                 // An entry with no steps shows an empty bar instead of dividing by zero.
-                Ui.Bar(new Rect(status.x, status.y + 28f * z, status.width, 5f * z),
+                Ui.Bar(new Rect(statusRect.x, statusRect.y + 28f * z, statusRect.width, 5f * z),
                     e.StepsTotal == 0 ? 0f : (float)e.StepsDone / e.StepsTotal,
                     state == EntryState.Complete ? Ui.Green : Ui.BarFill);
             }
             else
             {
-                Ui.Label(new Rect(status.x, status.y + 12f * z, status.width, 20f * z), Translation.T("not_discovered"), Ui.Key);
+                Ui.Label(new Rect(statusRect.x, statusRect.y + 12f * z, statusRect.width, 20f * z), Translation.T("not_discovered"), Ui.Key);
             }
 
             // Drawn last, so the star above keeps its click.
@@ -302,7 +301,7 @@ namespace SteamAD
 
         // ------------------------------------------------------------------ navigation
 
-        // Opens the first info-category page that holds the entry, with its filters
+        // Opens the first card page that holds the entry, with its filters
         // cleared, selects the entry and scrolls the list to it.
         internal static void GoTo(Entry e)
         {
@@ -310,9 +309,9 @@ namespace SteamAD
             for (int i = 0; i < Pages.Count; i++)
             {
                 PageDef page = Pages[i];
-                // Only type 2 pages with a category list are searched; if none holds the entry,
+                // Only card pages with a category list are searched; if none holds the entry,
                 // nothing changes.
-                if (page.Type != 2 || page.CatPages == null
+                if (page.Type != TCards || page.CatPages == null
                     || Array.IndexOf(page.CatPages, e.Page) < 0) continue;
 
                 PageState ps = StateOf(page.Id);
@@ -332,7 +331,7 @@ namespace SteamAD
                     ps.Origin = 0;
 
                 _pageIndex = i;
-                // DrawRows picks up _scrollTo on its next pass and clears it.
+                // DrawRows or DrawGrid picks up _scrollTo on its next pass and clears it.
                 _sel = e; _selAch = null; _scrollTo = e; _detailScroll = 0;
                 ResetFocus();
                 return;
@@ -408,7 +407,7 @@ namespace SteamAD
             Ui.FillRect(r, Ui.Box);
             Ui.Frame(r, 1f, Ui.Line);
             // Closing clears the selection and returns before anything else is drawn this frame.
-            if (Ui.Button(new Rect(r.xMax - 30f * z, r.y + 6f * z, FlowH * z, FlowH * z), "x", 0, true)) { _sel = null; return; }
+            if (Ui.Button(new Rect(r.xMax - 30f * z, r.y + 6f * z, FlowH * z, FlowH * z), "x", Ui.Action.Normal, true)) { _sel = null; return; }
 
             // The pane SCROLLS; the wheel over it is used up here so the list does not
             // scroll instead.
@@ -429,7 +428,7 @@ namespace SteamAD
             GUI.BeginGroup(pane);
             var body = new Rect(0f, 0f, pane.width - 6f * z, pane.height);
             float y = -_detailScroll;
-            float measure_from = y;
+            float startY = y;
 
             // Header: icon + name.
             float headSize = 72f * z;
@@ -439,18 +438,18 @@ namespace SteamAD
             if (seen)
                 DrawEntryIcon(art, e, Color.white);
             else Ui.Centered(art, "?", Ui.BigDim);
-            float header_x = icon.xMax + 12f * z;
-            var line = new Rect(header_x, y, body.width - header_x - 26f * z, headSize);
+            float headerX = icon.xMax + 12f * z;
+            var headRect = new Rect(headerX, y, body.width - headerX - 26f * z, headSize);
             string title = seen ? Names.Of(e) : "???";
-            float title_h = Ui.HeightOf(title, Ui.Name, line.width);
-            Ui.Label(new Rect(line.x, line.y, line.width, title_h), title, Ui.Name);
-            string tail0 = Kinds.Label(e.Kind);
+            float titleH = Ui.HeightOf(title, Ui.Name, headRect.width);
+            Ui.Label(new Rect(headRect.x, headRect.y, headRect.width, titleH), title, Ui.Name);
+            string kindLabel = Kinds.Label(e.Kind);
             string sub = seen || Cfg.SpoilerOf(e) == Spoiler.NameOnly ? Names.Sub(e) : "";
             // Kind label alone, or "kind - sub" when a sub line is allowed and present.
-            string eyebrow = sub.Length > 0 ? tail0 + " - " + sub : tail0;
+            string eyebrow = sub.Length > 0 ? kindLabel + " - " + sub : kindLabel;
             // An unseen entry without NameOnly shows no eyebrow, not even its kind.
             if (seen || Cfg.SpoilerOf(e) == Spoiler.NameOnly)
-                Ui.Label(new Rect(line.x, line.y + title_h + 2f * z, line.width, 18f * z),
+                Ui.Label(new Rect(headRect.x, headRect.y + titleH + 2f * z, headRect.width, 18f * z),
                     eyebrow, Ui.Key);
             y += headSize + 8f * z;
 
@@ -469,10 +468,10 @@ namespace SteamAD
             }
             y += 4f * z;
 
-            string live = state == EntryState.Complete ? Translation.T("state_complete")
+            string stateText = state == EntryState.Complete ? Translation.T("state_complete")
                         : state == EntryState.Discovered ? Translation.T("state_discovered")
                         : Translation.T("state_unknown");
-            DText(body, ref y, live,
+            DText(body, ref y, stateText,
                   state == EntryState.Complete ? Ui.OkText
                   : state == EntryState.Discovered ? Ui.GoldText : Ui.Note, 0f);
             y += 6f * z;
@@ -484,11 +483,11 @@ namespace SteamAD
             // there but not set.
             if (Ui.Button(new Rect(body.x, y, bw, 28f * z),
                     Translation.T(fav ? "btn_unfav" : "btn_fav"),
-                          fav ? 1 : 0, seen || fav))
+                          fav ? Ui.Action.Primary : Ui.Action.Normal, seen || fav))
                 ToggleFav(e);
             if (Ui.Button(new Rect(body.x + bw + 8f * z, y, bw, 28f * z),
                     Translation.T(goal ? "btn_ungoal" : "btn_goal"),
-                          goal ? 1 : 0, seen || goal))
+                          goal ? Ui.Action.Primary : Ui.Action.Normal, seen || goal))
                 ToggleGoal(e);
             y += 36f * z;
 
@@ -496,9 +495,9 @@ namespace SteamAD
             // Spoiler; it appears only while the entry is still Unknown.
             if (state == EntryState.Unknown && Cfg.SpoilerOf(e) < Spoiler.Full)
             {
-                bool shown_reveal = Store.Revealed.Contains(e.Key);
+                bool revealed = Store.Revealed.Contains(e.Key);
                 if (Ui.Button(new Rect(body.x, y, body.width, 28f * z),
-                        Translation.T(shown_reveal ? "btn_hide" : "btn_reveal"), 0, true))
+                        Translation.T(revealed ? "btn_hide" : "btn_reveal"), Ui.Action.Normal, true))
                 {
                     if (!Store.Revealed.Add(e.Key)) Store.Revealed.Remove(e.Key);
                     Store.Flush(true);
@@ -509,7 +508,7 @@ namespace SteamAD
                 string key = e.HintKey;
                 int used = (int)Store.Nums.Get(key);
                 if (Ui.Button(new Rect(body.x, y, body.width, 28f * z),
-                        _mHintBtn.T("btn_hint", used, 3), 0,
+                        _mHintBtn.T("btn_hint", used, 3), Ui.Action.Normal,
                               used < 3))
                 {
                     // used was read before this click, so the newly earned hint first shows on the
@@ -523,10 +522,10 @@ namespace SteamAD
                 {
                     // The first hint names the entry's biome through that biome's own entry when
                     // there is one, otherwise its kind.
-                    var g = e.Biome != 0 ? BiomeEntry(e.Biome) : null;
-                    if (g != null)
+                    var biome = e.Biome != 0 ? BiomeEntry(e.Biome) : null;
+                    if (biome != null)
                         DText(body, ref y,
-                              _mHint1.T("hint_biome",Names.Of(g)),
+                              _mHint1.T("hint_biome",Names.Of(biome)),
                             Ui.Row, 0f);
                     else DText(body, ref y,
                              _mHint1.T("hint_kind",Kinds.Label(e.Kind)),
@@ -535,15 +534,15 @@ namespace SteamAD
                 if (used >= 2)
                 {
                     // First letter and length of the entry's own name, when it has one.
-                    string who = Names.Of(e);
-                    if (!string.IsNullOrEmpty(who))
+                    string name = Names.Of(e);
+                    if (!string.IsNullOrEmpty(name))
                     {
                         // The name hint is formatted again only when the name changes. The empty
                         // check above keeps Substring in range; a six-letter name yields its first
                         // letter and 6.
-                        if (_mHint2.Needs("hint_name",who,0))
-                            _mHint2.Remember("hint_name",who,0,
-                                             Translation.T("hint_name",(object)who.Substring(0,1),who.Length));
+                        if (_mHint2.Needs("hint_name",name,0))
+                            _mHint2.Remember("hint_name",name,0,
+                                             Translation.T("hint_name",name.Substring(0,1),name.Length));
                         DText(body, ref y, _mHint2.Text, Ui.Row, 0f);
                     }
                 }
@@ -588,7 +587,7 @@ namespace SteamAD
 
             // Measured from the scrolled start, so the result does not depend on the current
             // scroll; the extra 12 px is bottom margin.
-            _detailHeight = y - measure_from + 12f * z;
+            _detailHeight = y - startY + 12f * z;
             if (max > 0f)
             {
                 float tw = Mathf.Max(3f, 4f * z);
@@ -644,8 +643,8 @@ namespace SteamAD
             // The catalogue version and the mod toggle share one key: version 5 gives 11 with mods
             // shown and 10 without, so changing either clears both caches.
             int cache = Catalog.Version * 2 + (Cfg.ShowMods.Value ? 1 : 0);
-            if (_usedInVersion == cache) return;
-            _usedInVersion = cache;
+            if (_linkCacheVersion == cache) return;
+            _linkCacheVersion = cache;
             _usedIn.Clear();
             _droppedBy.Clear();
         }
@@ -681,8 +680,8 @@ namespace SteamAD
             List<Entry> cached;
             if (_usedIn.TryGetValue(item.Key, out cached)) return cached;
             var list = new List<Entry>();
-            // The scan stops once the list holds TSkills recipes.
-            for (int i = 0; i < Catalog.All.Count && list.Count < TSkills; i++)
+            // The scan stops once the list holds 12 recipes.
+            for (int i = 0; i < Catalog.All.Count && list.Count < 12; i++)
             {
                 var r = Catalog.All[i];
                 if (r.Kind != Kind.Recipe || r.ResTokens == null) continue;

@@ -56,8 +56,8 @@ namespace SteamAD
         static int _sigExtra = -1;
         static readonly HashSet<string> RecentKeys = new HashSet<string>(StringComparer.Ordinal);
 
-        // Formatting that otherwise runs every frame: setting boxes redraw constantly,
-        // and these strings only change when their inputs do.
+        // Formatting that otherwise runs every frame for the card pages, hints and detail
+        // facts, and these strings only change when their inputs do.
         static readonly TextMemo _mNew = new TextMemo();
         static readonly TextMemo _mShown = new TextMemo();
         static readonly TextMemo _mOrigin = new TextMemo();
@@ -107,7 +107,7 @@ namespace SteamAD
 
         static readonly Dictionary<string, List<Entry>> _usedIn = new Dictionary<string, List<Entry>>();
         static readonly Dictionary<string, List<Entry>> _droppedBy = new Dictionary<string, List<Entry>>();
-        static int _usedInVersion = -1;
+        static int _linkCacheVersion = -1;
 
         static readonly TextMemo _mOvComp = new TextMemo();
         static readonly TextMemo _mOvSteam = new TextMemo();
@@ -116,8 +116,8 @@ namespace SteamAD
         static readonly TextMemo _mAchStatus = new TextMemo();
         static readonly TextMemo _mAchPct = new TextMemo();
         static readonly TextMemo _mStatsIntro = new TextMemo();
-        static readonly TextMemo _mAbout1 = new TextMemo();
-        static readonly TextMemo _mAbout2 = new TextMemo();
+        static readonly TextMemo _mAboutTitle = new TextMemo();
+        static readonly TextMemo _mAboutBy = new TextMemo();
         static readonly TextMemo _mRevealed = new TextMemo();
         static readonly TextMemo _mKeyDesc = new TextMemo();
         static readonly TextMemo _mKeyBtn = new TextMemo();
@@ -162,8 +162,8 @@ namespace SteamAD
 
         static int _ntVersion = -1;
 
-        // What the book can show about the player's own world - its map, its
-        // traders, its bosses.
+        // What the world, skills and library pages show - the player's own world,
+        // skills and powers, and the texts read.
         static readonly InfoPage WorldPage = new InfoPage();
         static readonly InfoPage SkillPage = new InfoPage();
         static readonly InfoPage LibPage = new InfoPage();
@@ -173,7 +173,7 @@ namespace SteamAD
         /// Sig starts at int.MinValue so the first draw always builds the rows.
         /// </summary>
         sealed class InfoPage { internal float Scroll; internal float Height; internal readonly List<InfoRow> Rows = new List<InfoRow>(); internal int Sig = int.MinValue; }
-        sealed class InfoRow { internal int Kind; internal string A = "", B = ""; internal string Id = ""; internal Vector3 Pos; internal bool CanMap; internal float Frac; internal bool Dim, Hidden; internal Sprite Icon; internal Entry E; }
+        sealed class InfoRow { internal int Kind; internal string Label = "", Value = ""; internal string Id = ""; internal Vector3 Pos; internal bool CanMap; internal float Frac; internal bool Dim, Hidden; internal Sprite Icon; internal Entry E; }
         static readonly TextMemo _mWorldIntro = new TextMemo();
         /// <summary>
         /// WorldBosses, WorldBossKeys and BossPowerStats are read by the same index, so their
@@ -231,7 +231,7 @@ namespace SteamAD
                 {
                     case 0:
                         y += 6f * s;
-                        Ui.Label(new Rect(0f, y, w, 22f * s), it.A, Ui.GoldText);
+                        Ui.Label(new Rect(0f, y, w, 22f * s), it.Label, Ui.GoldText);
                         y += 28f * s;
                         break;
                     case 1:
@@ -255,8 +255,8 @@ namespace SteamAD
                         {
                             // Notes wrap to a varying height, so they are measured every frame and
                             // never culled.
-                            float note = Ui.HeightOf(it.A, Ui.Note, w - 8f * s);
-                            Ui.Label(new Rect(4f * s, y, w - 8f * s, note), it.A, Ui.Note);
+                            float note = Ui.HeightOf(it.Label, Ui.Note, w - 8f * s);
+                            Ui.Label(new Rect(4f * s, y, w - 8f * s, note), it.Label, Ui.Note);
                             y += note + 8f * s;
                             break;
                         }
@@ -265,8 +265,8 @@ namespace SteamAD
                             Rect tr = new Rect(0f, y, w, row);
                             string bl = Translation.T("lib_map");
                             float bw = Mathf.Max(150f * s, Ui.Measure(bl, Ui.BtnText).x + 30f * s);
-                            Ui.Label(new Rect(tr.x + 4f * s, tr.y, tr.width - bw - 16f * s, tr.height), it.A, Ui.GoldText);
-                            if (it.CanMap && Ui.Button(new Rect(tr.xMax - bw, tr.y + 1f * s, bw, tr.height - 2f * s), bl, 1, true)) ShowOnMap(it.Pos);
+                            Ui.Label(new Rect(tr.x + 4f * s, tr.y, tr.width - bw - 16f * s, tr.height), it.Label, Ui.GoldText);
+                            if (it.CanMap && Ui.Button(new Rect(tr.xMax - bw, tr.y + 1f * s, bw, tr.height - 2f * s), bl, Ui.Action.Primary, true)) ShowOnMap(it.Pos);
                             y += row + 10f * s;
                             break;
                         }
@@ -374,18 +374,18 @@ namespace SteamAD
                 row.Icon = Art.Spec("p:piece_cartographytable");
                 r.Add(row);
             }
-            int bt = 0, bs = 0, locs = 0, now = 0, traders = 0;
+            int biomesTotal = 0, biomesSeen = 0, placesFound = 0, placesTotal = 0, traders = 0;
             for (int i = 0; i < Catalog.All.Count; i++)
             {
                 Entry e = Catalog.All[i];
                 if (e.Kind != Kind.Biome) continue;
-                bt++;
-                if (Store.WorldPlaces.Contains(WorldKey("biome", e.Prefab))) bs++;
+                biomesTotal++;
+                if (Store.WorldPlaces.Contains(WorldKey("biome", e.Prefab))) biomesSeen++;
             }
             // A catalog with no biomes skips this row, which also avoids dividing by zero.
-            if (bt > 0)
+            if (biomesTotal > 0)
             {
-                InfoRow row = RBar(Translation.T("wd_biomes"), bs + " / " + bt, (float)bs / bt, bs == 0);
+                InfoRow row = RBar(Translation.T("wd_biomes"), biomesSeen + " / " + biomesTotal, (float)biomesSeen / biomesTotal, biomesSeen == 0);
                 row.Icon = Art.Spec("Wood");
                 r.Add(row);
             }
@@ -394,18 +394,18 @@ namespace SteamAD
                 // A mod's place counts only while mods are shown, as in the total below.
                 if (k.StartsWith("loc:", StringComparison.Ordinal))
                 {
-                    if (Cfg.ShowMods.Value || !Catalog.PlaceByPrefab.TryGetValue(k.Substring(4), out Entry pe) || !pe.Mod) locs++;
+                    if (Cfg.ShowMods.Value || !Catalog.PlaceByPrefab.TryGetValue(k.Substring(4), out Entry pe) || !pe.Mod) placesFound++;
                 }
                 else if (k.StartsWith("trader:", StringComparison.Ordinal)) traders++;
             }
             // Place entries live in the catalog; places from mods only count
             // while mods are shown.
             for (int i = 0; i < Catalog.All.Count; i++)
-                if (Catalog.All[i].Kind == Kind.Place && (!Catalog.All[i].Mod || Cfg.ShowMods.Value)) now++;
+                if (Catalog.All[i].Kind == Kind.Place && (!Catalog.All[i].Mod || Cfg.ShowMods.Value)) placesTotal++;
             {
                 // With no countable place entries the fraction is 0 rather than a division by
                 // zero.
-                InfoRow row = RBar(Translation.T("wd_places"), locs + " / " + now, now > 0 ? (float)locs / now : 0f, locs == 0);
+                InfoRow row = RBar(Translation.T("wd_places"), placesFound + " / " + placesTotal, placesTotal > 0 ? (float)placesFound / placesTotal : 0f, placesFound == 0);
                 row.Icon = Art.Spec("CryptKey");
                 r.Add(row);
             }
@@ -426,11 +426,11 @@ namespace SteamAD
                 if (!Catalog.CreatureByPrefab.TryGetValue(WorldBosses[i], out e)) continue;
                 // A boss whose global key is set counts as defeated and is
                 // revealed by that too.
-                bool key = false;
+                bool defeated = false;
                 // Checked in a try so a missing or failing zone system just counts as not
                 // defeated.
-                try { key = ZoneSystem.instance != null && ZoneSystem.instance.GetGlobalKey(WorldBossKeys[i]); } catch { }
-                bool shown = Shown(e) || key;
+                try { defeated = ZoneSystem.instance != null && ZoneSystem.instance.GetGlobalKey(WorldBossKeys[i]); } catch { }
+                bool shown = Shown(e) || defeated;
                 int need = 0, got = 0;
                 for (int j = 0; j < steps.Length; j++)
                 {
@@ -443,7 +443,7 @@ namespace SteamAD
                 // Unrevealed bosses keep their row but show "???", and the row is dimmed and
                 // hidden.
                 string nm = shown ? Names.Of(e) : "???";
-                string status = key ? Translation.T("wd_boss_dead") : Translation.T("wd_boss_alive");
+                string status = defeated ? Translation.T("wd_boss_dead") : Translation.T("wd_boss_alive");
                 InfoRow row = RBar(nm + "  -  " + status, got + " / " + need, need > 0 ? (float)got / need : 0f, !shown);
                 row.E = e;
                 row.Hidden = !shown;
@@ -591,7 +591,7 @@ namespace SteamAD
                 // Compared by key, so the open state follows the entry after re-sorting.
                 bool open = _libOpen == all[i].Key;
                 InfoRow row = new InfoRow();
-                row.Kind = 4; row.A = titles[i]; row.B = open ? "-" : "+"; row.Id = all[i].Key; row.Icon = sp;
+                row.Kind = 4; row.Label = titles[i]; row.Value = open ? "-" : "+"; row.Id = all[i].Key; row.Icon = sp;
                 r.Add(row);
                 if (open)
                 {
@@ -609,7 +609,7 @@ namespace SteamAD
                         fr.Kind = 5;
                         // A text from another world shows only the date, without biome or map
                         // button.
-                        fr.A = !tp.SameWorld ? Translation.T("lib_other_world", when)
+                        fr.Label = !tp.SameWorld ? Translation.T("lib_other_world", when)
                             : (bm.Length > 0 ? Translation.T("lib_found", bm, when) : Translation.T("lib_found_when", when));
                         // The map button only appears for the current world and a recorded
                         // position.

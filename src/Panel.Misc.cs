@@ -7,7 +7,7 @@ using BepInEx.Configuration;
 
 namespace SteamAD
 {
-    /// <summary>The achievements, statistics and integration pages of the options window.</summary>
+    /// <summary>The achievements, statistics and integration pages of the panel.</summary>
     internal sealed partial class Panel : MonoBehaviour
     {
         private static void DrawAchievements(Rect view, PageDef page)
@@ -131,7 +131,7 @@ namespace SteamAD
         internal static bool AchHidden(AchInfo a)
         {
             // a secret stays hidden until unlocked, unless the spoiler level shows everything
-            return a.Secret && !a.Unlocked && Cfg.Spoilers.Value < 2;
+            return a.Secret && !a.Unlocked && Cfg.Spoilers.Value < Spoiler.Full;
         }
 
         private static void DrawAchRow(Rect r, AchInfo a)
@@ -200,11 +200,11 @@ namespace SteamAD
             Ui.Label(new Rect(tx, c.y, c.width - (tx - c.x) - 26 * S, nameH), name, Ui.Name);
             Ui.Label(new Rect(tx, c.y + nameH + 2 * S, c.width - (tx - c.x), 20 * S),
                 a.Unlocked ? Translation.T("ach_unlocked") : _mAchPct.T("ach_pct", Mathf.RoundToInt(a.Fraction * 100)), a.Unlocked ? Ui.OkText : Ui.Small);
-            string restDetail = hidden ? Translation.T("ach_secret_desc") : a.Desc;
+            string desc = hidden ? Translation.T("ach_secret_desc") : a.Desc;
             // The description is capped to the header room under the icon: 118 - 60 = 58 px at S =
             // 1.
-            float descH = Mathf.Min(headH - 60 * S, Ui.HeightOf(restDetail, Ui.Desc, c.width));
-            Ui.Label(new Rect(c.x, c.y + 62 * S, c.width, descH + 4), restDetail, Ui.Desc);
+            float descH = Mathf.Min(headH - 60 * S, Ui.HeightOf(desc, Ui.Desc, c.width));
+            Ui.Label(new Rect(c.x, c.y + 62 * S, c.width, descH + 4), desc, Ui.Desc);
 
             float rowsTop = c.y + headH;
             Ui.FillRect(new Rect(c.x, rowsTop - 6 * S, c.width, 1), Ui.Line);
@@ -246,15 +246,15 @@ namespace SteamAD
         // ------------------------------------------------------------------
         // Statistics
         // ------------------------------------------------------------------
-        private static StatGroup G(string titleKey, params string[] pairs)
+        private static StatGroup NewStatGroup(string titleKey, params string[] stats)
         {
             StatGroup g = new StatGroup();
             g.TitleKey = titleKey;
-            g.Names = new string[pairs.Length];
-            g.Units = new int[pairs.Length];
-            for (int i = 0; i < pairs.Length; i++)
+            g.Names = new string[stats.Length];
+            g.Units = new int[stats.Length];
+            for (int i = 0; i < stats.Length; i++)
             {
-                string p = pairs[i]; int u = 0;
+                string p = stats[i]; int u = 0;
                 // A "#d" suffix marks a distance (unit 1) and "#t" a time span (unit 2). The
                 // suffix is cut off, so "DistanceRun#d" becomes name "DistanceRun", unit 1.
                 if (p.EndsWith("#d")) { u = 1; p = p.Substring(0, p.Length - 2); }
@@ -269,14 +269,14 @@ namespace SteamAD
             if (_statGroups != null) return _statGroups;
             _statGroups = new[]
             {
-                G("sg_general", "Deaths", "WorldLoads", "Sleep", "Jumps", "PortalsUsed", "PortalDungeonIn", "TimeInBase#t", "TimeOutOfBase#t", "Cheats"),
-                G("sg_distance", "DistanceTraveled#d", "DistanceWalk#d", "DistanceRun#d", "DistanceSail#d", "DistanceAir#d", "@sail.helm#t", "@sail.crew#t", "@sail.total#t"),
-                G("sg_combat", "EnemyKills", "EnemyKillsLastHits", "EnemyHits", "HitsTakenEnemies", "BossKills", "BossLastHits", "PlayerKills", "PlayerHits", "HitsTakenPlayers", "ArrowsShot", "SkeletonSummons"),
-                G("sg_work", "ItemsPickedUp", "Crafts", "Upgrades", "Builds", "TreeChops", "Tree", "LogChops", "Logs", "MineHits", "Mines",
+                NewStatGroup("sg_general", "Deaths", "WorldLoads", "Sleep", "Jumps", "PortalsUsed", "PortalDungeonIn", "TimeInBase#t", "TimeOutOfBase#t", "Cheats"),
+                NewStatGroup("sg_distance", "DistanceTraveled#d", "DistanceWalk#d", "DistanceRun#d", "DistanceSail#d", "DistanceAir#d", "@sail.helm#t", "@sail.crew#t", "@sail.total#t"),
+                NewStatGroup("sg_combat", "EnemyKills", "EnemyKillsLastHits", "EnemyHits", "HitsTakenEnemies", "BossKills", "BossLastHits", "PlayerKills", "PlayerHits", "HitsTakenPlayers", "ArrowsShot", "SkeletonSummons"),
+                NewStatGroup("sg_work", "ItemsPickedUp", "Crafts", "Upgrades", "Builds", "TreeChops", "Tree", "LogChops", "Logs", "MineHits", "Mines",
                     "FoodEaten", "BeesHarvested", "SapHarvested", "CraftFood", "CraftGrill", "CraftWeapon", "CraftArmor", "CraftTrinket", "CraftAmmo", "TrapTriggered"),
-                G("sg_powers", "UseGuardianPower", "UsePowerEikthyr", "UsePowerElder", "UsePowerBonemass", "UsePowerModer", "UsePowerYagluth", "UsePowerQueen", "UsePowerAshlands", "UsePowerDeepNorth"),
-                G("sg_world", "CreatureTamed", "DoorsOpened", "DoorsClosed", "RavenTalk", "RavenAppear", "RavenHits", "ItemStandUses", "ArmorStandUses", "TurretAmmoAdded"),
-                G("sg_deaths", "DeathByEnemyHit", "DeathByPlayerHit", "DeathByFall", "DeathByDrowning", "DeathByBurning", "DeathByFreezing", "DeathByPoisoned", "DeathBySmoke", "DeathByWater", "DeathByEdgeOfWorld",
+                NewStatGroup("sg_powers", "UseGuardianPower", "UsePowerEikthyr", "UsePowerElder", "UsePowerBonemass", "UsePowerModer", "UsePowerYagluth", "UsePowerQueen", "UsePowerAshlands", "UsePowerDeepNorth"),
+                NewStatGroup("sg_world", "CreatureTamed", "DoorsOpened", "DoorsClosed", "RavenTalk", "RavenAppear", "RavenHits", "ItemStandUses", "ArmorStandUses", "TurretAmmoAdded"),
+                NewStatGroup("sg_deaths", "DeathByEnemyHit", "DeathByPlayerHit", "DeathByFall", "DeathByDrowning", "DeathByBurning", "DeathByFreezing", "DeathByPoisoned", "DeathBySmoke", "DeathByWater", "DeathByEdgeOfWorld",
                     "DeathByImpact", "DeathByCart", "DeathByTree", "DeathBySelf", "DeathByStructural", "DeathByTurret", "DeathByBoat", "DeathByStalagtite", "DeathByCatapult", "DeathByCinderFire", "DeathByAshlandsOcean",
                     "DeathByIncinerator", "DeathByUndefined", "TombstonesOpenedOwn", "TombstonesOpenedOther", "TombstonesFit"),
             };
@@ -370,13 +370,13 @@ namespace SteamAD
             {
                 // The deaths group lists only causes with a count above zero. Other groups show
                 // zeros, dimmed.
-                bool dead = g.TitleKey == "sg_deaths";
+                bool deaths = g.TitleKey == "sg_deaths";
                 bool titled = false;
                 StatLine open = null;
                 for (int i = 0; i < g.Names.Length; i++)
                 {
                     float v = StatValueOf(g.Names[i]);
-                    if (dead && v <= 0f) continue;                      // only the manners the character met
+                    if (deaths && v <= 0f) continue;                    // only the manners the character met
                     // A group's title is added only once it has a line, so a death group with no
                     // entries vanishes entirely.
                     if (!titled)
@@ -394,7 +394,7 @@ namespace SteamAD
             }
 
             float kills = 0; foreach (var kv in PlayerView.Kills) kills += kv.Value;
-            int kindsSeen = 0, kindsDone = 0;
+            int kindsDefeated = 0, kindsTamed = 0;
             for (int i = 0; i < Catalog.All.Count; i++)
             {
                 Entry e = Catalog.All[i];
@@ -402,15 +402,15 @@ namespace SteamAD
                 if (e.Mod && !Cfg.ShowMods.Value) continue;
                 // Kinds are counted by their Defeated and Tamed bits, with mod creatures left out
                 // while mods are hidden.
-                if ((e.Done & St.Defeated) != 0) kindsSeen++;
-                if ((e.Done & St.Tamed) != 0) kindsDone++;
+                if ((e.Done & St.Defeated) != 0) kindsDefeated++;
+                if ((e.Done & St.Tamed) != 0) kindsTamed++;
             }
             StatLine compTitle = new StatLine();
             compTitle.Title = Translation.T("sg_compendium");
             _statLines.Add(compTitle);
             StatLine openC = null;
-            AddStat(ref openC, Translation.T("stat_kinds_defeated"), kindsSeen.ToString(CultureInfo.InvariantCulture), false);
-            AddStat(ref openC, Translation.T("stat_kinds_tamed"), kindsDone.ToString(CultureInfo.InvariantCulture), false);
+            AddStat(ref openC, Translation.T("stat_kinds_defeated"), kindsDefeated.ToString(CultureInfo.InvariantCulture), false);
+            AddStat(ref openC, Translation.T("stat_kinds_tamed"), kindsTamed.ToString(CultureInfo.InvariantCulture), false);
             AddStat(ref openC, Translation.T("stat_kills_recorded"), StatValue(kills, 0), false);
             AddStat(ref openC, Translation.T("stat_cards"), Translation.T("stat_cards_value",
                 Catalog.All.Count > 0 ? _ovDisc : 0, _ovTotal), false);
@@ -497,9 +497,9 @@ namespace SteamAD
             }
 
             // the names at the top of each list, each counted once
-            int box = (PlayerView.Version * 31 + Translation.Version * 7 + (Cfg.ShowMods.Value ? 1 : 0)) * 31 + Catalog.Version;
+            int sig = (PlayerView.Version * 31 + Translation.Version * 7 + (Cfg.ShowMods.Value ? 1 : 0)) * 31 + Catalog.Version;
             // Both top lists are rebuilt only on a signature change, or when none exist yet.
-            if (box != _topSig || _topKills == null) { _topSig = box; _topKills = Top(PlayerView.Kills, true, TSearch); _topCrafts = Top(PlayerView.Crafted, false, TSearch); }
+            if (sig != _topSig || _topKills == null) { _topSig = sig; _topKills = Top(PlayerView.Kills, true, 10); _topCrafts = Top(PlayerView.Crafted, false, 10); }
             List<TopItem> tk = _topKills, tc = _topCrafts;
             if (tk.Count > 0 || tc.Count > 0)
             {
@@ -548,7 +548,7 @@ namespace SteamAD
             GUI.BeginGroup(list);
             float bw = Mathf.Min(list.width - 14 * S, 1100f * S);          // never wider than a comfortable reading width
             float start = -_intScroll, y = start;
-            float logoW = 96f * S, statW = 14f * S, gap = 10f * S;
+            float logoW = 96f * S, pad = 14f * S, gap = 10f * S;
 
             // one card per supported mod found, or a note that there is none
             if (Integration.Mods.Count == 0)
@@ -559,10 +559,10 @@ namespace SteamAD
             for (int i = 0; i < Integration.Mods.Count; i++)
             {
                 // At S = 1 this is 96 + 2 × 14 = 124 px.
-                float h = logoW + statW * 2;                             // every card the same height, so logos line up
+                float h = logoW + pad * 2;                               // every card the same height, so logos line up
                 Rect card = new Rect(0, y, bw, h);
                 // Cards outside the visible area are not drawn but still take their space.
-                if (card.yMax >= 0 && card.y <= list.height) DrawModCard(Integration.Mods[i], card, logoW, statW);
+                if (card.yMax >= 0 && card.y <= list.height) DrawModCard(Integration.Mods[i], card, logoW, pad);
                 y += h + gap;
             }
             string footer = Translation.T("int_footer");
@@ -585,8 +585,8 @@ namespace SteamAD
             Rect about = new Rect(0, y, bw, 74 * S);
             Ui.FillRect(about, Ui.Card);
             Ui.Frame(about, 1f, Ui.Line);
-            Ui.Label(new Rect(14 * S, y + 10 * S, bw - 200 * S, 22 * S), _mAbout1.T("about_title", "Steam Achievements & Discoveries", "1.0.7"), Ui.Name);
-            Ui.Label(new Rect(14 * S, y + 36 * S, bw - 200 * S, 30 * S), _mAbout2.T("about_by", "Cynotix"), Ui.By);
+            Ui.Label(new Rect(14 * S, y + 10 * S, bw - 200 * S, 22 * S), _mAboutTitle.T("about_title", "Steam Achievements & Discoveries", "1.0.7"), Ui.Name);
+            Ui.Label(new Rect(14 * S, y + 36 * S, bw - 200 * S, 30 * S), _mAboutBy.T("about_by", "Cynotix"), Ui.By);
             if (Ui.Button(new Rect(about.xMax - 180 * S, y + 22 * S, 168 * S, 30 * S), Translation.T("about_bug")))
                 Application.OpenURL("https://community.example/invite");
             y += about.height;

@@ -8,7 +8,7 @@ namespace SteamAD
 {
     internal sealed partial class Panel : MonoBehaviour
     {
-        // ---- per-page bodies ------------------------------------------------
+        // ---- detail facts, diary and overview -------------------------------
 
         private static void DrawDetailFacts(Rect pane, ref float y, Entry e)
         {
@@ -68,12 +68,12 @@ namespace SteamAD
                 }
             }
 
-            // Entries whose Kind is the default value get no biome line, even when a biome is set.
-            if (e.Biome != Heightmap.Biome.None && e.Kind != default(Kind))
+            // Biome entries get no biome line, even when a biome is set.
+            if (e.Biome != Heightmap.Biome.None && e.Kind != Kind.Biome)
             {
                 string b = BiomeList(e.Biome);
                 if (b.Length > 0)
-                    DText(pane, ref y, _mBiomes.T("fact_biomes", b, (string)null), Ui.Desc);
+                    DText(pane, ref y, _mBiomes.T("fact_biomes", b, null), Ui.Desc);
             }
 
             if (e.Count > 0)
@@ -139,8 +139,8 @@ namespace SteamAD
             // What a creature does to you.
             if (e.Kind == Kind.Creature)
             {
-                // Spoiler level 2 or higher passes true.
-                string[] rx = Reactions.Lines(e, Cfg.SpoilerOf(e) >= 2);
+                // Spoiler level Full or higher passes true.
+                string[] rx = Reactions.Lines(e, Cfg.SpoilerOf(e) >= Spoiler.Full);
                 if (rx != null)
                 {
                     y += 6 * s;
@@ -177,10 +177,10 @@ namespace SteamAD
                         AchData.ShortText(a), a.Unlocked ? Ui.OkText : Ui.Small);
                     if (GUI.Button(r, GUIContent.none, Ui.Hit))
                     {
-                        // This jumps to the first page of type 1. If none exists, the page stays
+                        // This jumps to the first achievements page. If none exists, the page stays
                         // the same but the selection below still changes.
                         for (int p = 0; p < Pages.Count; p++)
-                            if (Pages[p].Type == 1) { _pageIndex = p; break; }
+                            if (Pages[p].Type == TAch) { _pageIndex = p; break; }
                         // Clearing the entry selection lets the achievement selection take over
                         // the detail pane.
                         _selAch = a; _sel = null;
@@ -232,10 +232,10 @@ namespace SteamAD
             _pageLabelsVersion = Translation.Version;
             _achLabels = new[] { Translation.T("f_all"), Translation.T("f_unlocked"), Translation.T("f_locked"), Translation.T("f_in_progress") };
             _achSecretLabels = new[] { Translation.T("f_all"), Translation.T("f_secret"), Translation.T("f_common") };
-            _sp3 = new[] { Translation.T("spoil_0"), Translation.T("spoil_1"), Translation.T("spoil_2") };
+            _spoilerLabels = new[] { Translation.T("spoil_0"), Translation.T("spoil_1"), Translation.T("spoil_2") };
             // This list has an extra "follow" choice in front, so its indices are one higher than
-            // in _sp3.
-            _spLv = new[] { Translation.T("spoil_follow"), Translation.T("spoil_0"), Translation.T("spoil_1"), Translation.T("spoil_2") };
+            // in _spoilerLabels.
+            _kindSpoilerLabels = new[] { Translation.T("spoil_follow"), Translation.T("spoil_0"), Translation.T("spoil_1"), Translation.T("spoil_2") };
         }
 
         private static void EnsureOverview()
@@ -298,7 +298,7 @@ namespace SteamAD
             // Only the top 8 remain after sorting.
             if (Next.Count > 8) Next.RemoveRange(8, Next.Count - 8);
             // The step text is built once per rebuild, for example "2/5", instead of every frame.
-            for (int s = 0; s < Next.Count; s++) Next[s].Steps = Next[s].E.StepsDone + "/" + Next[s].E.StepsTotal;
+            for (int i = 0; i < Next.Count; i++) Next[i].Steps = Next[i].E.StepsDone + "/" + Next[i].E.StepsTotal;
             for (int o = 0; o < OriginRows.Count; o++)
                 OriginRows[o].Text = OriginRows[o].Disc + "/" + OriginRows[o].Total;
         }
@@ -348,9 +348,9 @@ namespace SteamAD
                 // layout and buttons.
                 if (Event.current.type == EventType.Repaint)
                     GUI.DrawTexture(icon, Art.Slot);
-                Sprite icon0 = Art.Spec(k == 0 ? "Wishbone" : "TrophyDragonQueen");
-                if (icon0 != null)
-                    Ui.Icon(Ui.Inset(icon, 0.12f), icon0);
+                Sprite sprite = Art.Spec(k == 0 ? "Wishbone" : "TrophyDragonQueen");
+                if (sprite != null)
+                    Ui.Icon(Ui.Inset(icon, 0.12f), sprite);
             }
             float ax = x + iconS + 12 * s, aw = half - iconS - 12 * s;
             DrawTotal(new Rect(ax, box.y + 10 * s, aw, 76 * s), Translation.T("ov_compendium"),
@@ -384,7 +384,7 @@ namespace SteamAD
             for (int k = 0; k < Pages.Count; k++)
             {
                 PageDef pg = Pages[k];
-                if (pg.Type != 2) continue;
+                if (pg.Type != TCards) continue;
                 // This fills Total, Discovered and Complete for the page before they are read
                 // below.
                 Count(pg);
@@ -393,14 +393,14 @@ namespace SteamAD
                 Ui.FillRect(row, hover ? Ui.CardHover : Ui.Card);
                 Ui.Frame(row, 1, Ui.Dim);
                 Sprite icon = PageSprite(pg);
-                float name = row.x + 10 * s;
+                float nameX = row.x + 10 * s;
                 if (icon != null)
                 {
                     Ui.Icon(new Rect(row.x + 5 * s, row.y + 2 * s, row.height - 4 * s, row.height - 4 * s), icon);
-                    name = row.x + row.height + 8 * s;
+                    nameX = row.x + row.height + 8 * s;
                 }
-                Ui.Label(new Rect(name, row.y + 3 * s,
-                    colW * 0.42f - (name - row.x), 20 * s), Translation.T(pg.TitleKey), Ui.Row);
+                Ui.Label(new Rect(nameX, row.y + 3 * s,
+                    colW * 0.42f - (nameX - row.x), 20 * s), Translation.T(pg.TitleKey), Ui.Row);
                 string counts = CountText(pg);
                 // Size the counts to their text and end them at the row's right edge.
                 float cw = Ui.Measure(counts, Ui.Small).x;
@@ -513,45 +513,45 @@ namespace SteamAD
         private static string ProgressText()
         {
             EnsureOverview();
-            StringBuilder s = new StringBuilder();
+            StringBuilder sb = new StringBuilder();
             Player lp = Player.m_localPlayer;
             string who = lp != null ? lp.GetPlayerName() : "";
-            s.Append("**").Append(Translation.T("panel_title")).Append("**");
-            if (who.Length > 0) s.Append(" - ").Append(who);
-            s.Append('\n');
+            sb.Append("**").Append(Translation.T("panel_title")).Append("**");
+            if (who.Length > 0) sb.Append(" - ").Append(who);
+            sb.Append('\n');
             // EnsureOverview runs first, so the totals are current even if the overview page was
             // never drawn.
-            s.Append(Translation.T("ex_compendium", _ovDisc, _ovTotal, Pct100(_ovDisc, _ovTotal), _ovComp)).Append('\n');
+            sb.Append(Translation.T("ex_compendium", _ovDisc, _ovTotal, Pct100(_ovDisc, _ovTotal), _ovComp)).Append('\n');
             if (AchData.Ready)
-                s.Append(Translation.T("ex_steam", AchData.UnlockedCount, AchData.All.Count)).Append('\n');
+                sb.Append(Translation.T("ex_steam", AchData.UnlockedCount, AchData.All.Count)).Append('\n');
             if (Catalog.ByPage.TryGetValue("bosses", out List<Entry> bosses) && bosses.Count > 0)
             {
-                s.Append(Translation.T("ex_bosses")).Append(": ");
+                sb.Append(Translation.T("ex_bosses")).Append(": ");
                 bool first = true;
                 for (int k = 0; k < bosses.Count; k++)
                 {
                     Entry b = bosses[k];
                     if (b.Mod && !Cfg.ShowMods.Value) continue;
-                    if (!first) s.Append("  ");
+                    if (!first) sb.Append("  ");
                     first = false;
                     bool ok = (b.Done & St.Defeated) != 0;
                     // Bosses that are not yet shown are written as "???" in the export.
-                    s.Append(ok ? "✅ " : "⬜ ").Append(Shown(b) ? Names.Of(b) : "???");
+                    sb.Append(ok ? "✅ " : "⬜ ").Append(Shown(b) ? Names.Of(b) : "???");
                 }
-                s.Append('\n');
+                sb.Append('\n');
             }
             for (int k = 0; k < Pages.Count; k++)
             {
                 PageDef page = Pages[k];
-                if (page.Type != 2) continue;
+                if (page.Type != TCards) continue;
                 Count(page);
                 // Empty pages are left out of the export.
                 if (page.Total == 0) continue;
-                s.Append("- ").Append(Translation.T(page.TitleKey)).Append(": ").Append(page.Discovered).Append('/')
+                sb.Append("- ").Append(Translation.T(page.TitleKey)).Append(": ").Append(page.Discovered).Append('/')
                     .Append(page.Total).Append(" (").Append(Pct100(page.Discovered, page.Total)).Append("%)\n");
             }
-            s.Append("https://mods.example/valheim/ModAuthor/Steam_Achievements_And_Discoveries/");
-            return s.ToString();
+            sb.Append("https://mods.example/valheim/ModAuthor/Steam_Achievements_And_Discoveries/");
+            return sb.ToString();
         }
 
         // One big counter: a percentage beside the bar and how much of it is fully complete.

@@ -46,18 +46,18 @@ namespace SteamAD
             Ui.Label(new Rect(left, card.y + pad - 2f * sc, tw, line), m.FitName, Ui.Name);
             Ui.Label(new Rect(left, card.y + pad + line, tw, m.FitDescH), m.FitDesc, Ui.Desc);
 
-            bool none = m.Url != null;
-            string label = Translation.T(none ? "int_get" : "int_open");
+            bool notInstalled = m.Url != null;
+            string label = Translation.T(notInstalled ? "int_get" : "int_open");
             // the button is never narrower than its label
             float bw = Mathf.Max(96f * sc, Ui.Measure(label, Ui.BtnText).x + 34f * sc);
             float bh = 30f * sc;
             Rect button = new Rect(card.xMax - pad - bw, card.yMax - pad - bh, bw, bh);
 
-            if (none)
+            if (notInstalled)
                 Ui.Tag(left, button.y + 6f * sc, Translation.T("int_not_installed"), Ui.ModTag);
             else if (!string.IsNullOrEmpty(m.FitVersionText))
                 Ui.Label(new Rect(left, button.y + 6f * sc, Mathf.Max(10f, button.x - left - 8f * sc), 20f * sc), m.FitVersionText, Ui.Meta);
-            if (none)
+            if (notInstalled)
             {
                 if (Ui.Button(button, label, Ui.Action.Accent))
                     try { Application.OpenURL(m.Url); }
@@ -114,7 +114,7 @@ namespace SteamAD
             return text.Substring(0, lo).TrimEnd() + "...";
         }
 
-        // ----- notifications tab: pick what announces itself ------------------------------------
+        // ----- notifications and diary tabs -----------------------------------------------------
         // For every category, whether its banner speaks of what is found and of what is done.
 
         private static void DrawNotifications(Rect view, PageDef page)
@@ -160,11 +160,11 @@ namespace SteamAD
             string[] sides = _ntSides, heights = _ntHeights;
             rowY = SettingRow(inner, ref y, Translation.T("nt_pos"),
                 Translation.T(Integration.UqolInstalled ? "nt_pos_desc_uq" : "nt_pos_desc"), ChoiceWidth(sides));
-            int with = Choice(inner, rowY, sides, Cfg.NotifySide.Value + 1);
-            if (with >= 0) Cfg.NotifySide.Value = with - 1;
+            int picked = Choice(inner, rowY, sides, Cfg.NotifySide.Value + 1);
+            if (picked >= 0) Cfg.NotifySide.Value = picked - 1;
             rowY = SettingRow(inner, ref y, Translation.T("nt_height"), null, ChoiceWidth(heights));
-            with = Choice(inner, rowY, heights, Cfg.NotifyHeight.Value);
-            if (with >= 0) Cfg.NotifyHeight.Value = with;
+            picked = Choice(inner, rowY, heights, Cfg.NotifyHeight.Value);
+            if (picked >= 0) Cfg.NotifyHeight.Value = picked;
             string reset = Translation.T("nt_pos_reset");
             rowY = SettingRow(inner, ref y, reset, null, 0f);
             bool atDefault = Cfg.NotifySide.Value < 0 && Cfg.NotifyHeight.Value == 1;
@@ -259,28 +259,28 @@ namespace SteamAD
             for (int i = first; i <= last; i++)
             {
                 DiaryRow dr = DiaryRows[rows - 1 - i]; // the journal is stored oldest-first, the diary newest-first
-                Entry a = dr.E;
+                Entry entry = dr.E;
                 Rect r = new Rect(0, i * (rowH + gap) - _diaryScroll, pane.width - wRight, rowH);
                 bool over = r.Contains(Event.current.mousePosition);
-                Ui.FillRect(r, over && a != null ? Ui.CardHover : Ui.Card);
+                Ui.FillRect(r, over && entry != null ? Ui.CardHover : Ui.Card);
                 Ui.Frame(r, 1f, Ui.Dim);
                 string date = dr.Date;
                 Ui.Label(new Rect(r.x + 10f * sc, r.y + 6f * sc, 130f * sc, 20f * sc), date, Ui.Key);
                 bool done = dr.Done;
                 string text = dr.Text;
                 float textX = r.x + 146f * sc;
-                if (a != null)
+                if (entry != null)
                 {
                     // the entry's own miniature in its slot
                     Rect slot = new Rect(textX, r.y + 2f * sc, rowH - 4f * sc, rowH - 4f * sc);
-                    DrawSlot(slot, a, true);
-                    DrawEntryIcon(Ui.Inset(slot, 0.1f), a, Color.white);
+                    DrawSlot(slot, entry, true);
+                    DrawEntryIcon(Ui.Inset(slot, 0.1f), entry, Color.white);
                     textX = slot.xMax + 10f * sc;
                 }
                 Ui.Label(new Rect(textX, r.y + 6f * sc, r.xMax - textX - 10f * sc, 20f * sc),
                          text, done ? Ui.OkText : Ui.Row);
                 // a row with an entry leads to it
-                if (a != null && GUI.Button(r, GUIContent.none, Ui.Hit)) GoTo(a);
+                if (entry != null && GUI.Button(r, GUIContent.none, Ui.Hit)) GoTo(entry);
             }
             Ui.Scrollbar(new Rect(0, 0, pane.width, pane.height), _diaryScroll, maxS, contentH);
             GUI.EndGroup();
@@ -363,25 +363,25 @@ namespace SteamAD
 
             Section(inner, ref y, Translation.T("set_discoveries"));
             EnsurePageLabels();
-            string[] sp3 = _sp3;
-            float rowY = SettingRow(inner, ref y, Translation.T("set_spoilers"), Translation.T("set_spoilers_desc"), ChoiceWidth(sp3));
-            int with = Choice(inner, rowY, sp3, Cfg.Spoilers.Value);
-            if (with >= 0) Cfg.Spoilers.Value = with;
+            string[] spoilerLabels = _spoilerLabels;
+            float rowY = SettingRow(inner, ref y, Translation.T("set_spoilers"), Translation.T("set_spoilers_desc"), ChoiceWidth(spoilerLabels));
+            int picked = Choice(inner, rowY, spoilerLabels, Cfg.Spoilers.Value);
+            if (picked >= 0) Cfg.Spoilers.Value = picked;
             // how much each kind of thing spoils, one level per category
-            string[] spLv = _spLv;
-            float spW = ChoiceWidth(spLv);
+            string[] kindSpoilerLabels = _kindSpoilerLabels;
+            float spW = ChoiceWidth(kindSpoilerLabels);
             rowY = SettingRow(inner, ref y, Translation.T("set_spoil_bosses"), Translation.T("set_spoil_cat_desc"), spW);
-            with = Choice(inner, rowY, spLv, Cfg.SpoilBosses.Value + 1);
-            if (with >= 0) Cfg.SpoilBosses.Value = with - 1;
+            picked = Choice(inner, rowY, kindSpoilerLabels, Cfg.SpoilBosses.Value + 1);
+            if (picked >= 0) Cfg.SpoilBosses.Value = picked - 1;
             rowY = SettingRow(inner, ref y, Translation.T("set_spoil_creatures"), Translation.T("set_spoil_cat_desc"), spW);
-            with = Choice(inner, rowY, spLv, Cfg.SpoilCreatures.Value + 1);
-            if (with >= 0) Cfg.SpoilCreatures.Value = with - 1;
+            picked = Choice(inner, rowY, kindSpoilerLabels, Cfg.SpoilCreatures.Value + 1);
+            if (picked >= 0) Cfg.SpoilCreatures.Value = picked - 1;
             rowY = SettingRow(inner, ref y, Translation.T("set_spoil_world"), Translation.T("set_spoil_cat_desc"), spW);
-            with = Choice(inner, rowY, spLv, Cfg.SpoilWorld.Value + 1);
-            if (with >= 0) Cfg.SpoilWorld.Value = with - 1;
+            picked = Choice(inner, rowY, kindSpoilerLabels, Cfg.SpoilWorld.Value + 1);
+            if (picked >= 0) Cfg.SpoilWorld.Value = picked - 1;
             rowY = SettingRow(inner, ref y, Translation.T("set_spoil_items"), Translation.T("set_spoil_cat_desc"), spW);
-            with = Choice(inner, rowY, spLv, Cfg.SpoilItems.Value + 1);
-            if (with >= 0) Cfg.SpoilItems.Value = with - 1;
+            picked = Choice(inner, rowY, kindSpoilerLabels, Cfg.SpoilItems.Value + 1);
+            if (picked >= 0) Cfg.SpoilItems.Value = picked - 1;
             rowY = SettingRow(inner, ref y, Translation.T("set_trackworld"), Translation.T("set_trackworld_desc"));
             if (Toggle(inner, rowY, Cfg.TrackWorld.Value, true)) Cfg.TrackWorld.Value = !Cfg.TrackWorld.Value;
             rowY = SettingRow(inner, ref y, Translation.T("set_scanmods"), Translation.T("set_scanmods_desc"));
@@ -472,12 +472,12 @@ namespace SteamAD
             else Toast(Translation.T("set_refused"), 2);
         }
 
-        // ----- info tab -------------------------------------------------------------------------
+        // ----- rows of the world, skills and library pages --------------------------------------
 
-        private static InfoRow RSec(string a) { return new InfoRow { Kind = 0, A = a }; }
-        private static InfoRow RVal(string a, string b, bool dim) { return new InfoRow { Kind = 1, A = a, B = b, Dim = dim }; }
-        private static InfoRow RBar(string a, string b, float f, bool dim) { return new InfoRow { Kind = 2, A = a, B = b, Frac = f, Dim = dim }; }
-        private static InfoRow RNote(string a) { return new InfoRow { Kind = 3, A = a }; }
+        private static InfoRow RSec(string a) { return new InfoRow { Kind = 0, Label = a }; }
+        private static InfoRow RVal(string a, string b, bool dim) { return new InfoRow { Kind = 1, Label = a, Value = b, Dim = dim }; }
+        private static InfoRow RBar(string a, string b, float f, bool dim) { return new InfoRow { Kind = 2, Label = a, Value = b, Frac = f, Dim = dim }; }
+        private static InfoRow RNote(string a) { return new InfoRow { Kind = 3, Label = a }; }
         private static string Pct(float f) { return (f * 100f).ToString("0.#", CultureInfo.InvariantCulture) + "%"; }
         // a signature of what a page's text depends on: the time slice, discovery state, language,
         // catalogue, spoiler settings and tracked sets
@@ -507,10 +507,10 @@ namespace SteamAD
                 x0 = ir.xMax + 8f * sc;
             }
             GUIStyle vs = row.Dim ? Ui.ValueDim : Ui.Value;
-            float valueW = Ui.Measure(row.B, vs).x + 4f;
-            Ui.Label(new Rect(r.xMax - valueW - 10f * sc, r.y, valueW, r.height), row.B, vs);
+            float valueW = Ui.Measure(row.Value, vs).x + 4f;
+            Ui.Label(new Rect(r.xMax - valueW - 10f * sc, r.y, valueW, r.height), row.Value, vs);
             Ui.Label(new Rect(x0, r.y, Mathf.Max(10f, r.xMax - x0 - valueW - 18f * sc), r.height),
-                     row.A, row.Dim ? Ui.RowDim : Ui.Row);
+                     row.Label, row.Dim ? Ui.RowDim : Ui.Row);
         }
     }
 }

@@ -52,8 +52,8 @@ namespace SteamAD
 
         private static float _achScroll, _achDetailScroll, _diaryScroll, _ovScroll, _ovHeight;
         private static string[] _achLabels, _achSecretLabels;
-        private static string[] _sp3 = { "0-25", "25-50", "50-75", "75-100" };
-        private static string[] _spLv = { "0-20", "20-40", "40-60", "60-80", "80-100" };
+        private static string[] _spoilerLabels = { "0-25", "25-50", "50-75", "75-100" };
+        private static string[] _kindSpoilerLabels = { "0-20", "20-40", "40-60", "60-80", "80-100" };
         private static int _ovTotal, _ovDisc, _ovComp;
         private static bool _achCheated;
         private static bool _achWorld;
@@ -574,17 +574,17 @@ namespace SteamAD
 
                 if (e.type == EventType.KeyDown && e.keyCode == KeyCode.Escape)
                 {
-                    PageDef ep = _pageIndex >= 0 && _pageIndex < Pages.Count ? Pages[_pageIndex] : null;
-                    PageState eps = ep != null ? StateOf(ep.Id) : null;
+                    PageDef page = _pageIndex >= 0 && _pageIndex < Pages.Count ? Pages[_pageIndex] : null;
+                    PageState pageState = page != null ? StateOf(page.Id) : null;
                     // Escape peels one layer per press. First it clears the search on list-type
                     // pages, then the selected entry, and only then closes the panel.
-                    if (ep != null && !string.IsNullOrEmpty(eps.Search))
+                    if (page != null && !string.IsNullOrEmpty(pageState.Search))
                     {
                         // On other page types a search does not block Escape, which goes on to
                         // clear the selection or close.
-                        if (ep.Type == TCards || ep.Type == TFav || ep.Type == TGoal || ep.Type == TMissing || ep.Type == TSearch)
+                        if (page.Type == TCards || page.Type == TFav || page.Type == TGoal || page.Type == TMissing || page.Type == TSearch)
                         {
-                            eps.Search = "";
+                            pageState.Search = "";
                             ResetFocus();
                         }
                         else if (_sel != null || _selAch != null) { _sel = null; _selAch = null; }
@@ -640,9 +640,9 @@ namespace SteamAD
             float s = Ui.Scale, pad = 20f * s;
             string title = Translation.T("panel_title");
             Ui.Label(new Rect(panel.x + pad, panel.y + 10f * s, panel.width * 0.7f, 32f * s), title, Ui.Title);
-            Vector2 tw = Ui.Measure(title, Ui.Title);
-            Vector2 byW = Ui.Measure("by Cynotix", Ui.By);
-            Ui.Label(new Rect(panel.x + pad + tw.x + 8f * s, panel.y + 10f * s + tw.y - byW.y - 3f * s, byW.x + 4f, byW.y), "by Cynotix", Ui.By);
+            Vector2 titleSize = Ui.Measure(title, Ui.Title);
+            Vector2 bySize = Ui.Measure("by Cynotix", Ui.By);
+            Ui.Label(new Rect(panel.x + pad + titleSize.x + 8f * s, panel.y + 10f * s + titleSize.y - bySize.y - 3f * s, bySize.x + 4f, bySize.y), "by Cynotix", Ui.By);
             string sub;
             if (!Catalog.Ready) sub = Translation.T("building");
             else
@@ -759,12 +759,12 @@ namespace SteamAD
 
             if (maxScroll > 0f)
             {
-                float bw = Mathf.Max(3f, 4f * s);
+                float thumbW = Mathf.Max(3f, 4f * s);
                 // Thumb height follows the visible share, with a 30px minimum. A 500 high sidebar
                 // with 1000 of content gets a 250 thumb.
-                float bh2 = Mathf.Max(30f * s, side.height * side.height / contentH);
-                float by = (side.height - bh2) * (_sideScroll / maxScroll);
-                Ui.FillRect(new Rect(side.width - bw - 2f, by, bw, bh2), Ui.Gold);
+                float thumbH = Mathf.Max(30f * s, side.height * side.height / contentH);
+                float thumbY = (side.height - thumbH) * (_sideScroll / maxScroll);
+                Ui.FillRect(new Rect(side.width - thumbW - 2f, thumbY, thumbW, thumbH), Ui.Gold);
             }
             GUI.EndGroup();
         }
